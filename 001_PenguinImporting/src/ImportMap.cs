@@ -44,6 +44,11 @@ namespace Penguin.Importing
             => NetCompat.Sha256Hex(Encoding.UTF8.GetBytes(value)).ToUpperInvariant();
     }
 
+    public interface IXbrlImporter
+    {
+        ImportResult Import(ImportRequest request);
+    }
+
     public sealed class ImportRequest
     {
         public string InputPath { get; set; } = "";

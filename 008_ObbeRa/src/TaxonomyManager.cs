@@ -10,7 +10,8 @@ namespace ObbeRa
     {
         Info,
         Warning,
-        Error
+        Error,
+        Inconsistency
     }
 
     public enum TaxonomyInstallResolution
