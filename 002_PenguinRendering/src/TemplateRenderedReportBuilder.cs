@@ -108,7 +108,7 @@ public static class TemplateRenderedReportBuilder
                 // first set seen for an Id, so a later duplicate never replaces it.
                 allEnumerationSetsById.TryAdd(enumerationSet.Id, enumerationSet);
             }
-            var builtTables = LayoutEngine.Build(code, name, layout, rendered, resolver, dimensionDefaults, true, enumerationCatalog: enumerationCatalog, availabilityCatalog: availabilityCatalog);
+            var builtTables = LayoutEngine.Build(code, name, layout, rendered, resolver, dimensionDefaults, true, reported: false, enumerations: enumerationCatalog, availability: availabilityCatalog);
             foreach (var enumerationSet in enumerationCatalog.Sets)
             {
                 allEnumerationSetsById.TryAdd(enumerationSet.Id, enumerationSet);
