@@ -1,0 +1,65 @@
+using System.IO.Compression;
+using System.Text.Json;
+
+namespace ObbeRa.Tests;
+
+/// <summary>
+/// The stand-in taxonomy of stubs/taxonomy for tests: its package zipped from the folder, a
+/// registry listing it, a cache with it installed, and its two sample filings.
+/// </summary>
+internal static class StandInTaxonomy
+{
+    public const string Family = "Solvency II";
+    public const string Version = "0.1.0";
+    public const string Entrypoint = "http://eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/mod/qrs.xsd";
+    public const string PackageFileName = "s2-standin-0.1.0.zip";
+
+    private static readonly Lazy<byte[]> ZipBytes = new(() =>
+    {
+        var path = Path.Combine(TestFiles.Directory("taxonomy-zip"), PackageFileName);
+        ZipFile.CreateFromDirectory(Path.Combine(Folder, "package"), path, CompressionLevel.Optimal, includeBaseDirectory: true);
+        return File.ReadAllBytes(path);
+    });
+
+    private static readonly Lazy<(string Cache, string Registry)> InstalledCache = new(() =>
+    {
+        var cache = TestFiles.Directory("taxonomy-cache");
+        var registry = WriteRegistry("http://127.0.0.1/" + PackageFileName);
+        var taxonomy = RegistryLoader.Load(registry).Taxonomies.Single();
+        var path = TaxonomyStore.PackagePath(cache, taxonomy, taxonomy.Packages.Single());
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, Zip);
+        return (cache, registry);
+    });
+
+    public static string Folder { get; } = Path.Combine(RepositoryRoot(), "stubs", "taxonomy");
+    public static string ValidSample => Path.Combine(Folder, "samples", "qrs-valid.xbrl");
+    public static string FailingSample => Path.Combine(Folder, "samples", "qrs-failing.xbrl");
+
+    /// <summary>The package folder zipped under one top folder, as the serve command does.</summary>
+    public static byte[] Zip => ZipBytes.Value;
+
+    /// <summary>A cache folder with the package installed, and a registry listing it.</summary>
+    public static (string Cache, string Registry) Installed => InstalledCache.Value;
+
+    /// <summary>
+    /// The registry of stubs/taxonomy with its package at the given address, and the size and
+    /// SHA-256 of the zip.
+    /// </summary>
+    public static string WriteRegistry(string packageUrl)
+    {
+        var registry = RegistryLoader.Load(Path.Combine(Folder, "registry.json"));
+        registry.Taxonomies.Single().Packages = [new TaxonomyPackage { Url = packageUrl, Size = Zip.Length, Checksum = NetCompat.Sha256Hex(Zip) }];
+        return TestFiles.Write("registry.json", JsonSerializer.Serialize(registry));
+    }
+
+    private static string RepositoryRoot()
+    {
+        var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "ObbeRa.sln")))
+        {
+            folder = folder.Parent ?? throw new InvalidOperationException("ObbeRa.sln not found above " + AppDomain.CurrentDomain.BaseDirectory);
+        }
+        return folder.FullName;
+    }
+}
