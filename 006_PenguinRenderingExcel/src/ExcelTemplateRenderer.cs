@@ -10,7 +10,11 @@ namespace Penguin.Rendering.Excel;
 /// </summary>
 public sealed class ExcelTemplateRequest : TemplateRenderRequest
 {
-    public string OutputPath { get; set; } = "";
+    /// <summary>
+    /// Where the workbook goes. It is also the template's source path: taxonomy packages in a
+    /// taxonomy folder beside it are found, as beside an instance.
+    /// </summary>
+    public string OutputPath { get => SourcePath; set => SourcePath = value; }
     public bool HideUnreportedTables { get; set; } = true;
 }
 

@@ -29,6 +29,10 @@ internal static class StandInTaxonomy
         var path = TaxonomyStore.PackagePath(cache, taxonomy, taxonomy.Packages.Single());
         System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, Zip);
+        // Code that takes the default cache and registry, as the add-in and the importer do,
+        // finds the same ones.
+        Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", cache);
+        Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", registry);
         return (cache, registry);
     });
 

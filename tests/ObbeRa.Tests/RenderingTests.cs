@@ -1,0 +1,127 @@
+using ClosedXML.Excel;
+using Penguin.Importing;
+using Penguin.Importing.Excel;
+using Penguin.Rendering;
+using Penguin.Rendering.Excel;
+using Penguin.Rendering.Html;
+using Xunit;
+
+namespace ObbeRa.Tests;
+
+public class RenderingTests
+{
+    private static RenderRequest Request(string instance, string output) => new()
+    {
+        InstancePath = instance,
+        OutputPath = output,
+        ValidationOptions = new ValidationOptions { TaxonomyCacheDirectory = StandInTaxonomy.Installed.Cache, RegistryPath = StandInTaxonomy.Installed.Registry, AllowNetworkDownloads = false }
+    };
+
+    [Fact]
+    public void HtmlRendererPlacesTheSampleFactsInTheirTables()
+    {
+        var output = Path.Combine(TestFiles.Directory("html"), "qrs.html");
+
+        var result = new HtmlRenderer().Render(Request(StandInTaxonomy.ValidSample, output));
+
+        Assert.True(result.Success, string.Join("; ", result.Diagnostics.Select(d => d.Message)));
+        Assert.Equal(output, result.OutputPath);
+        var html = File.ReadAllText(output);
+        foreach (var value in new[] { "1,000", "800", "250", "Government bond 2030", "EQUITY-01", "5299000STANDIN000042" })
+        {
+            Assert.Contains(value, html);
+        }
+        Assert.Contains("S.06.02.01.01", html);
+    }
+
+    [Fact]
+    public void ExcelRendererWritesAPenguinWorkbookThatImportsBackToTheSameFacts()
+    {
+        var folder = TestFiles.Directory("roundtrip");
+        var workbook = Path.Combine(folder, "qrs.xlsx");
+
+        var render = new ExcelRenderer().Render(Request(StandInTaxonomy.ValidSample, workbook));
+        var import = new ExcelImporter().Import(new ImportRequest { InputPath = workbook, OutputPath = Path.Combine(folder, "qrs.xbrl") });
+
+        Assert.True(render.Success, string.Join("; ", render.Diagnostics.Select(d => d.Message)));
+        using (var book = new XLWorkbook(workbook))
+        {
+            Assert.Subset(book.Worksheets.Select(s => s.Name).ToHashSet(), new HashSet<string> { "GeneralData", "Index", "TableData", "PenguinMetadata" });
+            var assets = book.Worksheets.Single(s => s.Name.StartsWith("S.06.02.01.01"));
+            Assert.Contains(assets.CellsUsed(), c => c.GetString() == "Government bond 2030");
+        }
+        Assert.True(ExcelImporter.IsPenguinWorkbook(workbook));
+        Assert.Contains(StandInTaxonomy.Entrypoint, ExcelImporter.ReadImportMap(workbook).SchemaRefs);
+        Assert.True(import.Success, string.Join("; ", import.Diagnostics.Select(d => d.Message)));
+        var original = XbrlImportMapReader.Read(StandInTaxonomy.ValidSample);
+        var roundTrip = XbrlImportMapReader.Read(import.OutputPath);
+        Assert.Equal(Facts(original), Facts(roundTrip));
+        Assert.Equal(original.FilingIndicators.Where(i => i.Filed).Select(i => i.Value).OrderBy(v => v), roundTrip.FilingIndicators.Where(i => i.Filed).Select(i => i.Value).OrderBy(v => v));
+        Assert.Equal(["iso4217:EUR"], roundTrip.Units.Select(u => u.Measure.Raw).Distinct());
+    }
+
+    [Fact]
+    public void RenderersAndTheImporterFailWithADiagnosticInsteadOfThrowing()
+    {
+        var folder = TestFiles.Directory("failures");
+        var unknown = TestFiles.Write("unknown.xbrl", File.ReadAllText(StandInTaxonomy.ValidSample).Replace("/0.1.0/mod/qrs.xsd", "/9.9.9/mod/qrs.xsd"));
+        var plainWorkbook = Path.Combine(folder, "plain.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            book.AddWorksheet("Sheet1").Cell(1, 1).Value = "not a Penguin workbook";
+            book.SaveAs(plainWorkbook);
+        }
+
+        var html = new HtmlRenderer().Render(Request(unknown, Path.Combine(folder, "unknown.html")));
+        var import = new ExcelImporter().Import(new ImportRequest { InputPath = plainWorkbook });
+
+        Assert.False(html.Success);
+        Assert.Contains(html.Diagnostics, d => d.Severity == Severity.Error);
+        Assert.False(File.Exists(Path.Combine(folder, "unknown.html")));
+        Assert.False(ExcelImporter.IsPenguinWorkbook(plainWorkbook));
+        Assert.False(import.Success);
+        Assert.Equal("import.excel", Assert.Single(import.Diagnostics).Code);
+    }
+
+    [Fact]
+    public void TemplateRendererWritesTheCatalogueAndOnlyTheIncludedTableSheets()
+    {
+        var registry = RegistryLoader.Load(StandInTaxonomy.Installed.Registry).Taxonomies.Single();
+        ExcelTemplateResult Generate(string[] included, TaxonomyEntrypoint entrypoint) => new ExcelTemplateRenderer().Generate(new ExcelTemplateRequest
+        {
+            Taxonomy = registry,
+            Entrypoint = entrypoint,
+            OutputPath = Path.Combine(TestFiles.Directory("template"), "template.xlsx"),
+            IncludedTableCodes = included,
+            ValidationOptions = new ValidationOptions { TaxonomyCacheDirectory = StandInTaxonomy.Installed.Cache, RegistryPath = StandInTaxonomy.Installed.Registry, AllowNetworkDownloads = false }
+        });
+
+        var catalogue = Generate([], registry.Entrypoints.Single());
+        var oneTable = Generate(["S.02.01.01.01"], registry.Entrypoints.Single());
+        var missing = Generate([], new TaxonomyEntrypoint { Name = "none", SchemaRefs = ["http://example.test/none.xsd"] });
+
+        Assert.True(catalogue.Success, string.Join("; ", catalogue.Diagnostics.Select(d => d.Message)));
+        using (var book = new XLWorkbook(catalogue.OutputPath))
+        {
+            Assert.Equal(["GeneralData", "Index", "TableData", "PenguinMetadata"], book.Worksheets.Select(s => s.Name).OrderBy(n => n != "GeneralData").ThenBy(n => n != "Index").ThenBy(n => n != "TableData"));
+            Assert.Contains(book.Worksheet("Index").CellsUsed(), c => c.GetString().StartsWith("S.06.02"));
+        }
+        Assert.True(ExcelImporter.ReadImportMap(catalogue.OutputPath).IsTemplate);
+        using (var book = new XLWorkbook(oneTable.OutputPath))
+        {
+            // One sheet per member of the table's z-axis.
+            Assert.Equal(["S.02.01.01.01 (x1)", "S.02.01.01.01 (x2)"], book.Worksheets.Select(s => s.Name).Where(n => n.StartsWith("S.")));
+        }
+        Assert.False(missing.Success);
+        Assert.Contains(missing.Diagnostics, d => d.Severity == Severity.Error);
+    }
+
+    private static IEnumerable<string> Facts(XbrlImportMap map)
+    {
+        var contexts = map.Contexts.ToDictionary(c => c.Id);
+        return map.Facts
+            .Select(f => string.Join("|", f.QName.LocalName, f.Value, f.UnitRef.Length > 0,
+                string.Join(",", contexts[f.ContextRef].Dimensions.Select(d => d.Dimension.LocalName + "=" + (d.IsTyped ? d.TypedValue : d.Member.LocalName)).OrderBy(d => d))))
+            .OrderBy(f => f);
+    }
+}
