@@ -12,7 +12,7 @@ namespace ObbeRa.ExcelAddIn
         /// Declared async void as a UI entry point, so every failure after the access check must be
         /// caught here; nothing awaits this method.
         /// </summary>
-        private async void AddOpenTableRow()
+        public async void AddOpenTableRow()
         {
             if (!await EnsureStandardFeatureAccess(false))
             {
@@ -39,7 +39,7 @@ namespace ObbeRa.ExcelAddIn
             }
         }
 
-        private async void OnTableReportedChanged(object sender, TableReportedChangedEventArgs e)
+        private async void OnSidePaneTableReportedChanged(object sender, TableReportedChangedEventArgs e)
         {
             try
             {
@@ -90,7 +90,7 @@ namespace ObbeRa.ExcelAddIn
                 // not restore the old value; a missing snapshot or unknown code leaves nothing to
                 // update.
                 WorkbookTableEntry entry = currentWorkbookSnapshot?.Tables.FirstOrDefault(
-                    table => string.Equals(table.TableCode, e.TableCode, StringComparison.OrdinalIgnoreCase));
+                    table => string.Equals(table.Code, e.TableCode, StringComparison.OrdinalIgnoreCase));
                 if (entry != null)
                 {
                     entry.Reported = e.Reported;
@@ -114,7 +114,7 @@ namespace ObbeRa.ExcelAddIn
             }
         }
 
-        private async Task ApplyIndexRowReportedAsync(Excel.Workbook workbook, Excel.Worksheet index, int row)
+        private async Task SyncIndexReportedRowAsync(Excel.Workbook workbook, Excel.Worksheet index, int row)
         {
             // Parent rows carry no data of their own and are skipped.
             if (CellText((Excel.Range)index.Cells[row, 5]).Equals("z-parent", StringComparison.OrdinalIgnoreCase))
@@ -146,7 +146,7 @@ namespace ObbeRa.ExcelAddIn
             SyncReportableTableVisibility(workbook, tableCode, reported);
         }
 
-        private async void ToggleWorkbookSidebar()
+        public async void ToggleWorkbookSidebar()
         {
             if (!await EnsureStandardFeatureAccess(false))
             {

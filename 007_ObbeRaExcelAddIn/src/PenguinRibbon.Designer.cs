@@ -220,5 +220,18 @@ namespace ObbeRa.ExcelAddIn
         internal Microsoft.Office.Tools.Ribbon.RibbonSeparator tableOperationsSeparator;
         internal Microsoft.Office.Tools.Ribbon.RibbonBox columnOperationsBox;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup settingsGroup;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton insertExcelTemplateButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton importXbrlFileButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton validateButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton exportButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton exportCsvButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton exportHtmlButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton toggleSidebarButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton addRowButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton deleteRowButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton addColumnButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton deleteColumnButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton taxonomiesButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton licenseButton;
     }
 }

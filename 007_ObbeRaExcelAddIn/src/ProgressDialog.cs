@@ -61,6 +61,7 @@ namespace ObbeRa.ExcelAddIn
                 // Disabled after one click so repeated clicks raise CancelRequested only once.
                 cancelButton.Enabled = false;
                 messageLabel.Text = "Canceling...";
+                CancellationRequested = true;
                 CancelRequested?.Invoke(this, EventArgs.Empty);
             };
             buttons.Controls.Add(cancelButton);
@@ -72,6 +73,33 @@ namespace ObbeRa.ExcelAddIn
         }
 
         public event EventHandler CancelRequested;
+
+        /// <summary>
+        /// Set once Cancel is clicked; read from worker threads to drop late progress reports.
+        /// </summary>
+        public bool CancellationRequested { get; private set; }
+
+        /// <summary>
+        /// Closes the dialog once its work has finished; a dialog already disposed is left alone.
+        /// </summary>
+        public void CloseForCompletion()
+        {
+            if (!IsDisposed)
+            {
+                Close();
+            }
+        }
+
+        /// <summary>
+        /// Keeps a shown dialog in front of Excel while its work is still running.
+        /// </summary>
+        public void KeepVisible()
+        {
+            if (!IsDisposed && Visible)
+            {
+                BringToFront();
+            }
+        }
 
         /// <summary>
         /// Safe to call from any thread: off the UI thread it re-posts itself with BeginInvoke, and

@@ -12,11 +12,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools.Excel;
 using Penguin.Importing;
-using Penguin.Reporting;
-using Penguin.SemanticModels;
-using Penguin.Validations;
 using ObbeRa;
-using ObbeRa.Excel;
 using ClosedXML.Excel;
 using File = System.IO.File;
 
@@ -235,6 +231,29 @@ namespace ObbeRa.ExcelAddIn
             worksheet.Visible = visible ? Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVisible : Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetHidden;
         }
 
+        /// <summary>
+        /// Activates the first visible sheet in tab order that is neither a reserved Penguin sheet
+        /// nor excludedSheet, and returns false when there is none.
+        /// </summary>
+        private static bool ActivateFirstUserWorksheet(Microsoft.Office.Interop.Excel.Workbook workbook, string excludedSheet = "")
+        {
+            foreach (var worksheet in WorkbookSheets(workbook))
+            {
+                var name = worksheet.Name ?? "";
+                if (PenguinReservedSheetNames.Contains(name) ||
+                    name.Equals(excludedSheet, StringComparison.OrdinalIgnoreCase) ||
+                    worksheet.Visible != Microsoft.Office.Interop.Excel.XlSheetVisibility.xlSheetVisible)
+                {
+                    continue;
+                }
+
+                worksheet.Activate();
+                return true;
+            }
+
+            return false;
+        }
+
         private static bool ReadHideUnreportedTablesFlag(Microsoft.Office.Interop.Excel.Workbook workbook)
         {
             // Failure policy: default to TRUE when the mapping is missing or unreadable.
@@ -416,7 +435,7 @@ namespace ObbeRa.ExcelAddIn
 
                     try
                     {
-                        progressDialog.ReportProgress(ProgressFormatter.Format(message, progress));
+                        progressDialog.Report(progress);
                     }
                     catch
                     {

@@ -12,7 +12,6 @@ namespace ObbeRa.ExcelAddIn
     using System.Text;
     using System.Windows.Forms;
 
-    [StartupObject(0)]
     [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase
     {

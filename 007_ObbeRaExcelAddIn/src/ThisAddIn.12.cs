@@ -93,6 +93,36 @@ namespace ObbeRa.ExcelAddIn
             base.OnShutdown();
         }
 
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            Application.WorkbookOpen += OnWorkbookOpen;
+            Application.WorkbookActivate += OnWorkbookActivate;
+            Application.WorkbookBeforeSave += OnWorkbookBeforeSave;
+            Application.WorkbookAfterSave += OnWorkbookAfterSave;
+            Application.SheetActivate += OnSheetActivate;
+            Application.SheetSelectionChange += OnSheetSelectionChange;
+            Application.SheetChange += OnSheetChange;
+            System.Windows.Forms.Application.ThreadException += OnThreadException;
+            AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+        }
+
+        /// <summary>
+        /// Unhooks everything Startup wired, so no handler runs against an add-in that has shut
+        /// down.
+        /// </summary>
+        private void ThisAddIn_Shutdown(object sender, EventArgs e)
+        {
+            Application.WorkbookOpen -= OnWorkbookOpen;
+            Application.WorkbookActivate -= OnWorkbookActivate;
+            Application.WorkbookBeforeSave -= OnWorkbookBeforeSave;
+            Application.WorkbookAfterSave -= OnWorkbookAfterSave;
+            Application.SheetActivate -= OnSheetActivate;
+            Application.SheetSelectionChange -= OnSheetSelectionChange;
+            Application.SheetChange -= OnSheetChange;
+            System.Windows.Forms.Application.ThreadException -= OnThreadException;
+            AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
+        }
+
         private void InternalStartup()
         {
             Startup += new EventHandler(ThisAddIn_Startup);

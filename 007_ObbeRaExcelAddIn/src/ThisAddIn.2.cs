@@ -46,12 +46,12 @@ namespace ObbeRa.ExcelAddIn
                 return new OperationResult(false, "Workbook export failed", import, null, null, "", "");
             }
 
-            // Every format except Csv goes to the HTML renderer, and the status label below
+            // Every format except XbrlCsv goes to the HTML renderer, and the status label below
             // follows the same split.
-            RenderResult render = format == RenderFormat.Csv
+            RenderResult render = format == RenderFormat.XbrlCsv
                 ? new CsvRenderer().Render(new RenderRequest { InstancePath = xbrlPath, OutputPath = outputPath, Format = format, CountryCode = countryCode, ValidationOptions = new ValidationOptions { ProgressCallback = progress, CancellationToken = cancellationToken }, ProgressCallback = progress, CancellationToken = cancellationToken })
                 : new HtmlRenderer().Render(new RenderRequest { InstancePath = xbrlPath, OutputPath = outputPath, Format = format, CountryCode = countryCode, ValidationOptions = new ValidationOptions { ProgressCallback = progress, CancellationToken = cancellationToken }, ProgressCallback = progress, CancellationToken = cancellationToken });
-            var formatName = format == RenderFormat.Csv ? "XBRL-CSV" : "HTML";
+            var formatName = format == RenderFormat.XbrlCsv ? "XBRL-CSV" : "HTML";
             var status = render.Success ? formatName + " export completed" : formatName + " export failed";
             return new OperationResult(render.Success, status, null, null, null, RenderDetails(render), render.OutputPath);
         }
@@ -517,7 +517,7 @@ namespace ObbeRa.ExcelAddIn
 
         private async Task<TaxonomyOperationResult> InstallTaxonomyWithProgress(Taxonomy taxonomy)
         {
-            using (var progressDialog = new ProgressDialog("ObbeRa", "Downloading taxonomy packages...", cancelVisible: false))
+            using (var progressDialog = new ProgressDialog("ObbeRa", "Downloading taxonomy packages...", canCancel: false))
             {
                 // Forces the dialog's window handle to be created before the background install
                 // starts, so progress reports posted from the worker thread have a handle to
@@ -527,16 +527,14 @@ namespace ObbeRa.ExcelAddIn
                 {
                     DownloadProgressCallback = progress =>
                     {
-                        WriteTrace("TaxonomyDownload progress " + progress.Current + "/" + progress.Total + " " + progress.Message);
-                        // Total is clamped to at least 1 so a callback that reports zero total
-                        // still builds a determinate report without a zero range.
-                        progressDialog.Report(ProgressReport.Determinate(progress.Message, progress.Current, Math.Max(progress.Total, 1)));
+                        var message = $"Downloading {progress.Family} {progress.Version} package {progress.PackageIndex} of {progress.PackageCount}";
+                        WriteTrace("TaxonomyDownload progress " + progress.PackageIndex + "/" + progress.PackageCount + " " + message);
+                        progressDialog.Report(new PenguinProgress { Message = message, Percentage = progress.OverallPercentage });
                     }
                 });
-                // Only the first entrypoint's URL is passed to the install; a taxonomy with no
-                // entrypoints makes First throw inside the task, and that exception surfaces at
-                // the later await rather than here.
-                var task = Task.Run(() => manager.Install(taxonomy.Entrypoints.First().Url, taxonomy.Publisher, taxonomy.Family, taxonomy.Version));
+                // The manager finds the taxonomy in the registry by family and version; a failure
+                // inside the task surfaces at the later await rather than here.
+                var task = Task.Run(() => manager.InstallTaxonomy(taxonomy.Family, taxonomy.Version));
                 // The modal dialog blocks this method, so a 100 ms UI timer polls the task and
                 // closes the dialog once it finishes; with the timer at 100 ms the dialog lingers
                 // at most about a tenth of a second after completion.
@@ -616,7 +614,7 @@ namespace ObbeRa.ExcelAddIn
 
         private async Task<ExcelTemplateResult> GenerateTemplateWithProgress(ExcelTemplateRequest request, CancellationTokenSource cancellation)
         {
-            using (var progressDialog = new ProgressDialog("ObbeRa", "Generating Excel template...", cancelVisible: true))
+            using (var progressDialog = new ProgressDialog("ObbeRa", "Generating Excel template...", canCancel: true))
             {
                 // Cancel from the dialog only signals the token; the generator has to observe it,
                 // and the token passed to Task.Run only prevents the start if cancellation comes

@@ -316,5 +316,32 @@ namespace ObbeRa.ExcelAddIn
             return states;
         }
 
+        private static Dictionary<string, IndexTableInfo> ReadIndexRows(Workbook workbook)
+        {
+            Dictionary<string, IndexTableInfo> rows = new Dictionary<string, IndexTableInfo>(StringComparer.OrdinalIgnoreCase);
+            Worksheet? index = FindWorksheet(workbook, "Index");
+            if (index == null) return rows;
+            // Index columns: B code, C name, D reported, E row type, G base table code. Row 1 is
+            // the header, and for a repeated code the first row wins.
+            int lastRow = LastUsedRow(index, 2, 4, 5, 7);
+            for (int row = 2; row <= lastRow; row++)
+            {
+                string code = CellText((Excel.Range)index.Cells[row, 2]);
+                if (code.Length == 0 || rows.ContainsKey(code)) continue;
+                string rowType = CellText((Excel.Range)index.Cells[row, 5]);
+                // A z-parent row only groups its z-node rows, and each z-node row names that
+                // parent as its base table code.
+                string parentCode = rowType.Equals("z-node", StringComparison.OrdinalIgnoreCase) ? CellText((Excel.Range)index.Cells[row, 7]) : "";
+                rows[code] = new IndexTableInfo(
+                    row,
+                    code,
+                    CellText((Excel.Range)index.Cells[row, 3]),
+                    CellText((Excel.Range)index.Cells[row, 4]).Equals("Yes", StringComparison.OrdinalIgnoreCase),
+                    !rowType.Equals("z-parent", StringComparison.OrdinalIgnoreCase),
+                    parentCode);
+            }
+            return rows;
+        }
+
     }
 }

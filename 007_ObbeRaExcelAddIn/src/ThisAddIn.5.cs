@@ -364,7 +364,8 @@ namespace ObbeRa.ExcelAddIn
             IsPenguinWorkbookActive = visible;
             CanInsertExcelTemplateIntoActiveWorkbook = blank;
             CanImportXbrlIntoActiveWorkbook = blank;
-            // Row and column operations are reset here and are not enabled by this method.
+            // Row and column operations are reset here; showing the side pane below sets them
+            // again for the active sheet.
             ActiveTableSupportsRowOperations = false;
             ActiveTableSupportsColumnOperations = false;
             WriteTrace("IsPenguinWorkbookActive=" + visible + " CanInsertExcelTemplate=" + blank + " CanImportXbrl=" + CanImportXbrlIntoActiveWorkbook);

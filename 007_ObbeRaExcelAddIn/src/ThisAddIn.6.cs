@@ -284,5 +284,17 @@ namespace ObbeRa.ExcelAddIn
             return FindWorksheet(workbook, "GeneralData") != null
                 && FindWorksheet(workbook, "Index") != null;
         }
+
+        /// <summary>
+        /// A workbook without the sheet is left unchanged.
+        /// </summary>
+        private static void SetReservedWorksheetVeryHidden(Excel.Workbook workbook, string sheetName)
+        {
+            var sheet = FindWorksheet(workbook, sheetName);
+            if (sheet != null)
+            {
+                sheet.Visible = Excel.XlSheetVisibility.xlSheetVeryHidden;
+            }
+        }
     }
 }

@@ -9,10 +9,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
-using Penguin.Core;
 using Penguin.Importing;
 using Penguin.Rendering;
-using Penguin.Validator;
 
 namespace ObbeRa.ExcelAddIn
 {
@@ -241,6 +239,19 @@ namespace ObbeRa.ExcelAddIn
                     return task.GetAwaiter().GetResult();
                 }
             }
+        }
+
+        /// <summary>
+        /// Runs on a worker thread, so it reads only the saved copy and never touches Excel. Labels
+        /// come from the taxonomy packages already installed for the map's schemaRefs; nothing is
+        /// downloaded.
+        /// </summary>
+        private static (XbrlImportMap ImportMap, LabelResolver LabelResolver) LoadWorkbookMetadata(string workbookPath)
+        {
+            var map = Penguin.Importing.Excel.ExcelImporter.ReadImportMap(workbookPath);
+            var store = new TaxonomyStore();
+            store.Prepare(workbookPath, new TaxonomyStoreOptions { AllowNetworkDownloads = false }, map.SchemaRefs.ToList(), new List<Diagnostic>());
+            return (map, new LabelResolver(store));
         }
 
         /// <summary>
@@ -655,6 +666,40 @@ namespace ObbeRa.ExcelAddIn
         {
             return currentWorkbookSnapshot?.Tables.FirstOrDefault(t => t.SheetName.Equals(sheetName, StringComparison.OrdinalIgnoreCase)) ??
                    currentWorkbookSnapshot?.Tables.FirstOrDefault(t => sheetName.StartsWith(t.Code, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Follows the active sheet and selection: the ribbon's open-table operations, and the side
+        /// pane's current table and cell tabs while a workbook snapshot is shown.
+        /// </summary>
+        private void UpdateSidePaneContext()
+        {
+            var sheet = Application.ActiveSheet as Excel.Worksheet;
+            UpdateActiveTableOperationState(sheet?.Name ?? "");
+            if (sheet == null || workbookSidePaneControl == null || currentWorkbookSnapshot == null)
+            {
+                return;
+            }
+
+            try
+            {
+                var table = TableForSheet(sheet.Name ?? "");
+                // An open-Z page is shown under its parent's code and label, which its cells carry.
+                if (table != null && TryParseOpenZChildCode(table.Code, out var parentCode, out _))
+                {
+                    var parentName = currentWorkbookSnapshot.Tables.FirstOrDefault(t => t.Code.Equals(parentCode, StringComparison.OrdinalIgnoreCase))?.Name ?? table.Name;
+                    table = new WorkbookTableEntry(parentCode, parentName, table.SheetName, table.Reported);
+                }
+
+                workbookSidePaneControl.SetCurrentTable(CurrentTableDetails(table));
+                workbookSidePaneControl.SetCurrentCell(CurrentCellDetails(sheet, table));
+            }
+            catch (Exception ex)
+            {
+                // Like the operation state above, a failure here must not break sheet activation
+                // or selection in Excel.
+                WriteTrace("UpdateSidePaneContext failed: " + ex.GetType().Name + " " + ex.Message);
+            }
         }
 
     }

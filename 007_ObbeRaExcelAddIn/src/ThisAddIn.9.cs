@@ -74,6 +74,30 @@ namespace ObbeRa.ExcelAddIn
         }
 
         /// <summary>
+        /// Reads column B of the first GeneralData row whose column A matches field, ignoring
+        /// case. A missing sheet or field reads as an empty string.
+        /// </summary>
+        private static string GeneralDataValue(ExcelInterop.Workbook workbook, string field)
+        {
+            ExcelInterop.Worksheet sheet = FindWorksheet(workbook, "GeneralData");
+            if (sheet == null)
+            {
+                return "";
+            }
+
+            int lastRow = LastUsedRow(sheet, 1, 2);
+            for (int row = 2; row <= lastRow; row++)
+            {
+                if (CellText((ExcelInterop.Range)sheet.Cells[row, 1]).Equals(field, StringComparison.OrdinalIgnoreCase))
+                {
+                    return CellText((ExcelInterop.Range)sheet.Cells[row, 2]);
+                }
+            }
+
+            return "";
+        }
+
+        /// <summary>
         /// Unlike SetIndexReported, this marks every matching Index row, not just the first. A
         /// missing Index or TableData sheet is skipped without error.
         /// </summary>

@@ -276,6 +276,71 @@ namespace ObbeRa.ExcelAddIn
                 ?.Reported ?? false;
         }
 
+        /// <summary>
+        /// Filing information comes from the GeneralData rows, and the tables from the Index rows
+        /// in sheet order. An open-Z table also lists each of its pages found in the workbook,
+        /// labelled with the page's selector values.
+        /// </summary>
+        private WorkbookPaneSnapshot BuildWorkbookPaneSnapshot(Excel.Workbook workbook)
+        {
+            var generalData = new List<PaneDetail>();
+            var generalDataSheet = FindWorksheet(workbook, "GeneralData");
+            if (generalDataSheet != null)
+            {
+                var lastRow = LastUsedRow(generalDataSheet, 1, 2);
+                for (var row = 2; row <= lastRow; row++)
+                {
+                    var field = CellText((Excel.Range)generalDataSheet.Cells[row, 1]);
+                    if (field.Length == 0)
+                    {
+                        continue;
+                    }
+                    // Date fields get the calendar editor, which writes yyyy-MM-dd back.
+                    generalData.Add(new PaneDetail(
+                        field,
+                        CellText((Excel.Range)generalDataSheet.Cells[row, 2]),
+                        readOnly: ReadOnlyGeneralDataFields.Contains(field),
+                        editorKind: field.EndsWith("Date", StringComparison.Ordinal) ? PaneDetail.DateEditorKind : ""));
+                }
+            }
+
+            var map = GetCurrentWorkbookImportMap(workbook);
+            var tableSheets = ReadTableSheets(workbook);
+            var tables = new List<WorkbookTableEntry>();
+            foreach (var row in ReadIndexRows(workbook).Values.OrderBy(r => r.Row))
+            {
+                var sheetName = tableSheets.TryGetValue(row.Code, out var name) ? name : "";
+                var isOpenZParent = map?.Tables.Any(t => t.IsOpenZTable && t.Code.Equals(row.Code, StringComparison.OrdinalIgnoreCase)) ?? false;
+                tables.Add(new WorkbookTableEntry(row.Code, row.Name, sheetName, row.Reported, row.IsReportable, row.ParentCode,
+                    isOpenZParent, row.IsReportable || sheetName.Length > 0, isPlaceholder: false));
+                if (!isOpenZParent)
+                {
+                    continue;
+                }
+
+                foreach (var page in OpenZTablesForParent(workbook, map, row.Code))
+                {
+                    var selection = string.Join(", ", OpenZSheetSelectorValues(map, page.Table, page.Sheet).Where(value => value.Length > 0));
+                    tables.Add(new WorkbookTableEntry(row.Code + "/" + page.Table.SheetName, selection.Length > 0 ? selection : page.Table.SheetName,
+                        page.Table.SheetName, page.Table.Reported, true, row.Code));
+                }
+            }
+
+            return new WorkbookPaneSnapshot(generalData, tables);
+        }
+
+        /// <summary>
+        /// An open-Z page's code in the side pane is its parent code and sheet name joined by "/".
+        /// Excel forbids "/" in sheet names, so the last one splits the two exactly.
+        /// </summary>
+        private static bool TryParseOpenZChildCode(string code, out string parentCode, out string childSheet)
+        {
+            var separator = code.LastIndexOf('/');
+            parentCode = separator > 0 ? code.Substring(0, separator) : "";
+            childSheet = separator > 0 ? code.Substring(separator + 1) : "";
+            return childSheet.Length > 0;
+        }
+
         private void OnSidePaneTableSelected(object sender, TableSelectedEventArgs e)
         {
             try

@@ -17,6 +17,8 @@ namespace ObbeRa.ExcelAddIn
     {
         private ResultsPaneControl resultsPaneControl;
         private WorkbookSidePaneControl workbookSidePaneControl;
+        private Microsoft.Office.Tools.CustomTaskPane resultsTaskPane;
+        private Microsoft.Office.Tools.CustomTaskPane workbookSideTaskPane;
         private CancellationTokenSource activeOperation;
         private ValidationNavigationIndex currentNavigationIndex;
         private WorkbookPaneSnapshot currentWorkbookSnapshot;
@@ -54,7 +56,7 @@ namespace ObbeRa.ExcelAddIn
 
         public async void ValidateActiveWorkbook()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: false))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: false))
             {
                 return;
             }
@@ -94,7 +96,7 @@ namespace ObbeRa.ExcelAddIn
                 catch (OperationCanceledException)
                 {
                     pane.Cancel("Validation canceled");
-                    TrackActivity("validation", "validate_workbook", workbook, false, "canceled", "Workbook validation canceled");
+                    TrackActivity("validation", "validate_workbook", workbook, false, "canceled", "Workbook validation canceled", null);
                 }
                 catch (Exception ex)
                 {
@@ -110,7 +112,7 @@ namespace ObbeRa.ExcelAddIn
 
         public async void ExportActiveWorkbookToXbrl()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: false))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: false))
             {
                 return;
             }
@@ -251,7 +253,7 @@ namespace ObbeRa.ExcelAddIn
 
         public async void SyncActiveWorkbookTableVisibility()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: false))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: false))
             {
                 return;
             }
@@ -278,7 +280,7 @@ namespace ObbeRa.ExcelAddIn
 
         public async void ShowTaxonomyManagement()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: true))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: true))
             {
                 return;
             }
@@ -296,7 +298,7 @@ namespace ObbeRa.ExcelAddIn
 
         public async void InsertExcelTemplateIntoActiveWorkbook()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: true))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: true))
             {
                 return;
             }
@@ -380,7 +382,7 @@ namespace ObbeRa.ExcelAddIn
                     }
                     catch (OperationCanceledException)
                     {
-                        TrackTemplateActivity(workbook, selectedTaxonomy, selectedEntrypoint, false, "canceled", "Template insertion canceled");
+                        TrackTemplateActivity(workbook, selectedTaxonomy, selectedEntrypoint, false, "canceled", "Template insertion canceled", null);
                         MessageBox.Show("Template insertion canceled.", "ObbeRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     catch (Exception ex)
@@ -399,7 +401,7 @@ namespace ObbeRa.ExcelAddIn
 
         public async void ImportXbrlFileIntoActiveWorkbook()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: true))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: true))
             {
                 return;
             }
@@ -482,14 +484,14 @@ namespace ObbeRa.ExcelAddIn
 
         public async void DeleteOpenTableRow()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: false))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: false))
             {
                 return;
             }
 
             try
             {
-                var active = ActiveOpenTable(requireRowOperations: true);
+                var active = ActiveOpenTable(rowOperation: true);
                 if (active == null)
                 {
                     MessageBox.Show("Select a row-based open table before deleting a row.", "ObbeRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -520,14 +522,14 @@ namespace ObbeRa.ExcelAddIn
 
         public async void AddOpenTableColumn()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: false))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: false))
             {
                 return;
             }
 
             try
             {
-                var active = ActiveOpenTable(requireRowOperations: false);
+                var active = ActiveOpenTable(rowOperation: false);
                 if (active == null)
                 {
                     MessageBox.Show("Select a column-based open table before adding a column.", "ObbeRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -553,14 +555,14 @@ namespace ObbeRa.ExcelAddIn
 
         public async void DeleteOpenTableColumn()
         {
-            if (!await EnsureStandardFeatureAccess(promptLogin: false))
+            if (!await EnsureStandardFeatureAccess(allowTrialStart: false))
             {
                 return;
             }
 
             try
             {
-                var active = ActiveOpenTable(requireRowOperations: false);
+                var active = ActiveOpenTable(rowOperation: false);
                 if (active == null)
                 {
                     MessageBox.Show("Select a column-based open table before deleting a column.", "ObbeRa", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -653,7 +655,7 @@ namespace ObbeRa.ExcelAddIn
 
             if (!exportResult.Success)
             {
-                return new OperationResult(false, "Workbook export failed", exportResult, null, null);
+                return new OperationResult(false, "Workbook export failed", exportResult, null, null, "");
             }
 
             var navigationIndex = BuildNavigationIndex(workbookPath);
@@ -670,7 +672,8 @@ namespace ObbeRa.ExcelAddIn
                 validationResult.Valid ? "Validation completed: valid" : "Validation completed: invalid",
                 exportResult,
                 validationResult,
-                navigationIndex);
+                navigationIndex,
+                FormatValidationResult(exportResult, validationResult));
         }
 
         private OperationResult ExportWorkbookCopy(string workbookPath, string outputPath, Action<ObbeRa.PenguinProgress> progress, CancellationToken cancellationToken)
@@ -685,7 +688,7 @@ namespace ObbeRa.ExcelAddIn
             });
 
             var message = exportResult.Success ? "Export completed" : "Export failed";
-            return new OperationResult(exportResult.Success, message, exportResult, null, null);
+            return new OperationResult(exportResult.Success, message, exportResult, null, null, FormatImportResult(exportResult));
         }
     }
 }

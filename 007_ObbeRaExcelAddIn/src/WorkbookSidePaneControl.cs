@@ -798,3 +798,27 @@ public sealed class TableSelectedEventArgs(string tableCode) : EventArgs
 {
     public string TableCode { get; } = tableCode;
 }
+
+public sealed class TableReportedChangedEventArgs(string tableCode, bool reported) : EventArgs
+{
+    public string TableCode { get; } = tableCode;
+    public bool Reported { get; } = reported;
+}
+
+public sealed class AddSubTableRequestedEventArgs(string parentCode) : EventArgs
+{
+    public string ParentCode { get; } = parentCode;
+}
+
+public sealed class RemoveSubTableRequestedEventArgs(string parentCode, string sheetName, string label) : EventArgs
+{
+    public string ParentCode { get; } = parentCode;
+    public string SheetName { get; } = sheetName;
+    public string Label { get; } = label;
+}
+
+public sealed class GeneralDataChangedEventArgs(string field, string value) : EventArgs
+{
+    public string Field { get; } = field;
+    public string Value { get; } = value;
+}
