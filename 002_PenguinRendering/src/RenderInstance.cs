@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using System.Xml.Linq;
 using ObbeRa;
+using Penguin.Importing;
 
 namespace Penguin.Rendering;
 
@@ -14,12 +14,6 @@ namespace Penguin.Rendering;
 /// </summary>
 internal sealed class RenderInstance
 {
-    private const string XbrliNs = "http://www.xbrl.org/2003/instance";
-    private const string LinkNs = "http://www.xbrl.org/2003/linkbase";
-    private const string XlinkNs = "http://www.w3.org/1999/xlink";
-    private const string XbrldiNs = "http://xbrl.org/2006/xbrldi";
-    private const string FindNs = "http://www.eurofiling.info/xbrl/ext/filing-indicators";
-
     public string SchemaRef { get; set; } = "";
     public string Hashcode { get; set; } = "";
     public string Language { get; set; } = "";
@@ -29,103 +23,74 @@ internal sealed class RenderInstance
     public List<RenderFilingIndicator> FilingIndicators { get; } = new();
 
     /// <summary>
-    /// An unreadable instance gives an empty one and an error diagnostic.
+    /// Reads the instance as the importer's map reader does; an unreadable instance gives an
+    /// empty one and an error diagnostic.
     /// </summary>
     public static RenderInstance Parse(string instancePath, List<Diagnostic> diagnostics)
     {
         var instance = new RenderInstance();
-        XElement root;
+        XbrlImportMap map;
         try
         {
-            var bytes = File.ReadAllBytes(instancePath);
-            instance.Hashcode = NetCompat.Sha256Hex(bytes).ToUpperInvariant();
-            using var stream = new MemoryStream(bytes);
-            root = XDocument.Load(stream).Root!;
+            map = XbrlImportMapReader.Read(instancePath);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or XmlException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or XmlException or InvalidOperationException)
         {
             diagnostics.Add(new Diagnostic { Severity = Severity.Error, Code = "render.instance", Message = ex.Message, File = instancePath });
             return instance;
         }
 
-        instance.Language = root.Attribute(XNamespace.Xml + "lang")?.Value ?? "";
-        instance.SchemaRef = root.Elements(XName.Get("schemaRef", LinkNs))
-            .Select(e => e.Attribute(XName.Get("href", XlinkNs))?.Value.Trim() ?? "")
-            .FirstOrDefault(href => href.Length > 0) ?? "";
-
-        foreach (var element in root.Elements(XName.Get("context", XbrliNs)))
+        instance.SchemaRef = map.SchemaRefs.FirstOrDefault() ?? "";
+        instance.Hashcode = map.SourceHashSha256;
+        instance.Language = map.Language;
+        foreach (var context in map.Contexts)
         {
-            var identifier = element.Descendants(XName.Get("identifier", XbrliNs)).FirstOrDefault();
-            var context = new RenderContext
+            var renderContext = new RenderContext
             {
-                EntityIdentifier = identifier?.Value.Trim() ?? "",
-                EntityScheme = identifier?.Attribute("scheme")?.Value ?? "",
-                PeriodInstant = element.Descendants(XName.Get("instant", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? "",
-                PeriodStart = element.Descendants(XName.Get("startDate", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? "",
-                PeriodEnd = element.Descendants(XName.Get("endDate", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? ""
+                EntityIdentifier = context.EntityIdentifier,
+                EntityScheme = context.EntityScheme,
+                PeriodInstant = context.Instant,
+                PeriodStart = context.StartDate,
+                PeriodEnd = context.EndDate
             };
-            foreach (var member in element.Descendants(XName.Get("explicitMember", XbrldiNs)))
+            foreach (var dimension in context.Dimensions)
             {
-                var raw = member.Value.Trim();
-                context.Dimensions[ClarkOf(member, member.Attribute("dimension")?.Value ?? "")] = new RenderDimensionValue { Member = raw, MemberClark = ClarkOf(member, raw) };
+                renderContext.Dimensions[Clark(dimension.Dimension)] = dimension.IsTyped
+                    ? new RenderDimensionValue { TypedValue = dimension.TypedValue }
+                    : new RenderDimensionValue { Member = dimension.Member.Raw, MemberClark = Clark(dimension.Member) };
             }
-            foreach (var member in element.Descendants(XName.Get("typedMember", XbrldiNs)))
-            {
-                context.Dimensions[ClarkOf(member, member.Attribute("dimension")?.Value ?? "")] = new RenderDimensionValue { TypedValue = member.Value.Trim() };
-            }
-            var id = element.Attribute("id")?.Value ?? "";
-            if (id.Length > 0) instance.Contexts[id] = context;
+            instance.Contexts[context.Id] = renderContext;
         }
 
-        foreach (var element in root.Elements(XName.Get("unit", XbrliNs)))
+        foreach (var unit in map.Units)
         {
-            var measure = element.Descendants(XName.Get("measure", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? "";
-            var id = element.Attribute("id")?.Value ?? "";
-            if (id.Length == 0) continue;
-            instance.Units[id] = new RenderUnit
+            var measure = unit.Measure.Raw;
+            instance.Units[unit.Id] = new RenderUnit
             {
-                Id = id,
+                Id = unit.Id,
                 Measure = measure,
                 Currency = measure.StartsWith("iso4217:", StringComparison.OrdinalIgnoreCase) ? measure.Substring("iso4217:".Length) : ""
             };
         }
 
-        foreach (var element in root.Descendants(XName.Get("filingIndicator", FindNs)))
+        instance.FilingIndicators.AddRange(map.FilingIndicators.Select(i => new RenderFilingIndicator { Code = i.Value, Filed = i.Filed }));
+        instance.Facts.AddRange(map.Facts.Select(fact => new RenderFact
         {
-            var filed = element.Attribute(XName.Get("filed", FindNs))?.Value ?? element.Attribute("filed")?.Value ?? "true";
-            instance.FilingIndicators.Add(new RenderFilingIndicator { Code = element.Value.Trim(), Filed = filed.Trim() is not ("false" or "0") });
-        }
-
-        var infrastructure = new HashSet<string>(StringComparer.Ordinal) { XbrliNs, LinkNs, XbrldiNs, FindNs };
-        foreach (var element in root.Elements().Where(e => !infrastructure.Contains(e.Name.NamespaceName)))
-        {
-            var contextRef = element.Attribute("contextRef")?.Value ?? "";
-            if (contextRef.Length == 0) continue;
-            var prefix = element.GetPrefixOfNamespace(element.Name.Namespace);
-            instance.Facts.Add(new RenderFact
-            {
-                QName = string.IsNullOrEmpty(prefix) ? element.Name.LocalName : prefix + ":" + element.Name.LocalName,
-                QNameClark = RenderNameUtils.Clark(element.Name.NamespaceName, element.Name.LocalName),
-                LocalName = element.Name.LocalName,
-                ContextRef = contextRef,
-                UnitRef = element.Attribute("unitRef")?.Value ?? "",
-                Decimals = element.Attribute("decimals")?.Value,
-                Precision = element.Attribute("precision")?.Value,
-                Scale = element.Attribute("scale")?.Value,
-                Value = element.Value.Trim()
-            });
-        }
-
+            QName = fact.QName.Raw,
+            QNameClark = Clark(fact.QName),
+            LocalName = fact.QName.LocalName,
+            ContextRef = fact.ContextRef,
+            UnitRef = fact.UnitRef,
+            Decimals = fact.Decimals,
+            Precision = fact.Precision,
+            Scale = fact.Scale,
+            Value = fact.Value
+        }));
         return instance;
     }
 
-    private static string ClarkOf(XElement scope, string qname)
-    {
-        qname = qname.Trim();
-        var colon = qname.IndexOf(':');
-        var ns = colon < 0 ? scope.GetDefaultNamespace() : scope.GetNamespaceOfPrefix(qname.Substring(0, colon));
-        return ns is null ? qname : RenderNameUtils.Clark(ns.NamespaceName, qname.Substring(colon + 1));
-    }
+    /// <summary>A name whose prefix was not in scope stays as written.</summary>
+    private static string Clark(QNameInfo qname) => qname.NamespaceUri.Length == 0 ? qname.Raw : RenderNameUtils.Clark(qname.NamespaceUri, qname.LocalName);
 }
 
 internal sealed class RenderFact
