@@ -61,7 +61,9 @@ internal sealed class HostForm : Form
         Controls.Add(ribbon);
         Controls.Add(menu);
         MainMenuStrip = menu;
-        grid.CellValueNeeded += (_, e) => e.Value = Convert.ToString(Cell(e.RowIndex, e.ColumnIndex).Value2, CultureInfo.InvariantCulture);
+        // A job may delete the shown sheet, or close its workbook, before the next sync: until
+        // then the grid shows nothing rather than read a sheet that is gone.
+        grid.CellValueNeeded += (_, e) => e.Value = shownSheet == (object)excel.ActiveWorkbook?.ActiveSheet ? Convert.ToString(Cell(e.RowIndex, e.ColumnIndex).Value2, CultureInfo.InvariantCulture) : null;
         grid.CellValuePushed += (_, e) => Cell(e.RowIndex, e.ColumnIndex).Value2 = Typed(Convert.ToString(e.Value, CultureInfo.InvariantCulture) ?? "");
         grid.SelectionChanged += (_, _) => SelectFromGrid();
         grid.RowPostPaint += (_, e) => TextRenderer.DrawText(e.Graphics, (e.RowIndex + 1).ToString(CultureInfo.InvariantCulture), grid.Font, new Rectangle(e.RowBounds.X, e.RowBounds.Y, grid.RowHeadersWidth, e.RowBounds.Height), Color.Black);

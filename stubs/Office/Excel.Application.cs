@@ -164,7 +164,14 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Close([Optional] object SaveChanges, [Optional] object Filename, [Optional] object RouteWorkbook) => workbooks.Close(this);
 
-        public void SaveCopyAs([Optional] object Filename) => Book.SaveAs((string)Filename);
+        // Through a stream, which ClosedXML keeps as the base of later saves: a saved file would
+        // become that base, and the copy may be deleted while the workbook stays open.
+        public void SaveCopyAs([Optional] object Filename)
+        {
+            var copy = new MemoryStream();
+            Book.SaveAs(copy);
+            File.WriteAllBytes((string)Filename, copy.ToArray());
+        }
 
         public void SaveAs([Optional] object Filename)
         {

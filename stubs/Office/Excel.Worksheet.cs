@@ -96,6 +96,9 @@ namespace Microsoft.Office.Interop.Excel
             };
             set
             {
+                // As in Excel, a workbook keeps at least one visible sheet.
+                if (value != XlSheetVisibility.xlSheetVisible && !Workbook.Worksheets.Cast<Worksheet>().Any(other => other != this && other.Visible == XlSheetVisibility.xlSheetVisible))
+                    throw new COMException("Unable to set the Visible property of the Worksheet class.");
                 XL.Visibility = value switch
                 {
                     XlSheetVisibility.xlSheetVisible => XLWorksheetVisibility.Visible,

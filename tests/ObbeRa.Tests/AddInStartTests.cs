@@ -49,11 +49,11 @@ public class AddInStartTests
         Assert.False(Session.AddIn.CanUseStandardFeatures);
     }
 
-    /// <summary>A Penguin workbook of the stand-in taxonomy's sample filing.</summary>
-    internal static string PenguinWorkbook()
+    /// <summary>A Penguin workbook of one of the stand-in taxonomy's sample filings, by default the valid one.</summary>
+    internal static string PenguinWorkbook(string? sample = null)
     {
         var path = Path.Combine(TestFiles.Directory("penguin"), "qrs.xlsx");
-        var render = new ExcelRenderer().Render(new RenderRequest { InstancePath = StandInTaxonomy.ValidSample, OutputPath = path, IncludeUnreportedTables = true, HideUnreportedTables = true });
+        var render = new ExcelRenderer().Render(new RenderRequest { InstancePath = sample ?? StandInTaxonomy.ValidSample, OutputPath = path, IncludeUnreportedTables = true, HideUnreportedTables = true });
         Assert.True(render.Success);
         return path;
     }

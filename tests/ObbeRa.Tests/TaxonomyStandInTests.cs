@@ -28,7 +28,7 @@ public class TaxonomyStandInTests
         var failure = Assert.Single(failing.Formula.Unsatisfied);
         Assert.Equal(("BV101", "S.02.01.01.01", Severity.Inconsistency), (failure.Rule, failure.Table, failure.Severity));
         Assert.Equal(["r0010,c0010", "r0020,c0010"], failure.Cells);
-        Assert.Equal("Total assets (500) must not be less than total liabilities (700).", failure.Message);
+        Assert.Equal("Total assets {S.02.01.01.01, r0010, c0010} (500) must not be less than total liabilities {S.02.01.01.01, r0020, c0010} (700).", failure.Message);
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public class TaxonomyStandInTests
         Assert.False(File.Exists(install.AffectedFiles[0]));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
