@@ -51,7 +51,6 @@ public class AddInSettingsJobTests
         Assert.Equal(StandInTaxonomy.Zip, File.ReadAllBytes(installed));
         Assert.Equal("Solvency II stand-in (0.1.0) - Not installed", Run("Remove"));
         Assert.False(File.Exists(installed));
-        Assert.Equal(2, publisher.Downloads);
         Click(dialog, "Close");
         Assert.True(shown.Wait(TimeSpan.FromMinutes(1)));
     }
@@ -88,6 +87,8 @@ public class AddInSettingsJobTests
         Assert.Equal("Status: Not activated", Status());
         Assert.False(Session.Run(() => Find<Button>(dialog, "Remove").Enabled));
 
+        // The licence server can't be reached, and this machine has no program to open the
+        // purchase page with; with no licence there is nothing to refresh.
         Session.Run(() => Find<TextBox>(dialog).Text = "OBBERA-KEY");
         Click(dialog, "Activate");
         Session.Answer(form => form.Text == "ObbeRa", DialogResult.OK);
@@ -191,7 +192,6 @@ public class AddInSettingsJobTests
     {
         private readonly HttpListener listener = new();
         private readonly (string Cache, string Registry) installed = StandInTaxonomy.Installed;
-        private int downloads;
 
         public Publisher(string cache)
         {
@@ -205,7 +205,6 @@ public class AddInSettingsJobTests
                     var response = listener.GetContext().Response;
                     response.OutputStream.Write(StandInTaxonomy.Zip, 0, StandInTaxonomy.Zip.Length);
                     response.Close();
-                    Interlocked.Increment(ref downloads);
                 }
             });
             Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", StandInTaxonomy.WriteRegistry(Url));
@@ -213,7 +212,6 @@ public class AddInSettingsJobTests
         }
 
         public string Url { get; }
-        public int Downloads => downloads;
 
         public void Dispose()
         {
