@@ -111,6 +111,31 @@ internal sealed class AddInSession
     private static IEnumerable<Microsoft.Office.Tools.Ribbon.RibbonComponent> Items(IEnumerable<Microsoft.Office.Tools.Ribbon.RibbonComponent> items) =>
         items.SelectMany(item => item is Microsoft.Office.Tools.Ribbon.RibbonBox box ? Items(box.Items) : [item]);
 
+    /// <summary>The add-in's own field of that name.</summary>
+    public static T Field<T>(string name) => (T)typeof(ThisAddIn).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Instance.AddIn);
+
+    public static WorkbookSidePaneControl SidePane => Field<WorkbookSidePaneControl>("workbookSidePaneControl");
+
+    /// <summary>Waits, on the UI thread's side, until <paramref name="value"/> gives something.</summary>
+    public static T Until<T>(Func<T?> value) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddMinutes(1);
+        while (true)
+        {
+            var result = Instance.Run(value);
+            if (result is not null) return result;
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("the add-in did not get there");
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Waits for an asynchronous handler of the add-in to get there.</summary>
+    public static void Until(Func<bool> condition) => Until(() => condition() ? "" : null);
+
+    public static T Find<T>(Control root, string? text = null) where T : Control => All(root).OfType<T>().First(control => text is null || control.Text == text);
+
+    public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
     private sealed class Services(Excel.Application application) : IServiceProvider
     {
         public object GetService(Type serviceType) => serviceType == typeof(Excel.Application) ? application : null!;

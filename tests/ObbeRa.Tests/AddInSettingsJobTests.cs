@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using ObbeRa.ExcelAddIn;
 using Penguin.Importing.Excel;
 using Xunit;
+using static ObbeRa.Tests.AddInSession;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ObbeRa.Tests;
@@ -21,7 +22,7 @@ public class AddInSettingsJobTests
     public void TaxonomiesDialogListsTheRegistryAndInstallsReinstallsAndRemovesThePackage()
     {
         var cache = TestFiles.Directory("install");
-        using var publisher = new Publisher(cache);
+        using var publisher = new StandInTaxonomy.Publisher(cache);
         // ShowTaxonomyManagement after its gate.
         var shown = Task.Run(() => Session.Run(() =>
         {
@@ -59,7 +60,7 @@ public class AddInSettingsJobTests
     public void InstallKeepsNoDownloadWhoseSizeOrChecksumDiffersFromTheRegistry()
     {
         var cache = TestFiles.Directory("install");
-        using var publisher = new Publisher(cache);
+        using var publisher = new StandInTaxonomy.Publisher(cache);
         foreach (var (tamper, error) in new (Action<TaxonomyPackage>, string)[]
                  {
                      (package => package.Size++, "downloaded size " + StandInTaxonomy.Zip.Length + " does not match registry size " + (StandInTaxonomy.Zip.Length + 1)),
@@ -155,21 +156,6 @@ public class AddInSettingsJobTests
         Assert.Equal((true, true), Offered());
     }
 
-    private static WorkbookSidePaneControl SidePane => (WorkbookSidePaneControl)typeof(ThisAddIn).GetField("workbookSidePaneControl", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Session.AddIn);
-
-    /// <summary>Waits on the UI thread's side until <paramref name="value"/> gives something.</summary>
-    private static T Until<T>(Func<T?> value) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddMinutes(1);
-        while (true)
-        {
-            var result = Session.Run(value);
-            if (result is not null) return result;
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("the add-in did not get there");
-            Thread.Sleep(50);
-        }
-    }
-
     /// <summary>Clicks the button once it is enabled, as a user can, without waiting for what the
     /// click shows.</summary>
     private static void Click(Form form, string button) => Until(() =>
@@ -180,44 +166,4 @@ public class AddInSettingsJobTests
         return control;
     });
 
-    private static T Find<T>(Control root, string? text = null) where T : Control => All(root).OfType<T>().First(control => text is null || control.Text == text);
-
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
-
-    /// <summary>
-    /// The stand-in publisher on this machine, serving the stand-in package on every request, with
-    /// a registry listing it at its address and the given install folder, in force until disposed.
-    /// </summary>
-    private sealed class Publisher : IDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly (string Cache, string Registry) installed = StandInTaxonomy.Installed;
-
-        public Publisher(string cache)
-        {
-            Url = $"http://127.0.0.1:{TaxonomyStandInTests.FreePort()}/{StandInTaxonomy.PackageFileName}";
-            listener.Prefixes.Add(Url.Substring(0, Url.LastIndexOf('/') + 1));
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    var response = listener.GetContext().Response;
-                    response.OutputStream.Write(StandInTaxonomy.Zip, 0, StandInTaxonomy.Zip.Length);
-                    response.Close();
-                }
-            });
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", StandInTaxonomy.WriteRegistry(Url));
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", cache);
-        }
-
-        public string Url { get; }
-
-        public void Dispose()
-        {
-            listener.Stop();
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", installed.Registry);
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", installed.Cache);
-        }
-    }
 }

@@ -5,6 +5,7 @@ using ObbeRa.ExcelAddIn;
 using Penguin.Importing;
 using Penguin.Rendering.Excel;
 using Xunit;
+using static ObbeRa.Tests.AddInSession;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ObbeRa.Tests;
@@ -21,7 +22,7 @@ public class AddInWorkbookJobTests
     public void InsertExcelTemplateInstallsThePickedTaxonomyAndTurnsTheBlankWorkbookIntoAPenguinWorkbook()
     {
         var workbook = Session.Open();
-        using var publisher = new Publisher();
+        using var publisher = new StandInTaxonomy.Publisher(TestFiles.Directory("cache"));
         Session.Call("RefreshActiveWorkbookState");
         Assert.True((bool)Session.Call("IsWorkbookEffectivelyBlank", workbook));
 
@@ -236,61 +237,10 @@ public class AddInWorkbookJobTests
         return result.OutputPath;
     }
 
-    /// <summary>Waits for an asynchronous handler of the add-in to get there.</summary>
-    private static void Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddMinutes(1);
-        while (!Session.Run(condition))
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("the add-in did not get there");
-            Thread.Sleep(50);
-        }
-    }
-
     private static Dictionary<string, string> Details(PropertyGrid grid) => Session.Run(() =>
         TypeDescriptor.GetProperties(grid.SelectedObject).Cast<PropertyDescriptor>().ToDictionary(property => property.DisplayName, property => (string)property.GetValue(grid.SelectedObject)));
 
     private static List<string> Sheets(Excel.Workbook workbook) => Session.Run(() => workbook.Worksheets.Cast<Excel.Worksheet>().Select(sheet => sheet.Name).ToList());
 
-    private static WorkbookSidePaneControl SidePane => Field<WorkbookSidePaneControl>("workbookSidePaneControl");
-
     private static Microsoft.Office.Tools.CustomTaskPane TaskPane => Field<Microsoft.Office.Tools.CustomTaskPane>("workbookSideTaskPane");
-
-    private static T Field<T>(string name) => (T)typeof(ThisAddIn).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(Session.AddIn);
-
-    private static T Find<T>(Control root, string? text = null) where T : Control => All(root).OfType<T>().First(control => text is null || control.Text == text);
-
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
-
-    /// <summary>
-    /// The stand-in publisher: serves the stand-in package, listed in a registry of its own, and
-    /// an empty cache, both in force until disposed.
-    /// </summary>
-    private sealed class Publisher : IDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly (string Cache, string Registry) installed = StandInTaxonomy.Installed;
-
-        public Publisher()
-        {
-            var port = TaxonomyStandInTests.FreePort();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            Task.Run(() =>
-            {
-                var context = listener.GetContext();
-                context.Response.OutputStream.Write(StandInTaxonomy.Zip, 0, StandInTaxonomy.Zip.Length);
-                context.Response.Close();
-            });
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", StandInTaxonomy.WriteRegistry($"http://127.0.0.1:{port}/{StandInTaxonomy.PackageFileName}"));
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", TestFiles.Directory("cache"));
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", installed.Registry);
-            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", installed.Cache);
-        }
-    }
 }

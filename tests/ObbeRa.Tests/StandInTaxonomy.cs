@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace ObbeRa.Tests;
@@ -65,5 +67,51 @@ internal static class StandInTaxonomy
             folder = folder.Parent ?? throw new InvalidOperationException("ObbeRa.sln not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
         return folder.FullName;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// The stand-in publisher on this machine, serving the stand-in package on every request, with
+    /// a registry listing it at its address and the given install folder, in force until disposed.
+    /// </summary>
+    public sealed class Publisher : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        private readonly (string Cache, string Registry) installed = StandInTaxonomy.Installed;
+
+        public Publisher(string cache)
+        {
+            Url = $"http://127.0.0.1:{FreePort()}/{StandInTaxonomy.PackageFileName}";
+            listener.Prefixes.Add(Url.Substring(0, Url.LastIndexOf('/') + 1));
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var response = listener.GetContext().Response;
+                    response.OutputStream.Write(StandInTaxonomy.Zip, 0, StandInTaxonomy.Zip.Length);
+                    response.Close();
+                }
+            });
+            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", StandInTaxonomy.WriteRegistry(Url));
+            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", cache);
+        }
+
+        public string Url { get; }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_REGISTRY", installed.Registry);
+            Environment.SetEnvironmentVariable("PENGUIN_TAXONOMY_DIR", installed.Cache);
+        }
     }
 }
