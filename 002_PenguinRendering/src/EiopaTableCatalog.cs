@@ -99,6 +99,10 @@ namespace Penguin.Rendering
             // filing indicators or status facts say.
             foreach (var tableCode in ContentStatusExceptionTables)
                 if (byCode.ContainsKey(tableCode)) reported.Add(tableCode);
+            // A reported table's z-axis nodes (such as "S.02.01.01.01.Z0010") are reported with it.
+            foreach (var table in orderedTables.Where(t => reported.Contains(t.Code)))
+                foreach (var zAxisCode in table.ZAxisCodes)
+                    reported.Add(table.Code + "." + zAxisCode);
             return reported;
         }
 

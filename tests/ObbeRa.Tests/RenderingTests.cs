@@ -40,7 +40,9 @@ public class RenderingTests
         var folder = TestFiles.Directory("roundtrip");
         var workbook = Path.Combine(folder, "qrs.xlsx");
 
-        var render = new ExcelRenderer().Render(Request(StandInTaxonomy.ValidSample, workbook));
+        var request = Request(StandInTaxonomy.ValidSample, workbook);
+        request.HideUnreportedTables = true;
+        var render = new ExcelRenderer().Render(request);
         var import = new ExcelImporter().Import(new ImportRequest { InputPath = workbook, OutputPath = Path.Combine(folder, "qrs.xbrl") });
 
         Assert.True(render.Success, string.Join("; ", render.Diagnostics.Select(d => d.Message)));
@@ -49,6 +51,8 @@ public class RenderingTests
             Assert.Subset(book.Worksheets.Select(s => s.Name).ToHashSet(), new HashSet<string> { "GeneralData", "Index", "TableData", "PenguinMetadata" });
             var assets = book.Worksheets.Single(s => s.Name.StartsWith("S.06.02.01.01"));
             Assert.Contains(assets.CellsUsed(), c => c.GetString() == "Government bond 2030");
+            // The filed balance sheet shows with both its z-axis pages.
+            Assert.Equal([XLWorksheetVisibility.Visible, XLWorksheetVisibility.Visible], book.Worksheets.Where(s => s.Name.StartsWith("S.02.01.01.01")).Select(s => s.Visibility));
         }
         Assert.True(ExcelImporter.IsPenguinWorkbook(workbook));
         Assert.Contains(StandInTaxonomy.Entrypoint, ExcelImporter.ReadImportMap(workbook).SchemaRefs);
