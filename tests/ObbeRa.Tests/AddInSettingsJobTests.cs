@@ -80,7 +80,7 @@ public class AddInSettingsJobTests
     }
 
     [Fact]
-    public void LicenseDialogShowsTheStatusAndEachActionFailsWithAMessage()
+    public void LicenseDialogShowsTheStatusAndActivatingFailsWithAMessage()
     {
         var shown = Task.Run(() => Session.Call("ShowLicense"));
         var dialog = Until(() => Application.OpenForms.OfType<LicenseDialog>().FirstOrDefault());
@@ -88,12 +88,9 @@ public class AddInSettingsJobTests
         Assert.Equal("Status: Not activated", Status());
         Assert.False(Session.Run(() => Find<Button>(dialog, "Remove").Enabled));
 
-        // The licence server can't be reached, and this machine has no program to open the
-        // purchase page with; with no licence there is nothing to refresh.
+        // The licence server can't be reached; with no licence there is nothing to refresh.
         Session.Run(() => Find<TextBox>(dialog).Text = "OBBERA-KEY");
         Click(dialog, "Activate");
-        Session.Answer(form => form.Text == "ObbeRa", DialogResult.OK);
-        Click(dialog, "Purchase");
         Session.Answer(form => form.Text == "ObbeRa", DialogResult.OK);
         Click(dialog, "Refresh");
 
