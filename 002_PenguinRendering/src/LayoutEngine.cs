@@ -517,7 +517,9 @@ internal static class LayoutEngine
             }
             columns.Add(new ColumnState
             {
-                Header = new RenderedHeaderCell { Code = ComboCode(combo), Label = code, Qname = qname },
+                // An open column's header, like an open row's header part, carries the allowed
+                // values of its key.
+                Header = new RenderedHeaderCell { Code = ComboCode(combo), Label = code, Qname = qname, EnumerationSetId = leafPick?.Branch.IsAspect == true ? OpenAxisEnumerationSet(enumerations, leafPick.Branch.AspectDimQName, PickCode(leafPick), code, qname) : "" },
                 Constraint = combo.Constraint,
                 EnumerationSetId = enumSetId,
                 OpenAspects = combo.Picks.Where(p => p.Branch.IsAspect)

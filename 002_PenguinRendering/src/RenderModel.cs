@@ -161,6 +161,7 @@ public sealed class RenderedHeaderCell
     public string Code { get; set; } = "";
     public string Label { get; set; } = "";
     public string Qname { get; set; } = "";
+    public string EnumerationSetId { get; set; } = "";
 }
 
 public sealed class RenderedHeaderGroup

@@ -193,11 +193,12 @@ internal static class RenderedReportBuilder
                 }));
         }
 
-        // Only sets referenced by some cell, header part, row corner or z-chip are returned; an
-        // empty Id means no set and is dropped.
+        // Only sets referenced by some cell, header part, column header, row corner or z-chip are
+        // returned; an empty Id means no set and is dropped.
         var usedEnumerationSetIds = tables
             .SelectMany(t => t.Rows.SelectMany(r => r.Cells.Select(c => c.EnumerationSetId)
                 .Concat(r.HeaderParts.Select(p => p.EnumerationSetId)))
+                .Concat(t.Headers.Select(h => h.EnumerationSetId))
                 .Concat(t.RowCornerParts.Select(p => p.EnumerationSetId))
                 .Concat(t.ZChips.Select(z => z.EnumerationSetId)))
             .Where(id => id.Length > 0)

@@ -138,11 +138,12 @@ public static class TemplateRenderedReportBuilder
             .ThenBy(x => x.Index)
             .Select(x => x.Table)
             .ToList();
-        // Only enumeration sets referenced by some cell, header part, row corner part or Z chip
-        // are emitted; an empty Id means the element has no set and is skipped.
+        // Only enumeration sets referenced by some cell, header part, column header, row corner
+        // part or Z chip are emitted; an empty Id means the element has no set and is skipped.
         var usedEnumerationSetIds = tables
             .SelectMany(t => t.Rows.SelectMany(r => r.Cells.Select(c => c.EnumerationSetId)
                     .Concat(r.HeaderParts.Select(p => p.EnumerationSetId)))
+                .Concat(t.Headers.Select(h => h.EnumerationSetId))
                 .Concat(t.RowCornerParts.Select(p => p.EnumerationSetId))
                 .Concat(t.ZChips.Select(z => z.EnumerationSetId)))
             .Where(id => id.Length > 0)

@@ -33,7 +33,7 @@ public sealed class ExcelImporter : IXbrlImporter
             request.CancellationToken.ThrowIfCancellationRequested();
             Report(request, "read", "Reading edited cells");
             var overrides = ReadCellOverrides(workbook, map);
-            var importedFacts = ReadImportedFacts(workbook, map);
+            var importedFacts = ReadImportedFacts(workbook, map, overrides);
             // The declared indicator set must be loaded before the metadata normalisation and the
             // Index reading, because both trim codes against it. When it is empty, both leave
             // codes unchanged.
@@ -116,17 +116,11 @@ public sealed class ExcelImporter : IXbrlImporter
         return values;
     }
 
-    private static List<ImportedFactValue> ReadImportedFacts(XLWorkbook workbook, XbrlImportMap map)
+    private static List<ImportedFactValue> ReadImportedFacts(XLWorkbook workbook, XbrlImportMap map, Dictionary<int, string> overrides)
     {
         var imported = new List<ImportedFactValue>();
         var enumLookups = BuildEnumLookups(map);
         var dimensionLookups = BuildDimensionLookups(map);
-        // These are the addresses already handled as overrides. The open-table scan skips them so
-        // a fact is never emitted twice.
-        var mappedCells = map.Cells
-            .Where(c => c.FactId > 0)
-            .Select(c => AddressKey(c.SheetName, c.Address))
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var table in map.Tables)
         {
@@ -149,6 +143,11 @@ public sealed class ExcelImporter : IXbrlImporter
                 }
                 continue;
             }
+            // Rows and columns of open tables move as the user adds and deletes them, so every
+            // cell is read by the scan below under its own row's and column's key. The facts tied
+            // to the cells' rendered addresses are dropped, so a fact is never emitted twice.
+            foreach (var cellMap in map.Cells.Where(c => c.FactId > 0 && c.SheetName.Equals(sheet.Name, StringComparison.Ordinal)))
+                overrides[cellMap.FactId] = null;
             for (var row = firstRow; row <= lastRow; row++)
             {
                 // Offsets are relative to the table's first body row and first data column. They
@@ -156,8 +155,6 @@ public sealed class ExcelImporter : IXbrlImporter
                 var rowOffset = row - table.FirstBodyRow;
                 for (var column = firstColumn; column <= lastColumn; column++)
                 {
-                    var openAddress = AddressKey(sheet.Name, row, column);
-                    if (mappedCells.Contains(openAddress)) continue;
                     var columnOffset = column - table.FirstDataColumn;
                     var template = TemplateFor(templates, table, rowOffset, columnOffset);
                     if (template is null) continue;
@@ -324,7 +321,8 @@ public sealed class ExcelImporter : IXbrlImporter
         var key = QNameKey(templateDimension.Dimension);
         var normalized = NormalizeSourceText(sourceText);
         // The exact text is tried first, then the whitespace-collapsed form. Both lookups ignore
-        // case.
+        // case. Text that names no member leaves none, so the fact is dropped rather than filed
+        // under the template's member.
         if (dimensionLookups.TryGetValue(key, out var lookup) && (lookup.TryGetValue(sourceText, out var qname) || lookup.TryGetValue(normalized, out qname)))
             resolved.Member = HydrateQNameNamespace(map, qname);
         else if (sourceText.IndexOf(':') >= 0)
@@ -332,6 +330,8 @@ public sealed class ExcelImporter : IXbrlImporter
             var parts = sourceText.Split(new[] { ':' }, 2);
             resolved.Member = new QNameInfo { Raw = sourceText, NamespaceUri = ResolvePrefixNamespace(map, dimensionLookups, sourceText, parts[0]), LocalName = parts[1] };
         }
+        else
+            resolved.Member = new QNameInfo();
     }
 
     private static QNameInfo HydrateQNameNamespace(XbrlImportMap map, QNameInfo qname)
@@ -525,8 +525,6 @@ public sealed class ExcelImporter : IXbrlImporter
     /// dropped. For example, "A  \n B " becomes "A B".
     /// </summary>
     private static string NormalizeSourceText(string value) => string.Join(" ", value.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-    private static string AddressKey(string sheetName, string address) => sheetName + "!" + address;
-    private static string AddressKey(string sheetName, int row, int column) => sheetName + "!" + XLHelper.GetColumnLetterFromNumber(column) + row.ToString(CultureInfo.InvariantCulture);
 
     private static string QNameKey(QNameInfo qname) => qname.NamespaceUri + "\n" + qname.LocalName;
 

@@ -50,6 +50,47 @@ public class AddInExportJobTests
     }
 
     [Fact]
+    public void ExportedOpenTablesFileEachRowAndColumnUnderItsOwnKey()
+    {
+        var workbook = Session.Open(AddInStartTests.PenguinWorkbook());
+        Excel.Worksheet assets = Session.Run(() => workbook.Worksheets["S.06.02.01.01"]), countries = Session.Run(() => workbook.Worksheets["S.04.01.01.01 (x1)"]);
+        // S.06.02: the first asset's row goes and EQUITY-01 moves up into its cells; a new asset
+        // takes the row after it.
+        Session.Run(() =>
+        {
+            assets.Activate();
+            var table = ((ValueTuple<TableImportMap, Excel.ListObject>?)Session.Call("ActiveOpenTable", true))!.Value.Item2;
+            ((Excel.Range)assets.Range["B5"]).Select();
+            table.ListRows[(int)Session.Call("ListRowIndexForSelection", table, Session.Excel.Selection)].Delete();
+            var added = table.ListRows.Add(Type.Missing).Range;
+            ((Excel.Range)added.Cells[1, 1]).Value2 = "NEW-3";
+            ((Excel.Range)added.Cells[1, 2]).Value2 = "Added by hand";
+            ((Excel.Range)added.Cells[1, 3]).Value2 = 55;
+        });
+        // S.04.01: a column for Luxembourg after Belgium's, where the Netherlands column was.
+        Session.Run(() =>
+        {
+            countries.Activate();
+            ((Excel.Range)countries.Range["C6"]).Select();
+            var (map, table) = ((ValueTuple<TableImportMap, Excel.ListObject>?)Session.Call("ActiveOpenTable", false))!.Value;
+            var insertAt = (int)Session.Call("ListColumnIndexForSelection", table, Session.Excel.Selection);
+            Session.Call("InitializeAddedOpenTableColumn", map, table, insertAt, table.ListColumns.Add(insertAt + 1));
+            countries.Range["D4"].Value2 = "Luxembourg";
+            countries.Range["D6"].Value2 = 70;
+        });
+        var file = Path.Combine(TestFiles.Directory("xbrl"), "open.xbrl");
+        var copy = (string)Session.Call("SaveWorkbookCopy", workbook);
+        Session.Call("ExportWorkbookCopy", copy, file, NoProgress, CancellationToken.None);
+
+        var root = XDocument.Load(file).Root!;
+        var keys = root.Elements(root.Name.Namespace + "context").ToDictionary(c => (string)c.Attribute("id")!, c => string.Join(" ", c.Descendants().Where(d => d.Name.LocalName is "explicitMember" or "typedMember").Select(d => d.Value.Trim().Split(':').Last())));
+        var facts = root.Elements().Where(e => e.Name.LocalName is "si1007" or "mi1008" or "mi1009" or "mi1010").ToList();
+        Assert.Equal(["mi1008 EQUITY-01=400", "mi1008 NEW-3=55", "mi1009 x1 BE=250", "mi1009 x1 LU=70", "mi1009 x1 NL=150", "mi1010 x1 BE=90", "si1007 EQUITY-01=Listed equity", "si1007 NEW-3=Added by hand"],
+            facts.Select(e => e.Name.LocalName + " " + keys[(string)e.Attribute("contextRef")!] + "=" + e.Value).OrderBy(fact => fact, StringComparer.Ordinal));
+        Assert.Equal(facts.Count, facts.Select(e => (e.Name, (string)e.Attribute("contextRef")!)).Distinct().Count());
+    }
+
+    [Fact]
     public void ExportToXbrlCsvAsksTheCountryAndWritesThePackage()
     {
         var workbook = Session.Open(AddInStartTests.PenguinWorkbook());
