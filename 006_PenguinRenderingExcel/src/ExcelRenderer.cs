@@ -1420,10 +1420,7 @@ public sealed class ExcelRenderer : RendererBase
             {
                 dimensionMap.SourceRow = leafHeaderRow;
                 AddDimensionValue(importMap, dimensionMap.Dimension, dimensionMap.Member, ColumnSourceLabel(table, columnIndex));
-                if (columnIndex >= 0 && columnIndex < table.Headers.Count)
-                {
-                    AddDimensionValuesForEnumerationSet(importMap, dimensionMap.Dimension, table.Headers[columnIndex].EnumerationSetId);
-                }
+                AddDimensionValuesForEnumerationSet(importMap, dimensionMap.Dimension, table.Headers.ElementAtOrDefault(columnIndex)?.EnumerationSetId ?? "");
             }
             else if (dimension.Source.Equals("sheet", StringComparison.Ordinal))
             {
