@@ -176,11 +176,10 @@ public sealed class ExcelRenderer : RendererBase
 
     private static void AddGeneralDataValidations(XLWorkbook workbook, IXLWorksheet tableData, IXLWorksheet generalData, (string Field, string Value)[] rows)
     {
-        // Columns 15 and 16 of TableData hold the currency and country lists. WriteTableData puts
-        // table rows in columns 10 to 16 first, so these list values overwrite any table-row cells
-        // in those two columns from row 2 down.
-        var currencyRange = WriteListValues(workbook, tableData, "Currency Values", 15, "pp_general_currencies", CurrencyValues());
-        var countryRange = WriteListValues(workbook, tableData, "Country Values", 16, "pp_general_countries", CountryValues());
+        // Columns 18 and 19 of TableData hold the currency and country lists, clear of the table
+        // rows that WriteTableData puts in columns 10 to 16.
+        var currencyRange = WriteListValues(workbook, tableData, "Currency Values", 18, "pp_general_currencies", CurrencyValues());
+        var countryRange = WriteListValues(workbook, tableData, "Country Values", 19, "pp_general_countries", CountryValues());
         AddGeneralDataListValidation(generalData, rows, "ReportingCurrency", currencyRange);
         AddGeneralDataListValidation(generalData, rows, "Country", countryRange);
     }

@@ -343,11 +343,12 @@ namespace ObbeRa.ExcelAddIn
         {
             var tableData = FindWorksheet(workbook, "TableData");
             if (tableData == null) return;
-            // Rows are deleted bottom-up so that deleting a row does not shift rows not yet
-            // checked; row 1 is the header. Column 11 holds the sheet name.
+            // A table row's cells, columns 10 to 16, are deleted bottom-up so that deleting one
+            // does not shift rows not yet checked, and the cells below move up beside the lists
+            // that share these rows; row 1 is the header. Column 11 holds the sheet name.
             for(var row = LastUsedRow(tableData, 11); row >= 2; row--)
                 if(CellText((Excel.Range)tableData.Cells[row, 11]).Equals(sheetName, StringComparison.OrdinalIgnoreCase))
-                    ((Excel.Range)tableData.Rows[row]).Delete();
+                    ((Excel.Range)tableData.Range[tableData.Cells[row, 10], tableData.Cells[row, 16]]).Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
         }
 
         // Clears the copied page's values; a protected copy is unprotected for the clear and

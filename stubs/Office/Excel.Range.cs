@@ -120,7 +120,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic Delete([Optional] object Shift)
         {
-            // Whole rows go, the add-in's use; otherwise the cells below move up.
+            // Whole rows go; otherwise the cells below move up, as the add-in asks.
             if (Column == 1 && LastColumn == Worksheet.MaxColumn) Sheet.XL.Rows(Row, LastRow).Delete();
             else XL.Delete(XLShiftDeletedCells.ShiftCellsUp);
             Changed();

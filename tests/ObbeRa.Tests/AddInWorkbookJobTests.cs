@@ -141,6 +141,10 @@ public class AddInWorkbookJobTests
         var workbook = Session.Open(AddInStartTests.PenguinWorkbook());
         var tree = Session.Run(() => Find<TreeView>(SidePane));
         List<string> Pages() => Session.Run(() => tree.Nodes.Find("S.04.01.01.01", false).Single().Nodes.Cast<TreeNode>().Select(node => node.Text).ToList());
+        // TableData's dropdown lists: enumeration labels, currencies and countries.
+        Excel.Worksheet tableData = Session.Run(() => workbook.Worksheets["TableData"]);
+        string Lists() => Session.Run(() => string.Join(",", from row in Enumerable.Range(2, 20) from column in new[] { 4, 18, 19 } select Convert.ToString(((Excel.Range)tableData.Cells[row, column]).Value2)));
+        var lists = Lists();
 
         Session.Call("OnSidePaneAddSubTableRequested", SidePane, new AddSubTableRequestedEventArgs("S.04.01.01.01"));
         Until(() => ((Excel.Worksheet)workbook.ActiveSheet).Name == "S.04.01.01.01");
@@ -154,6 +158,7 @@ public class AddInWorkbookJobTests
         Assert.Null(cleared);
         Assert.Equal(["S.04.01.01.01/S.04.01.01.01 (x1)    Life", "right click to insert table"], Pages());
         Assert.DoesNotContain("S.04.01.01.01", Sheets(workbook));
+        Assert.Equal(lists, Lists());
     }
 
     [Fact]

@@ -53,6 +53,12 @@ public class RenderingTests
             Assert.Contains(assets.CellsUsed(), c => c.GetString() == "Government bond 2030");
             // The filed balance sheet shows with both its z-axis pages.
             Assert.Equal([XLWorksheetVisibility.Visible, XLWorksheetVisibility.Visible], book.Worksheets.Where(s => s.Name.StartsWith("S.02.01.01.01")).Select(s => s.Visibility));
+            // TableData keeps each table row's index row type and open-z flag beside the filing
+            // information's currency list.
+            var tableData = book.Worksheet("TableData");
+            var openZRow = tableData.Column(10).CellsUsed().Single(c => c.GetString() == "S.04.01.01.01").Address.RowNumber;
+            Assert.Equal(["Index Row Type", "Open Z Table", "z-open", "Yes"], new[] { tableData.Cell(1, 15), tableData.Cell(1, 16), tableData.Cell(openZRow, 15), tableData.Cell(openZRow, 16) }.Select(c => c.GetString()));
+            Assert.Equal("EUR", book.DefinedName("pp_general_currencies").Ranges.Single().FirstCell().GetString());
         }
         Assert.True(ExcelImporter.IsPenguinWorkbook(workbook));
         Assert.Contains(StandInTaxonomy.Entrypoint, ExcelImporter.ReadImportMap(workbook).SchemaRefs);
