@@ -451,7 +451,7 @@ public sealed class HtmlRenderer : RendererBase
                 // Blank decimals and scale are written as "0" in the inline XBRL attributes. The
                 // formattedMoney value is inserted as is because FormatMoney already escapes its
                 // fallback text, and the N format produces only digits, separators and a sign.
-                return "<td" + CellClass(cell, "numeric-cell") + ReadOnlyAttribute(cell) + ">" + CurrencySymbol(cell.Currency) + " <ix:nonFraction name=\"" + A(cell.QName) + "\" format=\"ixt:num-comma-decimal\" contextRef=\"" + A(cell.ContextRef) + "\" decimals=\"" + A(string.IsNullOrWhiteSpace(cell.Decimals) ? "0" : cell.Decimals) + "\" unitRef=\"" + A(cell.UnitRef) + "\" scale=\"" + A(string.IsNullOrWhiteSpace(cell.Scale) ? "0" : cell.Scale) + "\">" + formattedMoney + "</ix:nonFraction></td>";
+                return "<td" + CellClass(cell, "numeric-cell") + ReadOnlyAttribute(cell) + ">" + CurrencySymbol(cell.Currency) + " <ix:nonFraction name=\"" + A(cell.QName) + "\" format=\"ixt:num-dot-decimal\" contextRef=\"" + A(cell.ContextRef) + "\" decimals=\"" + A(string.IsNullOrWhiteSpace(cell.Decimals) ? "0" : cell.Decimals) + "\" unitRef=\"" + A(cell.UnitRef) + "\" scale=\"" + A(string.IsNullOrWhiteSpace(cell.Scale) ? "0" : cell.Scale) + "\">" + formattedMoney + "</ix:nonFraction></td>";
             }
         }
         if (kind == "PCT")

@@ -32,6 +32,8 @@ public class RenderingTests
             Assert.Contains(value, html);
         }
         Assert.Contains("S.06.02.01.01", html);
+        // Money is tagged with the format its text is written in: comma groups, dot decimals.
+        Assert.Matches("format=\"ixt:num-dot-decimal\"[^>]*>1,000</ix:nonFraction>", html);
     }
 
     [Fact]
