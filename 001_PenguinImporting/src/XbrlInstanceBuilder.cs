@@ -77,7 +77,7 @@ public static class XbrlInstanceBuilder {
 
 		List<UnitInfoMap> units = UnitsForBuild(map, importedFacts);
 		foreach (UnitInfoMap unit in units) {
-			root.Add(new XElement(xbrliNs + "unit", new XAttribute("id", unit.Id), new XElement(xbrliNs + "measure", unit.Measure.Raw)));
+			root.Add(new XElement(xbrliNs + "unit", new XAttribute("id", unit.Id), new XElement(xbrliNs + "measure", QNameValue(root, unit.Measure))));
 		}
 
 		// Contexts are cloned so that EnsureContext can append generated contexts without changing
@@ -87,10 +87,10 @@ public static class XbrlInstanceBuilder {
 		foreach (ImportedFactValue imported in importedFacts) {
 			EnsureContext(contexts, map, imported);
 		}
-		// This must run before any QNameValue or QNameStringValue call. Those helpers add any
-		// prefix declaration they still need to the root, and a declaration added after facts were
-		// written would still be in scope, but this pass gives the preferred raw prefixes first
-		// claim.
+		// This must run before the QNameValue and QNameStringValue calls below. Those helpers add
+		// any prefix declaration they still need to the root, and a declaration added after facts
+		// were written would still be in scope, but this pass gives the preferred raw prefixes
+		// first claim.
 		EnsureBuildNamespaces(root, map, contexts, units, importedFacts);
 
 		// The shared filing-indicator context is created only for templates where at least one
