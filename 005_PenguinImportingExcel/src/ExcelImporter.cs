@@ -578,9 +578,9 @@ public sealed class ExcelImporter : IXbrlImporter
     {
         if (cell.TryGetValue<DateTime>(out var date)) return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         var raw = cell.GetString().Trim();
-        // Numeric text is read as an OLE automation date serial, so a date stored as a number
-        // still yields yyyy-MM-dd.
-        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var oa)) return DateTime.FromOADate(oa).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        // Numeric text within the OLE automation date range is read as a date serial, so a date
+        // stored as a number still yields yyyy-MM-dd; a number outside it is kept as typed.
+        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var oa) && oa > -657435 && oa < 2958466) return DateTime.FromOADate(oa).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         return raw;
     }
 
