@@ -12,7 +12,7 @@ namespace ObbeRa;
 
 internal static class FormulaValidator
 {
-    private const int FormulaCacheVersion = 14;
+    private const int FormulaCacheVersion = 15;
     private const int FormulaEvaluationCacheVersion = 1;
     private const char DimensionEntrySeparator = '\u001F';
     private const char DimensionValueSeparator = '\u001E';
@@ -138,7 +138,7 @@ internal static class FormulaValidator
     /// <summary>
     /// The key hashes the format version, every package name, the ordered linkbase list and the
     /// sorted filing indicators. Changing any of these, or bumping FormulaCacheVersion when the
-    /// binary layout changes, forces a fresh parse.
+    /// binary layout or the parse changes, forces a fresh parse.
     /// </summary>
     private static string FormulaCacheKey(TaxonomyStore store, List<TaxonomyStore.ResolvedDocument> documents, ISet<string> filingIndicators)
     {
@@ -715,12 +715,9 @@ internal static class FormulaValidator
                 var label = Xlink(reader, "label");
                 if (reader.LocalName == "factVariable" && label.Length > 0)
                 {
-                    doc.FactVariables[label] = new FactVariable
-                    {
-                        Label = label,
-                        FallbackValue = reader.GetAttribute("fallbackValue") ?? "0",
-                        BindAsSequence = (reader.GetAttribute("bindAsSequence") ?? "") is "true" or "1"
-                    };
+                    if (!doc.FactVariables.TryGetValue(label, out var variable)) doc.FactVariables[label] = variable = new FactVariable { Label = label };
+                    variable.FallbackValue = reader.GetAttribute("fallbackValue") ?? "0";
+                    variable.BindAsSequence = (reader.GetAttribute("bindAsSequence") ?? "") is "true" or "1";
                 }
                 else if (reader.LocalName == "parameter" && label.Length > 0)
                 {
@@ -764,8 +761,8 @@ internal static class FormulaValidator
                     else if (from.Length > 0 && to.Length > 0)
                     {
                         // A filter arc may point from a variable that has not appeared yet, so a
-                        // placeholder with default fallback "0" is created. Its attributes are not
-                        // filled in if the element shows up later.
+                        // placeholder with default fallback "0" is created. The element fills in
+                        // its attributes when it shows up later.
                         if (!doc.FactVariables.TryGetValue(from, out var variable)) doc.FactVariables[from] = variable = new FactVariable { Label = from };
                         variable.Filters.Add(new FilterRef { Label = to, Complement = IsComplement(reader), Cover = IsCover(reader, true) });
                     }
