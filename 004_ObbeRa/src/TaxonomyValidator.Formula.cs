@@ -2374,7 +2374,10 @@ internal static class FormulaValidator
                 case "format-number":
                     return args.Count >= 1 ? EvalValue.Sequence(new List<double>(), new List<string> { FormulaValidator.FormatThousands(FirstNumber(args[0])) }, true) : EvalValue.Invalid();
                 case "round-half-to-even":
-                    return args.Count >= 1 ? EvalValue.Number(Math.Round(FirstNumber(args[0]), args.Count > 1 ? (int)FirstNumber(args[1]) : 0, MidpointRounding.ToEven)) : EvalValue.Invalid();
+                    if (args.Count < 1) return EvalValue.Invalid();
+                    // A negative precision rounds to a power of ten: -2 rounds to hundreds.
+                    var digits = args.Count > 1 ? (int)FirstNumber(args[1]) : 0;
+                    return EvalValue.Number(digits < 0 ? Math.Round(FirstNumber(args[0]) / Math.Pow(10, -digits), MidpointRounding.ToEven) * Math.Pow(10, -digits) : Math.Round(FirstNumber(args[0]), Math.Min(digits, 15), MidpointRounding.ToEven));
                 case "QName":
                     if (args.Count == 1 && args[0].Texts.Count > 0) return EvalValue.Sequence(new List<double>(), new List<string> { args[0].Texts[0] }, true);
                     if (args.Count == 2 && args[0].Texts.Count > 0 && args[1].Texts.Count > 0)

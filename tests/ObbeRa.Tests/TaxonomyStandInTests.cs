@@ -36,6 +36,7 @@ public class TaxonomyStandInTests
     /// </summary>
     [Theory]
     [InlineData("true()", "$a gt 0")]
+    [InlineData("true()", "round-half-to-even($a + 49, -2) eq $a")]
     public void ValidatorEvaluatesARuleInEachForm(string filter, string test)
     {
         var (_, registry) = StandInTaxonomy.Installed;
