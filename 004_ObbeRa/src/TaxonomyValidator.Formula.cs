@@ -964,6 +964,25 @@ internal static class FormulaValidator
     }
 
     /// <summary>
+    /// Rule patterns are XML Schema patterns. Their escapes for a name's first character (\i) and
+    /// any name character (\c), which .NET lacks, become the characters they stand for, as a class
+    /// of their own or inside brackets; their complements \I and \C only outside brackets.
+    /// </summary>
+    private static string XsdPattern(string pattern)
+    {
+        var depth = 0;
+        return Regex.Replace(pattern, @"\\.|\[|\]", match =>
+        {
+            if (match.Value == "[") depth++;
+            else if (match.Value == "]" && depth > 0) depth--;
+            var chars = match.Value is @"\i" or @"\I" ? @"\p{L}_:" : match.Value is @"\c" or @"\C" ? @"\p{L}\p{Nd}\p{Mn}\p{Mc}._:\u00B7\-" : null;
+            if (chars is null) return match.Value;
+            if (char.IsUpper(match.Value[1])) return depth > 0 ? match.Value : "[^" + chars + "]";
+            return depth > 0 ? chars : "[" + chars + "]";
+        });
+    }
+
+    /// <summary>
     /// Strips an optional "LEI/" prefix, requires 20 letters or digits, and checks that the ISO
     /// 7064 mod 97 remainder equals 1.
     /// </summary>
@@ -1659,7 +1678,7 @@ internal static class FormulaValidator
 
                 var patterns = new List<Regex>();
                 foreach (Match match in Regex.Matches(test, @"matches\(\.\s*,\s*[""']([^""']*)[""']\)"))
-                    patterns.Add(new Regex(match.Groups[1].Value, RegexOptions.CultureInvariant));
+                    patterns.Add(new Regex(FormulaValidator.XsdPattern(match.Groups[1].Value), RegexOptions.CultureInvariant));
 
                 return new GeneralTestMatcher(
                     Regex.IsMatch(test, @"@find:filed\s*=\s*false\(\)"),
@@ -2364,7 +2383,7 @@ internal static class FormulaValidator
                 case "substring":
                     return Substring(args);
                 case "matches":
-                    return args.Count >= 2 ? EvalValue.Bool(Regex.IsMatch(FirstText(args[0]), FirstText(args[1]))) : EvalValue.Invalid();
+                    return args.Count >= 2 ? EvalValue.Bool(Regex.IsMatch(FirstText(args[0]), FormulaValidator.XsdPattern(FirstText(args[1])))) : EvalValue.Invalid();
                 case "validate-checksum":
                     return args.Count == 1 ? EvalValue.Bool(FormulaValidator.ValidateLei(FirstText(args[0]))) : EvalValue.Invalid();
                 case "validate-isin":

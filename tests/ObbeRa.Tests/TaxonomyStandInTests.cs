@@ -37,6 +37,7 @@ public class TaxonomyStandInTests
     [Theory]
     [InlineData("true()", "$a gt 0")]
     [InlineData("true()", "round-half-to-even($a + 49, -2) eq $a")]
+    [InlineData(@"matches(., '^\c+$')", @"matches($a, '^[\c-[\i]]+$')")]
     public void ValidatorEvaluatesARuleInEachForm(string filter, string test)
     {
         var (_, registry) = StandInTaxonomy.Installed;
