@@ -2114,7 +2114,8 @@ internal static class FormulaValidator
 
     /// <summary>
     /// Ok false marks a failed parse. Boolean says whether BoolValue is meaningful. Exists
-    /// separates an empty sequence from a present value.
+    /// separates an empty sequence from a present value. FactCount is set on values read from
+    /// facts.
     /// </summary>
     private sealed class EvalValue
     {
@@ -2124,6 +2125,7 @@ internal static class FormulaValidator
         public List<double> Numbers { get; set; } = new();
         public List<string> Texts { get; set; } = new();
         public bool Exists { get; set; }
+        public int? FactCount { get; set; }
 
         public static EvalValue Invalid() => new () { Ok = false };
         public static EvalValue Bool(bool value) => new() { Boolean = true, BoolValue = value, Exists = true };
@@ -2133,16 +2135,18 @@ internal static class FormulaValidator
         {
             var numbers = new List<double>();
             var texts = new List<string>();
+            var count = 0;
             foreach (var fact in facts)
             {
                 if (double.TryParse(fact.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) && NetCompat.IsFinite(n)) numbers.Add(n);
                 var text = fact.Value.Trim(); if (text.Length > 0) texts.Add(text);
                 if (fact.QNameValueRaw.Length > 0) texts.Add(fact.QNameValueRaw);
                 if (fact.QNameValueKey.Length > 0) texts.Add(fact.QNameValueKey);
+                if (text.Length > 0 || fact.QNameValueRaw.Length > 0 || fact.QNameValueKey.Length > 0) count++;
             }
             // A set of facts with no usable text or number is a non-existent empty sequence, so
             // empty() treats it like missing facts.
-            return numbers.Count == 0 && texts.Count == 0 ? Sequence(new List<double>(), new List<string>(), false) : Sequence(numbers, texts, true);
+            return numbers.Count == 0 && texts.Count == 0 ? Sequence(new List<double>(), new List<string>(), false) : new EvalValue { Numbers = numbers, Texts = texts, Exists = true, FactCount = count };
         }
     }
 
@@ -2375,9 +2379,9 @@ internal static class FormulaValidator
                 case "string":
                     return args.Count == 1 ? EvalValue.Sequence(new List<double>(), new List<string> { FirstText(args[0]) }, args[0].Exists) : EvalValue.Invalid();
                 case "count":
-                    // Counts the longer of the number and text lists. Numeric facts appear in both
-                    // lists, so they are not counted twice.
-                    return args.Count == 1 ? EvalValue.Number(args[0].Exists ? Math.Max(args[0].Numbers.Count, args[0].Texts.Count) : 0) : EvalValue.Invalid();
+                    // Counts the facts a value was read from, where a QName fact gives up to three
+                    // texts. Other values count the longer of the number and text lists.
+                    return args.Count == 1 ? EvalValue.Number(args[0].Exists ? args[0].FactCount ?? Math.Max(args[0].Numbers.Count, args[0].Texts.Count) : 0) : EvalValue.Invalid();
                 case "concat":
                     return EvalValue.Sequence(new List<double>(), new List<string> { string.Concat(args.Select(FirstText)) }, true);
                 case "substring":
