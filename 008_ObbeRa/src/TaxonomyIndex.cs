@@ -243,6 +243,7 @@ namespace ObbeRa
                         return false;
                     }
                     concepts.Clear();
+                    loadedSchemaKeys.Clear();
                     var count = reader.ReadInt32();
                     for (var i = 0; i < count; i++)
                     {

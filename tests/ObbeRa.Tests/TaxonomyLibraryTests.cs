@@ -100,6 +100,38 @@ public class TaxonomyLibraryTests
         Assert.Empty(diagnostics);
     }
 
+    [Fact]
+    public void IndexKeepsTheConceptsOfSchemasSharedByEntrypoints()
+    {
+        // A package name of its own: the index cache on disk is keyed by entrypoint and package names.
+        var cache = TestFiles.Directory("cache");
+        using (var zip = ZipFile.Open(Path.Combine(cache, "index.zip"), ZipArchiveMode.Create))
+        {
+            Add(zip, "t/META-INF/catalog.xml", """<catalog><rewriteURI uriStartString="http://example.test/idx/" rewritePrefix="../s/"/></catalog>""");
+            Add(zip, "t/META-INF/taxonomyPackage.xml", $"<taxonomyPackage><identifier>http://example.test/idx-{Guid.NewGuid():N}</identifier></taxonomyPackage>");
+            foreach (var (name, import) in new[] { ("a", "shared"), ("b", ""), ("c", "shared"), ("shared", "dict"), ("dict", "") })
+            {
+                Add(zip, $"t/s/{name}.xsd", $"""<schema targetNamespace="http://example.test/{name}">{(import.Length > 0 ? $"<import schemaLocation=\"{import}.xsd\"/>" : "")}<element name="{name}1"/></schema>""");
+            }
+        }
+        var store = new TaxonomyStore();
+        store.Prepare(Path.Combine(cache, "none.xbrl"), new TaxonomyStoreOptions { TaxonomyCacheDirectory = cache, AllowNetworkDownloads = false, CopyDiscoveredPackagesToCache = false }, [], []);
+        string Url(string name) => "http://example.test/idx/" + name + ".xsd";
+        bool Has(TaxonomyIndex index, string name) => index.FindConcept("http://example.test/" + name, name + "1") != null;
+        TaxonomyIndex Index(params string[] entrypoints)
+        {
+            var index = new TaxonomyIndex(store);
+            foreach (var entrypoint in entrypoints) index.LoadEntrypoint(Url(entrypoint));
+            return index;
+        }
+
+        // b is read from the disk cache between a and c, which share a schema.
+        Index("b");
+        var abc = Index("a", "b", "c");
+        Assert.Equal((true, true, true), (Has(abc, "c"), Has(abc, "shared"), Has(abc, "dict")));
+        Assert.True(Has(Index("c"), "dict"));
+    }
+
     private static void Add(ZipArchive zip, string name, string text)
     {
         using var writer = new StreamWriter(zip.CreateEntry(name).Open());
