@@ -89,9 +89,10 @@ namespace ObbeRa
         private void LoadSchemaDocument(TaxonomyStore.ResolvedDocument document, bool followLocalImports)
         {
             // Package index plus path identifies a document. Checking it first stops import cycles
-            // and repeated parses.
+            // and repeated parses. A schema read without its imports is not marked, so a later
+            // import of it still follows them.
             var key = document.PackageIndex + "\n" + document.Path;
-            if (!loadedSchemaKeys.Add(key))
+            if (followLocalImports ? !loadedSchemaKeys.Add(key) : loadedSchemaKeys.Contains(key))
             {
                 return;
             }

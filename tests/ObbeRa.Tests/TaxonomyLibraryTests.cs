@@ -101,7 +101,7 @@ public class TaxonomyLibraryTests
     }
 
     [Fact]
-    public void IndexKeepsTheConceptsOfSchemasSharedByEntrypoints()
+    public void IndexKeepsTheConceptsOfSchemasSharedByEntrypointsAndOfTheirImports()
     {
         // A package name of its own: the index cache on disk is keyed by entrypoint and package names.
         var cache = TestFiles.Directory("cache");
@@ -109,7 +109,7 @@ public class TaxonomyLibraryTests
         {
             Add(zip, "t/META-INF/catalog.xml", """<catalog><rewriteURI uriStartString="http://example.test/idx/" rewritePrefix="../s/"/></catalog>""");
             Add(zip, "t/META-INF/taxonomyPackage.xml", $"<taxonomyPackage><identifier>http://example.test/idx-{Guid.NewGuid():N}</identifier></taxonomyPackage>");
-            foreach (var (name, import) in new[] { ("a", "shared"), ("b", ""), ("c", "shared"), ("shared", "dict"), ("dict", "") })
+            foreach (var (name, import) in new[] { ("a", "shared"), ("b", ""), ("c", "shared"), ("e", "shared"), ("shared", "dict"), ("dict", "") })
             {
                 Add(zip, $"t/s/{name}.xsd", $"""<schema targetNamespace="http://example.test/{name}">{(import.Length > 0 ? $"<import schemaLocation=\"{import}.xsd\"/>" : "")}<element name="{name}1"/></schema>""");
             }
@@ -130,6 +130,11 @@ public class TaxonomyLibraryTests
         var abc = Index("a", "b", "c");
         Assert.Equal((true, true, true), (Has(abc, "c"), Has(abc, "shared"), Has(abc, "dict")));
         Assert.True(Has(Index("c"), "dict"));
+        // A schema read on demand, without its imports, and then imported by an entrypoint brings them.
+        var onDemand = new TaxonomyIndex(store) { MissingConceptSchemaResolver = ns => ns == "http://example.test/shared" ? Url("shared") : null };
+        Assert.True(Has(onDemand, "shared"));
+        onDemand.LoadEntrypoint(Url("e"));
+        Assert.True(Has(onDemand, "dict"));
     }
 
     private static void Add(ZipArchive zip, string name, string text)
