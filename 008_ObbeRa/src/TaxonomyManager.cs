@@ -209,8 +209,8 @@ namespace ObbeRa
         private static bool PackageInstalled(string cacheDir, Taxonomy taxonomy, TaxonomyPackage package)
         {
             // Either location counts, as long as the file length equals the registry size. A size
-            // of zero accepts any existing file.
-            return PackagePaths(cacheDir, taxonomy, package).Any(path => File.Exists(path) && (package.Size == 0 || new FileInfo(path).Length == package.Size));
+            // of zero or below (unknown) accepts any existing file.
+            return PackagePaths(cacheDir, taxonomy, package).Any(path => File.Exists(path) && (package.Size <= 0 || new FileInfo(path).Length == package.Size));
         }
 
         private static string PackagePath(string cacheDir, Taxonomy taxonomy, TaxonomyPackage package) => TaxonomyStore.PackagePath(cacheDir, taxonomy, package);

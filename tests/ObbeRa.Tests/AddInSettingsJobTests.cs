@@ -57,7 +57,7 @@ public class AddInSettingsJobTests
     }
 
     [Fact]
-    public void InstallKeepsNoDownloadWhoseSizeOrChecksumDiffersFromTheRegistry()
+    public void InstallKeepsNoDownloadWhoseSizeOrChecksumDiffersFromTheRegistryAndTakesOneOfUnknownSize()
     {
         var cache = TestFiles.Directory("install");
         using var publisher = new StandInTaxonomy.Publisher(cache);
@@ -77,6 +77,13 @@ public class AddInSettingsJobTests
             Assert.Equal("Could not install package '" + publisher.Url + "': " + error, install.Message);
             Assert.Empty(Directory.GetFiles(cache, "*", SearchOption.AllDirectories));
         }
+
+        // A negative size is an unknown one: the download is taken as it comes.
+        var unknownSize = RegistryLoader.Load(null);
+        unknownSize.Taxonomies.Single().Packages.Single().Size = -1;
+        var installed = new TaxonomyManager(new TaxonomyManagerOptions { RegistryPath = TestFiles.Write("registry.json", JsonSerializer.Serialize(unknownSize)) })
+            .InstallTaxonomy(StandInTaxonomy.Family, StandInTaxonomy.Version);
+        Assert.Equal((true, "Solvency II 0.1.0 installed"), (installed.Success, installed.Message));
     }
 
     [Fact]
