@@ -162,6 +162,7 @@ namespace ObbeRa
                             }
                             break;
                         case XmlNodeType.Text:
+                        case XmlNodeType.CDATA:
                             if (currentLabelResource != null)
                             {
                                 // Only the last text node of a label is kept, so a label split by

@@ -98,6 +98,8 @@ public class TaxonomyLibraryTests
         Assert.Null(store.ResolveUrl("http://example.test/other/x.xsd"));
         Assert.Equal("main", store.PackageInfoForEntrypoint(Entrypoint)!.Entrypoints.Single().Name);
         Assert.Empty(diagnostics);
+        // A label's text may come as a CDATA section.
+        Assert.Equal([("met_mi1", "Total <assets>")], XmlTaxonomyParsers.ParseLabels("""<linkbase><loc label="l" href="met.xsd#met_mi1"/><label label="t"><![CDATA[Total <assets>]]></label><labelArc from="l" to="t"/></linkbase>"""));
     }
 
     [Fact]
