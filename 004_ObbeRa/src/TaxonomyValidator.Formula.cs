@@ -848,7 +848,7 @@ internal static class FormulaValidator
                     }
                 }
             }
-            else if (reader.NodeType == XmlNodeType.Text && textTarget is not null)
+            else if (reader.NodeType is XmlNodeType.Text or XmlNodeType.CDATA && textTarget is not null)
             {
                 // Text can arrive in several nodes, for example around entities, so it is appended
                 // until the closing element.

@@ -28,6 +28,28 @@ public class TaxonomyStandInTests
         Assert.Equal(("BV101", "S.02.01.01.01", Severity.Inconsistency), (failure.Rule, failure.Table, failure.Severity));
         Assert.Equal(["r0010,c0010", "r0020,c0010"], failure.Cells);
         Assert.Equal("Total assets {S.02.01.01.01, r0010, c0010} (500) must not be less than total liabilities {S.02.01.01.01, r0020, c0010} (700).", failure.Message);
+
+        // The rule's message as a CDATA section, in a package of a name of its own (the caches on
+        // disk are keyed by names).
+        cache = TestFiles.Directory("taxonomy-cache");
+        var taxonomy = RegistryLoader.Load(registry).Taxonomies.Single();
+        var package = TaxonomyStore.PackagePath(cache, taxonomy, taxonomy.Packages.Single());
+        Directory.CreateDirectory(Path.GetDirectoryName(package)!);
+        File.WriteAllBytes(package, StandInTaxonomy.Zip);
+        using (var zip = ZipFile.Open(package, ZipArchiveMode.Update))
+        {
+            void Replace(string entry, Func<string, string> change)
+            {
+                string text;
+                using (var reader = new StreamReader(zip.GetEntry("package/" + entry)!.Open())) text = reader.ReadToEnd();
+                zip.GetEntry("package/" + entry)!.Delete();
+                using var writer = new StreamWriter(zip.CreateEntry("package/" + entry).Open());
+                writer.Write(change(text));
+            }
+            Replace("META-INF/taxonomyPackage.xml", text => text.Replace("0.1.0</tp:identifier>", Guid.NewGuid().ToString("N") + "</tp:identifier>"));
+            Replace("eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/val/vr-bv101.xml", text => text.Replace(">Total", "><![CDATA[Total").Replace("{$b}).", "{$b}).]]>"));
+        }
+        Assert.Equal(failure.Message, Assert.Single(Validate(StandInTaxonomy.FailingSample).Formula.Unsatisfied).Message);
     }
 
     /// <summary>
