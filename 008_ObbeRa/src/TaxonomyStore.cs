@@ -533,6 +533,7 @@ public sealed class TaxonomyStore
                         CurrentFile = package.Url,
                     });
                     using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+                    using var cancellation = options.CancellationToken.Register(client.CancelPendingRequests);
                     options.CancellationToken.ThrowIfCancellationRequested();
                     byte[] bytes = client.GetByteArrayAsync(package.Url).GetAwaiter().GetResult();
                     options.CancellationToken.ThrowIfCancellationRequested();

@@ -59,6 +59,30 @@ internal static class StandInTaxonomy
         return TestFiles.Write("registry.json", JsonSerializer.Serialize(registry));
     }
 
+    /// <summary>
+    /// A cache folder with the package installed under a name of its own (the caches on disk are
+    /// keyed by package names), each of its entries under package/ changed as given.
+    /// </summary>
+    public static string CacheWithChangedPackage(params (string Entry, Func<string, string> Change)[] changes)
+    {
+        var cache = TestFiles.Directory("taxonomy-cache");
+        var taxonomy = RegistryLoader.Load(Installed.Registry).Taxonomies.Single();
+        var path = TaxonomyStore.PackagePath(cache, taxonomy, taxonomy.Packages.Single());
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, Zip);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Update);
+        foreach (var (entry, change) in changes.Prepend(("META-INF/taxonomyPackage.xml", text => text.Replace("0.1.0</tp:identifier>", "0.1.0-" + Guid.NewGuid().ToString("N") + "</tp:identifier>"))))
+        {
+            var old = zip.GetEntry("package/" + entry);
+            string text = "";
+            if (old != null) using (var reader = new StreamReader(old.Open())) text = reader.ReadToEnd();
+            old?.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("package/" + entry).Open());
+            writer.Write(change(text));
+        }
+        return cache;
+    }
+
     private static string RepositoryRoot()
     {
         var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
