@@ -21,8 +21,7 @@ public static class CountryCodes
     /// </summary>
     public static IReadOnlyList<CountryOption> Options { get; } = BuildOptions();
     /// <summary>
-    /// Lazy, so the name lookup is built only on the first Normalize call that needs a name rather
-    /// than a code.
+    /// Lazy, so the name lookup is built only on the first Normalize call with a non-empty value.
     /// </summary>
     private static readonly Lazy<Dictionary<string, string>> CountryNames = new(BuildCountryNames);
 
@@ -35,7 +34,8 @@ public static class CountryCodes
         Match suffix = Regex.Match(text, @"\(([A-Za-z]{2})\)\s*$");
         if (suffix.Success) text = suffix.Groups[1].Value;
         string upper = text.ToUpperInvariant();
-        if (TwoLetterCode.IsMatch(upper)) return upper;
+        // A two-letter code is taken as it is, unless the name table maps it, as "UK" to GB.
+        if (TwoLetterCode.IsMatch(upper)) return CountryNames.Value.TryGetValue(upper, out string? alias) ? alias : upper;
         // Returns empty for names that are not recognised.
         return CountryNames.Value.TryGetValue(NormalizeName(text), out string? code) ? code : "";
     }

@@ -127,6 +127,8 @@ public class AddInExportJobTests
 
         // A country's name is taken without asking.
         Assert.Equal("NL", Country("Netherlands"));
+        // So is a name's common short form, though it reads as a code: "UK" is the United Kingdom, GB.
+        Assert.Equal("GB", Country("UK"));
         // "XX" names no country: the user is asked, and cancelling leaves none, which stops the export.
         var placeholder = Task.Run(() => Country("XX"));
         Session.Answer(form => form.Text == "Select XBRL-CSV Country", DialogResult.Cancel);
