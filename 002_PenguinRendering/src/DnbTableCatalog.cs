@@ -139,13 +139,13 @@ internal sealed class DnbTableCatalog
         HashSet<string> titleGroupSeen = new(StringComparer.OrdinalIgnoreCase);
         // Walks depth-first from the root, so table order follows the presentation tree and each
         // group's code is credited to the first table met under it.
-        Visit(root, "", ordered, titleGroupSeen, locs, children, store, preDoc);
+        Visit(root, "", ordered, titleGroupSeen, locs, children, store, preDoc, new HashSet<string>(StringComparer.Ordinal));
         return ordered.Count == 0 ? null : new DnbTableCatalog(ordered);
     }
 
     private static void Visit(string label, string currentGroup, List<DnbTableInfo> ordered, HashSet<string> titleGroupSeen,
         Dictionary<string, string> locs, Dictionary<string, List<(string To, double Order)>> children, TaxonomyStore store,
-        TaxonomyStore.ResolvedDocument preDoc)
+        TaxonomyStore.ResolvedDocument preDoc, HashSet<string> path)
     {
         string href = locs.GetValueOrDefault(label, "");
         string fragment = Fragment(href);
@@ -173,9 +173,12 @@ internal sealed class DnbTableCatalog
 
         if (!children.TryGetValue(label, out List<(string To, double Order)>? edges)) return;
         // Sorting by order and then by label keeps sibling order stable when two arcs share the
-        // same order value.
+        // same order value. An arc back to a label on the path from the root closes a cycle and is
+        // not followed.
+        path.Add(label);
         foreach ((string To, _) in edges.OrderBy(c => c.Order).ThenBy(c => c.To, StringComparer.Ordinal))
-            Visit(To, effectiveGroup, ordered, titleGroupSeen, locs, children, store, preDoc);
+            if (!path.Contains(To)) Visit(To, effectiveGroup, ordered, titleGroupSeen, locs, children, store, preDoc, path);
+        path.Remove(label);
     }
 
     private static string LoadTableLabel(TaxonomyStore store, TaxonomyStore.ResolvedDocument preDoc, string href,

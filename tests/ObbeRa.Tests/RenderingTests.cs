@@ -10,11 +10,11 @@ namespace ObbeRa.Tests;
 
 public class RenderingTests
 {
-    private static RenderRequest Request(string instance, string output) => new()
+    private static RenderRequest Request(string instance, string output, string? cache = null) => new()
     {
         InstancePath = instance,
         OutputPath = output,
-        ValidationOptions = new ValidationOptions { TaxonomyCacheDirectory = StandInTaxonomy.Installed.Cache, RegistryPath = StandInTaxonomy.Installed.Registry, AllowNetworkDownloads = false }
+        ValidationOptions = new ValidationOptions { TaxonomyCacheDirectory = cache ?? StandInTaxonomy.Installed.Cache, RegistryPath = StandInTaxonomy.Installed.Registry, AllowNetworkDownloads = false }
     };
 
     [Fact]
@@ -34,6 +34,20 @@ public class RenderingTests
         Assert.Contains("S.06.02.01.01", html);
         // Money is tagged with the format its text is written in: comma groups, dot decimals.
         Assert.Matches("format=\"ixt:num-dot-decimal\"[^>]*>1,000</ix:nonFraction>", html);
+
+        // The filing renders as well on a DNB-published copy whose presentation groups loop back to
+        // the top, with each table under its group.
+        var dnbLoop = StandInTaxonomy.InstalledWith(
+            ("META-INF/taxonomyPackage.xml", text => text.Replace("EIOPA (stand-in)", "DNB (stand-in)")),
+            ("eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/mod/qrs-pre.xml", text => text.Replace("#s2md_t", "#dnb_t").Replace("  </gen:link>",
+                "    <gen:arc xlink:type=\"arc\" xlink:arcrole=\"http://www.eurofiling.info/xbrl/arcrole/group-table\" xlink:from=\"tgS.06.02\" xlink:to=\"qrs\" order=\"2\"/>\n  </gen:link>")));
+        foreach (var (cache, title) in new[] { (dnbLoop, "S.06.02.01.01(S.06.02)") })
+        {
+            var copy = new HtmlRenderer().Render(Request(StandInTaxonomy.ValidSample, Path.Combine(TestFiles.Directory("html"), "qrs.html"), cache));
+            Assert.True(copy.Success, string.Join("; ", copy.Diagnostics.Select(d => d.Message)));
+            Assert.Contains("Government bond 2030", File.ReadAllText(copy.OutputPath));
+            Assert.Contains(title, File.ReadAllText(copy.OutputPath));
+        }
     }
 
     [Fact]
