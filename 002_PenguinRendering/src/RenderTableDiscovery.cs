@@ -241,18 +241,20 @@ internal static class RenderTableDiscovery
                 continue;
             }
 
+            // A locator label names a locator within its own extended link, so locators are keyed
+            // by link and label.
             var locs = doc.Descendants()
                 .Where(e => e.Name.LocalName == "loc")
-                .Select(e => new { Label = RenderNameUtils.Xlink(e, "label"), Href = RenderNameUtils.Xlink(e, "href") })
+                .Select(e => new { Link = e.Parent, Label = RenderNameUtils.Xlink(e, "label"), Href = RenderNameUtils.Xlink(e, "href") })
                 .Where(e => e.Label.Length > 0 && e.Href.Length > 0)
-                .ToDictionary(e => e.Label, e => e.Href, StringComparer.Ordinal);
+                .ToDictionary(e => (e.Link, e.Label), e => e.Href);
 
             foreach (var arc in doc.Descendants()
                          .Where(e => RenderNameUtils.Xlink(e, "arcrole")
                                      == "http://xbrl.org/int/dim/arcrole/dimension-default"))
             {
-                if (!locs.TryGetValue(RenderNameUtils.Xlink(arc, "from"), out var fromHref)
-                    || !locs.TryGetValue(RenderNameUtils.Xlink(arc, "to"), out var toHref))
+                if (!locs.TryGetValue((arc.Parent, RenderNameUtils.Xlink(arc, "from")), out var fromHref)
+                    || !locs.TryGetValue((arc.Parent, RenderNameUtils.Xlink(arc, "to")), out var toHref))
                 {
                     continue;
                 }

@@ -36,12 +36,15 @@ public class RenderingTests
         Assert.Matches("format=\"ixt:num-dot-decimal\"[^>]*>1,000</ix:nonFraction>", html);
 
         // The filing renders as well on a DNB-published copy whose presentation groups loop back to
-        // the top, with each table under its group.
+        // the top, with each table under its group, and on a copy whose dimension defaults take a
+        // second link with a locator label of the first.
         var dnbLoop = StandInTaxonomy.InstalledWith(
             ("META-INF/taxonomyPackage.xml", text => text.Replace("EIOPA (stand-in)", "DNB (stand-in)")),
             ("eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/mod/qrs-pre.xml", text => text.Replace("#s2md_t", "#dnb_t").Replace("  </gen:link>",
                 "    <gen:arc xlink:type=\"arc\" xlink:arcrole=\"http://www.eurofiling.info/xbrl/arcrole/group-table\" xlink:from=\"tgS.06.02\" xlink:to=\"qrs\" order=\"2\"/>\n  </gen:link>")));
-        foreach (var (cache, title) in new[] { (dnbLoop, "S.06.02.01.01(S.06.02)") })
+        var twoLinks = StandInTaxonomy.InstalledWith(("eiopa.europa.eu/eu/xbrl/s2c/dict/dim/dim-def.xml", text => text.Replace("</link:linkbase>",
+            "  <link:definitionLink xlink:type=\"extended\" xlink:role=\"http://example.test/role/other\">\n    <link:loc xlink:type=\"locator\" xlink:label=\"BL\" xlink:href=\"dim.xsd#s2c_dim_BL\"/>\n  </link:definitionLink>\n</link:linkbase>")));
+        foreach (var (cache, title) in new[] { (dnbLoop, "S.06.02.01.01(S.06.02)"), (twoLinks, "S.06.02.01.01") })
         {
             var copy = new HtmlRenderer().Render(Request(StandInTaxonomy.ValidSample, Path.Combine(TestFiles.Directory("html"), "qrs.html"), cache));
             Assert.True(copy.Success, string.Join("; ", copy.Diagnostics.Select(d => d.Message)));
