@@ -672,17 +672,15 @@ internal static class LayoutEngine
         List<AxisCombo> combos,
         int columnCount)
     {
-        // For S. and T. tables every labelled breakdown on a combo counts toward the banner;
-        // otherwise only the first does. Spans count picks, not distinct columns, so several picks
-        // on one combo add more than one to the total.
-        bool eiopa = IsEiopaTableCode(tableCode);
+        // Each combo counts toward the banner once, under its first labelled breakdown, so the
+        // spans add up to at most the column count.
         var ids = new List<string>();
         var labels = new Dictionary<string, string>(StringComparer.Ordinal);
         var spans = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var combo in combos)
         {
             var labelled = combo.Picks.Where(p => p.Branch.BreakdownLabel.Length > 0);
-            var contributing = eiopa ? labelled : labelled.Take(1);
+            var contributing = labelled.Take(1);
             foreach (var pick in contributing)
             {
                 var id = pick.Branch.BreakdownId;
@@ -706,10 +704,6 @@ internal static class LayoutEngine
         groups.AddRange(ids.Select(id => new RenderedHeaderGroup { Label = labels[id], Qname = id, Colspan = spans[id] }));
         return groups;
     }
-
-    private static bool IsEiopaTableCode(string tableCode) =>
-        tableCode.StartsWith("S.", StringComparison.OrdinalIgnoreCase) ||
-        tableCode.StartsWith("T.", StringComparison.OrdinalIgnoreCase);
 
     private static (string label, string qname, string key) SuperHeaderLabel(
         BranchPick pick,

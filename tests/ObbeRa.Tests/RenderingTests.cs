@@ -10,12 +10,22 @@ namespace ObbeRa.Tests;
 
 public class RenderingTests
 {
+    private const string Tables = "eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/tab/";
+
     private static RenderRequest Request(string instance, string output, string? cache = null) => new()
     {
         InstancePath = instance,
         OutputPath = output,
         ValidationOptions = new ValidationOptions { TaxonomyCacheDirectory = cache ?? StandInTaxonomy.Installed.Cache, RegistryPath = StandInTaxonomy.Installed.Registry, AllowNetworkDownloads = false }
     };
+
+    /// <summary>Keeps the render model that the renderers write.</summary>
+    private sealed class ModelRenderer : RendererBase
+    {
+        public RenderedReport Report { get; private set; } = new();
+
+        protected override void Write(RenderRequest request, RenderedReport report) => Report = report;
+    }
 
     [Fact]
     public void HtmlRendererPlacesTheSampleFactsInTheirTables()
@@ -51,6 +61,37 @@ public class RenderingTests
             Assert.Contains("Government bond 2030", File.ReadAllText(copy.OutputPath));
             Assert.Contains(title, File.ReadAllText(copy.OutputPath));
         }
+    }
+
+    [Fact]
+    public void RenderModelSpansTheColumnsWithItsBanner()
+    {
+        var cache = StandInTaxonomy.InstalledWith(
+            // The activity table's columns take a second labelled breakdown.
+            (Tables + "s.04.01.01.01/s.04.01.01.01-rend.xml", text => text.Replace("  </gen:link>", """
+                    <table:tableBreakdownArc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2014/table-breakdown" xlink:from="s2md_tS.04.01.01.01" xlink:to="bx2" axis="x" order="4"/>
+                    <table:breakdown xlink:type="resource" xlink:label="bx2" id="bx2" parentChildOrder="parent-first"/>
+                    <table:breakdownTreeArc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2014/breakdown-tree" xlink:from="bx2" xlink:to="c0040" order="1"/>
+                    <table:ruleNode xlink:type="resource" xlink:label="c0040" id="c0040"/>
+                  </gen:link>
+                """)),
+            (Tables + "s.04.01.01.01/s.04.01.01.01-lab-en.xml", text => text.Replace("  </gen:link>", """
+                    <link:loc xlink:type="locator" xlink:label="loc_bx" xlink:href="s.04.01.01.01-rend.xml#bx"/>
+                    <label:label xlink:type="resource" xlink:label="lab_bx" xlink:role="http://www.xbrl.org/2008/role/label" xml:lang="en">Country</label:label>
+                    <gen:arc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2008/element-label" xlink:from="loc_bx" xlink:to="lab_bx"/>
+                    <link:loc xlink:type="locator" xlink:label="loc_bx2" xlink:href="s.04.01.01.01-rend.xml#bx2"/>
+                    <label:label xlink:type="resource" xlink:label="lab_bx2" xlink:role="http://www.xbrl.org/2008/role/label" xml:lang="en">Premiums</label:label>
+                    <gen:arc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2008/element-label" xlink:from="loc_bx2" xlink:to="lab_bx2"/>
+                  </gen:link>
+                """)));
+        var renderer = new ModelRenderer();
+
+        var result = renderer.Render(Request(StandInTaxonomy.ValidSample, "", cache));
+
+        Assert.True(result.Success, string.Join("; ", result.Diagnostics.Select(d => d.Message)));
+        var activity = renderer.Report.Tables.First(t => t.Code == "S.04.01.01.01");
+        Assert.NotEmpty(activity.SuperHeaderLevels);
+        Assert.All(activity.SuperHeaderLevels, level => Assert.Equal(activity.Headers.Count, level.Sum(g => g.Colspan)));
     }
 
     [Fact]
