@@ -309,9 +309,11 @@ internal sealed class TableEnumerationCatalog
     }
 
     // Source plus key makes one set per origin. For example, "json:c010" and "domain:c010" stay
-    // separate even though both use the key "c010".
+    // separate even though both use the key "c010". The values are part of the lookup, so the same
+    // key listing other values, as an item of another template, gets a set of its own.
     var sourceKey = source + ":" + key;
-    if (this.setBySourceKey.TryGetValue(sourceKey, out var existing))
+    var listKey = sourceKey + "=" + string.Join("|", options.Select(o => o.Value));
+    if (this.setBySourceKey.TryGetValue(listKey, out var existing))
     {
       return existing;
     }
@@ -345,7 +347,8 @@ internal sealed class TableEnumerationCatalog
       this.setByKey.TryAdd(keyVariant, id);
     }
 
-    this.setBySourceKey[sourceKey] = id;
+    this.setBySourceKey.TryAdd(sourceKey, id);
+    this.setBySourceKey[listKey] = id;
     return id;
   }
 

@@ -64,7 +64,7 @@ public class RenderingTests
     }
 
     [Fact]
-    public void RenderModelSpansTheColumnsWithItsBanner()
+    public void RenderModelSpansTheColumnsWithItsBannerAndGivesAnItemItsOwnAllowedValues()
     {
         var cache = StandInTaxonomy.InstalledWith(
             // The activity table's columns take a second labelled breakdown.
@@ -83,6 +83,13 @@ public class RenderingTests
                     <label:label xlink:type="resource" xlink:label="lab_bx2" xlink:role="http://www.xbrl.org/2008/role/label" xml:lang="en">Premiums</label:label>
                     <gen:arc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2008/element-label" xlink:from="loc_bx2" xlink:to="lab_bx2"/>
                   </gen:link>
+                """)),
+            // A template ahead of the balance sheet's own names an item R0030 too, with another list.
+            (Tables + "s.02.01.01.01/s.02.01.01.01.json", text => text.Replace("\"tableTemplates\": {", """
+                "tableTemplates": {
+                    "S.02.01.01.02": { "rows": { "R0030": {
+                      "dimensions": { "concept": "s2md_met:ei1001" },
+                      "eba:documentation": { "rowCode": "R0030", "AllowedValue": { "s2c_VM:x2": 1 } } } } },
                 """)));
         var renderer = new ModelRenderer();
 
@@ -92,6 +99,10 @@ public class RenderingTests
         var activity = renderer.Report.Tables.First(t => t.Code == "S.04.01.01.01");
         Assert.NotEmpty(activity.SuperHeaderLevels);
         Assert.All(activity.SuperHeaderLevels, level => Assert.Equal(activity.Headers.Count, level.Sum(g => g.Colspan)));
+        // The balance sheet's second page files no valuation method: the empty cell offers the
+        // values of its own R0030.
+        var valuation = renderer.Report.Tables.Last(t => t.Code == "S.02.01.01.01").Rows.SelectMany(r => r.Cells).Single(c => c.LocalName == "ei1006");
+        Assert.Equal(["s2c_VM:x1", "s2c_VM:x2"], renderer.Report.EnumerationSets.Single(s => s.Id == valuation.EnumerationSetId).Options.Select(o => o.Value));
     }
 
     [Fact]
