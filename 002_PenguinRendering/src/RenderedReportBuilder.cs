@@ -170,7 +170,7 @@ internal static class RenderedReportBuilder
         }
         else
         {
-            filingIndicators.AddRange(renderedCodes.Select(code => new RenderedFilingIndicator
+            filingIndicators.AddRange(renderedCodes.Where(code => !code.StartsWith("TG-", StringComparison.OrdinalIgnoreCase)).Select(code => new RenderedFilingIndicator
             {
                 Code = code,
                 Filed = true,
