@@ -48,11 +48,11 @@ public class RenderingTests
         // The filing renders as well on a DNB-published copy whose presentation groups loop back to
         // the top, with each table under its group, and on a copy whose dimension defaults take a
         // second link with a locator label of the first.
-        var dnbLoop = StandInTaxonomy.InstalledWith(
+        var dnbLoop = StandInTaxonomy.CacheWithChangedPackage(
             ("META-INF/taxonomyPackage.xml", text => text.Replace("EIOPA (stand-in)", "DNB (stand-in)")),
             ("eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/mod/qrs-pre.xml", text => text.Replace("#s2md_t", "#dnb_t").Replace("  </gen:link>",
                 "    <gen:arc xlink:type=\"arc\" xlink:arcrole=\"http://www.eurofiling.info/xbrl/arcrole/group-table\" xlink:from=\"tgS.06.02\" xlink:to=\"qrs\" order=\"2\"/>\n  </gen:link>")));
-        var twoLinks = StandInTaxonomy.InstalledWith(("eiopa.europa.eu/eu/xbrl/s2c/dict/dim/dim-def.xml", text => text.Replace("</link:linkbase>",
+        var twoLinks = StandInTaxonomy.CacheWithChangedPackage(("eiopa.europa.eu/eu/xbrl/s2c/dict/dim/dim-def.xml", text => text.Replace("</link:linkbase>",
             "  <link:definitionLink xlink:type=\"extended\" xlink:role=\"http://example.test/role/other\">\n    <link:loc xlink:type=\"locator\" xlink:label=\"BL\" xlink:href=\"dim.xsd#s2c_dim_BL\"/>\n  </link:definitionLink>\n</link:linkbase>")));
         foreach (var (cache, title) in new[] { (dnbLoop, "S.06.02.01.01(S.06.02)"), (twoLinks, "S.06.02.01.01") })
         {
@@ -66,7 +66,7 @@ public class RenderingTests
     [Fact]
     public void RenderModelSpansTheColumnsWithItsBannerAndGivesAnItemItsOwnAllowedValues()
     {
-        var cache = StandInTaxonomy.InstalledWith(
+        var cache = StandInTaxonomy.CacheWithChangedPackage(
             // The activity table's columns take a second labelled breakdown.
             (Tables + "s.04.01.01.01/s.04.01.01.01-rend.xml", text => text.Replace("  </gen:link>", """
                     <table:tableBreakdownArc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2014/table-breakdown" xlink:from="s2md_tS.04.01.01.01" xlink:to="bx2" axis="x" order="4"/>

@@ -49,30 +49,6 @@ internal static class StandInTaxonomy
     public static (string Cache, string Registry) Installed => InstalledCache.Value;
 
     /// <summary>
-    /// A cache with a copy of the package installed in which each named file (a path under the
-    /// package folder) holds its text as edited, listed by the installed registry.
-    /// </summary>
-    public static string InstalledWith(params (string File, Func<string, string> Edit)[] edits)
-    {
-        var cache = TestFiles.Directory("taxonomy-cache");
-        var taxonomy = RegistryLoader.Load(Installed.Registry).Taxonomies.Single();
-        var path = TaxonomyStore.PackagePath(cache, taxonomy, taxonomy.Packages.Single());
-        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, Zip);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Update);
-        foreach (var (file, edit) in edits)
-        {
-            var entry = zip.GetEntry("package/" + file)!;
-            string text;
-            using (var reader = new StreamReader(entry.Open())) text = reader.ReadToEnd();
-            entry.Delete();
-            using var writer = new StreamWriter(zip.CreateEntry("package/" + file).Open());
-            writer.Write(edit(text));
-        }
-        return cache;
-    }
-
-    /// <summary>
     /// The registry of stubs/taxonomy with its package at the given address, and the size and
     /// SHA-256 of the zip.
     /// </summary>
