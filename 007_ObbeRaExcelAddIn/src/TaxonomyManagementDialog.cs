@@ -40,6 +40,11 @@ namespace ObbeRa.ExcelAddIn
         /// again.
         /// </summary>
         private bool loaded;
+        /// <summary>
+        /// Set while a load or an install, remove or reinstall runs, so a selection made meanwhile
+        /// enables no action.
+        /// </summary>
+        private bool busy;
 
         public event EventHandler<TaxonomyOperationCompletedEventArgs> TaxonomyOperationCompleted;
 
@@ -274,12 +279,12 @@ namespace ObbeRa.ExcelAddIn
 
         /// <summary>
         /// Install is offered only for uninstalled taxonomies; remove and reinstall only for
-        /// installed ones.
+        /// installed ones; none while busy.
         /// </summary>
         private void UpdateActions()
         {
             Taxonomy taxonomy = null;
-            var selected = taxonomyTree.SelectedNode != null && taxonomyByNode.TryGetValue(taxonomyTree.SelectedNode, out taxonomy);
+            var selected = !busy && taxonomyTree.SelectedNode != null && taxonomyByNode.TryGetValue(taxonomyTree.SelectedNode, out taxonomy);
             installButton.Enabled = selected && taxonomy != null && !taxonomy.Installed;
             removeButton.Enabled = selected && taxonomy != null && taxonomy.Installed;
             reinstallButton.Enabled = selected && taxonomy != null && taxonomy.Installed;
@@ -287,6 +292,7 @@ namespace ObbeRa.ExcelAddIn
 
         private void SetBusy(bool busy, string message)
         {
+            this.busy = busy;
             refreshButton.Enabled = !busy;
             // All action buttons are disabled in both states; when not busy UpdateActions
             // re-enables those that fit the selection.

@@ -41,6 +41,13 @@ public class AddInSettingsJobTests
         {
             Session.Run(() => tree.SelectedNode = Taxonomy());
             Click(dialog, button);
+            // Selecting the taxonomy again while the job runs offers no second job.
+            Assert.False(Session.Run(() =>
+            {
+                tree.SelectedNode = tree.Nodes[0];
+                tree.SelectedNode = Taxonomy();
+                return new[] { "Install", "Remove", "Reinstall" }.Any(name => Find<Button>(dialog, name).Enabled);
+            }));
             return Until(() => Find<Button>(dialog, "Refresh").Enabled ? Taxonomy().Text : null);
         }
 
