@@ -431,7 +431,8 @@ public sealed class ExcelImporter : IXbrlImporter
             // with its table code. The first matching source is used.
             var source = sources.FirstOrDefault(t => sheet.Name.StartsWith(t.SheetName, StringComparison.OrdinalIgnoreCase) || sheet.Name.StartsWith(t.Code, StringComparison.OrdinalIgnoreCase));
             if (source is null) continue;
-            CloneOpenZTableMap(map, source, sheet.Name);
+            // The copy's own table, renamed when it was copied, bounds the clone.
+            CloneOpenZTableMap(map, source, sheet.Name, sheet.Tables.FirstOrDefault()?.Name ?? source.ExcelTableName);
             // The new name is recorded so that a sheet is cloned at most once.
             existingSheets.Add(sheet.Name);
         }
@@ -443,7 +444,7 @@ public sealed class ExcelImporter : IXbrlImporter
            sheetName.Equals("TableData", StringComparison.OrdinalIgnoreCase) ||
            sheetName.Equals(MetadataSheetName, StringComparison.OrdinalIgnoreCase);
 
-    private static void CloneOpenZTableMap(XbrlImportMap map, TableImportMap source, string sheetName)
+    private static void CloneOpenZTableMap(XbrlImportMap map, TableImportMap source, string sheetName, string excelTableName)
     {
         map.Tables.Add(new TableImportMap
         {
@@ -453,7 +454,7 @@ public sealed class ExcelImporter : IXbrlImporter
             IsOpenRowTable = source.IsOpenRowTable,
             IsOpenColumnTable = source.IsOpenColumnTable,
             IsOpenZTable = source.IsOpenZTable,
-            ExcelTableName = source.ExcelTableName,
+            ExcelTableName = excelTableName,
             HeaderRow = source.HeaderRow,
             LeafHeaderRow = source.LeafHeaderRow,
             CodeHeaderRow = source.CodeHeaderRow,

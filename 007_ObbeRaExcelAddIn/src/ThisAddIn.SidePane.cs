@@ -57,7 +57,9 @@ namespace ObbeRa.ExcelAddIn
                     {
                         continue;
                     }
-                    CloneOpenZTableMap(map, table, sheet.Name, table.ExcelTableName);
+                    // The copy's own table, renamed when it was copied, is the one addressed;
+                    // a sheet with no table keeps the template's name.
+                    CloneOpenZTableMap(map, table, sheet.Name, sheet.Tables.FirstOrDefault()?.Name ?? table.ExcelTableName);
                     // Adding the new sheet to the known set keeps a later pass from treating it as
                     // unmapped again.
                     templateSheets.Add(sheet.Name);
