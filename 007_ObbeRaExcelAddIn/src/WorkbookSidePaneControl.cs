@@ -194,6 +194,9 @@ public sealed class WorkbookSidePaneControl : UserControl
         tablesTree.Indent = 20;
         tablesTree.ItemHeight = Math.Max(tablesTree.ItemHeight, Font.Height + 6);
         tablesTree.ContextMenuStrip = tablesMenu;
+        // Emptied once closed, so a right-click on empty space, which opens the tree's menu,
+        // offers no item left bound to the table clicked before.
+        tablesMenu.Closed += delegate { tablesMenu.Items.Clear(); };
         tablesTree.HandleCreated += delegate { ApplyExplorerTheme(tablesTree); };
         tablesTree.BeforeCheck += OnTableNodeBeforeCheck;
         tablesTree.AfterCheck += OnTableNodeAfterCheck;
