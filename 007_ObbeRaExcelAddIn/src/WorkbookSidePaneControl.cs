@@ -22,6 +22,7 @@ public sealed class WorkbookSidePaneControl : UserControl
     private readonly Label propertiesLabel = new();
     private readonly Label tablesLabel = new();
     private bool updating;
+    private static Font? boldTreeFont;
 
     [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
     private static extern int SetWindowTheme(nint hwnd, string pszSubAppName, string? pszSubIdList);
@@ -453,9 +454,9 @@ public sealed class WorkbookSidePaneControl : UserControl
 
     private static Font BoldTreeFont()
     {
-        // A new Font is made on each call and is not disposed here; each bold node keeps its own
-        // instance.
-        return new Font(SystemFonts.MessageBoxFont, FontStyle.Bold);
+        // One Font is made on the first call and shared by every bold node, so reloading the tree
+        // makes no new ones.
+        return boldTreeFont ??= new Font(SystemFonts.MessageBoxFont, FontStyle.Bold);
     }
 
     private static string TableNodeText(WorkbookTableEntry table)
