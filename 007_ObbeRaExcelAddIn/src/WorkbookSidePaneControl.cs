@@ -689,7 +689,7 @@ public sealed class WorkbookSidePaneControl : UserControl
                 return value;
             }
 
-            MonthCalendar calendar = new()
+            using MonthCalendar calendar = new()
             {
                 MaxSelectionCount = 1,
                 ShowTodayCircle = true
