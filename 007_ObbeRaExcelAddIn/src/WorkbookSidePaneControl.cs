@@ -698,16 +698,18 @@ public sealed class WorkbookSidePaneControl : UserControl
             calendar.Size = new Size(calendar.Width + 4, calendar.Height + 34);
 
             // If the current value cannot be parsed, the calendar opens on its default date.
-            if (TryParseDate(Convert.ToString(value, CultureInfo.InvariantCulture) ?? "", out DateTime date))
+            bool hasDate = TryParseDate(Convert.ToString(value, CultureInfo.InvariantCulture) ?? "", out DateTime date);
+            if (hasDate)
             {
                 calendar.SetDate(date);
             }
 
-            calendar.DateSelected += delegate { editorService.CloseDropDown(); };
+            calendar.DateChanged += delegate { hasDate = true; };
+            calendar.DateSelected += delegate { hasDate = true; editorService.CloseDropDown(); };
             editorService.DropDownControl(calendar);
-            // Closing the drop-down without picking a date returns the calendar's current start
-            // date, so the value is always written back as yyyy-MM-dd.
-            return calendar.SelectionStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            // Closing the drop-down without picking a date keeps a field that had no date as it
+            // was; otherwise the calendar's start date is written back as yyyy-MM-dd.
+            return hasDate ? calendar.SelectionStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : value;
         }
 
         private static bool TryParseDate(string value, out DateTime date)
