@@ -39,11 +39,11 @@ public class AddInSettingsJobTests
 
         string Run(string button)
         {
-            Session.Run(() => tree.SelectedNode = Taxonomy());
-            Click(dialog, button);
             // Selecting the taxonomy again while the job runs offers no second job.
             Assert.False(Session.Run(() =>
             {
+                tree.SelectedNode = Taxonomy();
+                Find<Button>(dialog, button).PerformClick();
                 tree.SelectedNode = tree.Nodes[0];
                 tree.SelectedNode = Taxonomy();
                 return new[] { "Install", "Remove", "Reinstall" }.Any(name => Find<Button>(dialog, name).Enabled);
