@@ -9,7 +9,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlSheetVisibility { xlSheetVisible = -1, xlSheetHidden = 0, xlSheetVeryHidden = 2 }
     public enum XlReferenceStyle { xlA1 = 1 }
     public enum XlDirection { xlUp = -4162 }
-    public enum XlDeleteShiftDirection { xlShiftToLeft = -4159, xlShiftUp = -4162 }
+    public enum XlDeleteShiftDirection { xlShiftUp = -4162 }
     public enum XlCellType { xlCellTypeFormulas = -4123, xlCellTypeConstants = 2 }
     public enum XlDVType { xlValidateList = 3 }
     public enum XlDVAlertStyle { xlValidAlertStop = 1 }

@@ -10,8 +10,6 @@ namespace ObbeRa.Tests;
 
 public class RenderingTests
 {
-    private const string Tables = "eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/tab/";
-
     private static RenderRequest Request(string instance, string output, string? cache = null) => new()
     {
         InstancePath = instance,
@@ -50,7 +48,7 @@ public class RenderingTests
         // second link with a locator label of the first.
         var dnbLoop = StandInTaxonomy.CacheWithChangedPackage(
             ("META-INF/taxonomyPackage.xml", text => text.Replace("EIOPA (stand-in)", "DNB (stand-in)")),
-            ("eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/mod/qrs-pre.xml", text => text.Replace("#s2md_t", "#dnb_t").Replace("  </gen:link>",
+            (StandInTaxonomy.TaxonomyFolder + "mod/qrs-pre.xml", text => text.Replace("#s2md_t", "#dnb_t").Replace("  </gen:link>",
                 "    <gen:arc xlink:type=\"arc\" xlink:arcrole=\"http://www.eurofiling.info/xbrl/arcrole/group-table\" xlink:from=\"tgS.06.02\" xlink:to=\"qrs\" order=\"2\"/>\n  </gen:link>")));
         var twoLinks = StandInTaxonomy.CacheWithChangedPackage(("eiopa.europa.eu/eu/xbrl/s2c/dict/dim/dim-def.xml", text => text.Replace("</link:linkbase>",
             "  <link:definitionLink xlink:type=\"extended\" xlink:role=\"http://example.test/role/other\">\n    <link:loc xlink:type=\"locator\" xlink:label=\"BL\" xlink:href=\"dim.xsd#s2c_dim_BL\"/>\n  </link:definitionLink>\n</link:linkbase>")));
@@ -68,14 +66,14 @@ public class RenderingTests
     {
         var cache = StandInTaxonomy.CacheWithChangedPackage(
             // The activity table's columns take a second labelled breakdown.
-            (Tables + "s.04.01.01.01/s.04.01.01.01-rend.xml", text => text.Replace("  </gen:link>", """
+            (StandInTaxonomy.TaxonomyFolder + "tab/s.04.01.01.01/s.04.01.01.01-rend.xml", text => text.Replace("  </gen:link>", """
                     <table:tableBreakdownArc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2014/table-breakdown" xlink:from="s2md_tS.04.01.01.01" xlink:to="bx2" axis="x" order="4"/>
                     <table:breakdown xlink:type="resource" xlink:label="bx2" id="bx2" parentChildOrder="parent-first"/>
                     <table:breakdownTreeArc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2014/breakdown-tree" xlink:from="bx2" xlink:to="c0040" order="1"/>
                     <table:ruleNode xlink:type="resource" xlink:label="c0040" id="c0040"/>
                   </gen:link>
                 """)),
-            (Tables + "s.04.01.01.01/s.04.01.01.01-lab-en.xml", text => text.Replace("  </gen:link>", """
+            (StandInTaxonomy.TaxonomyFolder + "tab/s.04.01.01.01/s.04.01.01.01-lab-en.xml", text => text.Replace("  </gen:link>", """
                     <link:loc xlink:type="locator" xlink:label="loc_bx" xlink:href="s.04.01.01.01-rend.xml#bx"/>
                     <label:label xlink:type="resource" xlink:label="lab_bx" xlink:role="http://www.xbrl.org/2008/role/label" xml:lang="en">Country</label:label>
                     <gen:arc xlink:type="arc" xlink:arcrole="http://xbrl.org/arcrole/2008/element-label" xlink:from="loc_bx" xlink:to="lab_bx"/>
@@ -85,7 +83,7 @@ public class RenderingTests
                   </gen:link>
                 """)),
             // A template ahead of the balance sheet's own names an item R0030 too, with another list.
-            (Tables + "s.02.01.01.01/s.02.01.01.01.json", text => text.Replace("\"tableTemplates\": {", """
+            (StandInTaxonomy.TaxonomyFolder + "tab/s.02.01.01.01/s.02.01.01.01.json", text => text.Replace("\"tableTemplates\": {", """
                 "tableTemplates": {
                     "S.02.01.01.02": { "rows": { "R0030": {
                       "dimensions": { "concept": "s2md_met:ei1001" },

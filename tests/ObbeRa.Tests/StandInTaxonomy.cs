@@ -15,6 +15,8 @@ internal static class StandInTaxonomy
     public const string Version = "0.1.0";
     public const string Entrypoint = "http://eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/mod/qrs.xsd";
     public const string PackageFileName = "s2-standin-0.1.0.zip";
+    /// <summary>The taxonomy's own folder in the package, for <see cref="CacheWithChangedPackage"/>.</summary>
+    public const string TaxonomyFolder = "eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/";
 
     private static readonly Lazy<byte[]> ZipBytes = new(() =>
     {

@@ -4,8 +4,6 @@ namespace ObbeRa.Tests;
 
 public class TaxonomyStandInTests
 {
-    private const string TaxonomyFolder = "eiopa.europa.eu/eu/xbrl/s2md/fws/solvency/solvency2/0.1.0/";
-
     [Fact]
     public void ValidatorPassesTheSampleFilingAndReportsTheBrokenRuleOfTheOther()
     {
@@ -31,7 +29,7 @@ public class TaxonomyStandInTests
         Assert.Equal("Total assets {S.02.01.01.01, r0010, c0010} (500) must not be less than total liabilities {S.02.01.01.01, r0020, c0010} (700).", failure.Message);
 
         // The rule's message as a CDATA section.
-        cache = StandInTaxonomy.CacheWithChangedPackage((TaxonomyFolder + "val/vr-bv101.xml", text => text.Replace(">Total", "><![CDATA[Total").Replace("{$b}).", "{$b}).]]>")));
+        cache = StandInTaxonomy.CacheWithChangedPackage((StandInTaxonomy.TaxonomyFolder + "val/vr-bv101.xml", text => text.Replace(">Total", "><![CDATA[Total").Replace("{$b}).", "{$b}).]]>")));
         Assert.Equal(failure.Message, Assert.Single(Validate(StandInTaxonomy.FailingSample).Formula.Unsatisfied).Message);
     }
 
@@ -47,8 +45,8 @@ public class TaxonomyStandInTests
     {
         var (_, registry) = StandInTaxonomy.Installed;
         var cache = StandInTaxonomy.CacheWithChangedPackage(
-            (TaxonomyFolder + "mod/qrs.xsd", text => text.Replace("<link:linkbaseRef ", """<link:linkbaseRef xlink:type="simple" xlink:href="../val/vr-r.xml"/><link:linkbaseRef """)),
-            (TaxonomyFolder + "val/vr-r.xml", _ => $"""
+            (StandInTaxonomy.TaxonomyFolder + "mod/qrs.xsd", text => text.Replace("<link:linkbaseRef ", """<link:linkbaseRef xlink:type="simple" xlink:href="../val/vr-r.xml"/><link:linkbaseRef """)),
+            (StandInTaxonomy.TaxonomyFolder + "val/vr-r.xml", _ => $"""
                 <link:linkbase xmlns:link="http://www.xbrl.org/2003/linkbase" xmlns:xlink="http://www.w3.org/1999/xlink" xmlns:gen="http://xbrl.org/2008/generic" xmlns:va="http://xbrl.org/2008/assertion/value"
                     xmlns:variable="http://xbrl.org/2008/variable" xmlns:cf="http://xbrl.org/2008/filter/concept" xmlns:gf="http://xbrl.org/2008/filter/general" xmlns:s2md_met="http://eiopa.europa.eu/xbrl/s2md/dict/met">
                   <gen:link xlink:type="extended" xlink:role="http://www.xbrl.org/2003/role/link">
