@@ -526,11 +526,11 @@ internal static class FormulaValidator
         {
             var assertion = new AssertionRule { Label = reader.ReadString(), Id = reader.ReadString(), Test = reader.ReadString(), VerboseLabel = reader.ReadString(), Message = reader.ReadString() };
             if (reader.ReadBoolean()) assertion.Severity = (Severity)reader.ReadInt32();
-            var variableCount2 = reader.ReadInt32();
-            for (var j = 0; j < variableCount2; j++) assertion.Variables.Add(new RuleVariable { Name = reader.ReadString(), VariableLabel = reader.ReadString() });
+            var assertionVariableCount = reader.ReadInt32();
+            for (var j = 0; j < assertionVariableCount; j++) assertion.Variables.Add(new RuleVariable { Name = reader.ReadString(), VariableLabel = reader.ReadString() });
             ReadFilterRefs(reader, assertion.Filters);
-            var preconditionCount2 = reader.ReadInt32();
-            for (var j = 0; j < preconditionCount2; j++) assertion.Preconditions.Add(reader.ReadString());
+            var assertionPreconditionCount = reader.ReadInt32();
+            for (var j = 0; j < assertionPreconditionCount; j++) assertion.Preconditions.Add(reader.ReadString());
             document.Assertions[assertion.Label] = assertion;
         }
         var orderCount = reader.ReadInt32();
