@@ -2295,15 +2295,15 @@ internal static class FormulaValidator
             }
             if (Match("$"))
             {
-                var name = ReadName();
+                var variableName = ReadName();
                 // A variable that is not bound makes the whole expression Invalid, which callers
                 // treat as not satisfied.
-                return variables.TryGetValue(name, out var value) ? value : EvalValue.Invalid();
+                return variables.TryGetValue(variableName, out var value) ? value : EvalValue.Invalid();
             }
             var number = ReadNumber();
             if (number.HasValue) return EvalValue.Number(number.Value);
-            var name2 = ReadName();
-            if (name2.Length > 0 && Match("("))
+            var name = ReadName();
+            if (name.Length > 0 && Match("("))
             {
                 var args = new List<EvalValue>();
                 if (!Match(")"))
@@ -2311,12 +2311,12 @@ internal static class FormulaValidator
                     do { args.Add(ParseIf()); } while (Match(","));
                     Match(")");
                 }
-                return EvalFunction(name2, args);
+                return EvalFunction(name, args);
             }
-            if (name2.Length > 0)
+            if (name.Length > 0)
             {
-                if (name2 == "true") return EvalValue.Bool(true);
-                if (name2 == "false") return EvalValue.Bool(false);
+                if (name == "true") return EvalValue.Bool(true);
+                if (name == "false") return EvalValue.Bool(false);
             }
             var literal = ReadLiteral();
             return literal is null ? EvalValue.Invalid() : EvalValue.Sequence(new List<double>(), new List<string> { literal }, true);
