@@ -149,8 +149,7 @@ internal static class FormulaValidator
         // Indicators are sorted ordinally so the same set gives the same key however the set is
         // enumerated.
         foreach (var value in filingIndicators.OrderBy(value => value, StringComparer.Ordinal)) builder.Append("find:").Append(value).Append('\n');
-        var key = NetCompat.Sha256Hex(Encoding.UTF8.GetBytes(builder.ToString())).ToUpperInvariant();
-        return key;
+        return NetCompat.Sha256Hex(Encoding.UTF8.GetBytes(builder.ToString())).ToUpperInvariant();
     }
 
     private static string FormulaCachePath(string cacheKey)
@@ -188,8 +187,7 @@ internal static class FormulaValidator
                 .Append(fact.Nil).Append('\n');
         }
         foreach (var indicator in input.FilingIndicators.OrderBy(value => value, StringComparer.Ordinal)) builder.Append("find:").Append(indicator).Append('\n');
-        var key = NetCompat.Sha256Hex(Encoding.UTF8.GetBytes(builder.ToString())).ToUpperInvariant();
-        return key;
+        return NetCompat.Sha256Hex(Encoding.UTF8.GetBytes(builder.ToString())).ToUpperInvariant();
     }
 
     private static string FormulaEvaluationCachePath(string cacheKey)
