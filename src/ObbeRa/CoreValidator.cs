@@ -254,11 +254,11 @@ public class CoreValidator
                     Diagnostics.Add(diagnostics, Severity.Error, "xbrl.fact.accuracy", $"numeric fact '{fact.QName}' is missing decimals or precision", fact.Line);
                 // "INF" is accepted literally and with that case only; any other value must be a
                 // whole number with an optional sign, such as "-3".
-                if (!string.IsNullOrEmpty(fact.Decimals) && fact.Decimals != "INF" && !ParseInteger(fact.Decimals))
+                if (!string.IsNullOrEmpty(fact.Decimals) && fact.Decimals != "INF" && !IsInteger(fact.Decimals))
                     Diagnostics.Add(diagnostics, Severity.Error, "xbrl.fact.decimals", $"fact '{fact.QName}' has invalid decimals value '{fact.Decimals}'", fact.Line);
-                if (!string.IsNullOrEmpty(fact.Precision) && fact.Precision != "INF" && !ParseInteger(fact.Precision))
+                if (!string.IsNullOrEmpty(fact.Precision) && fact.Precision != "INF" && !IsInteger(fact.Precision))
                     Diagnostics.Add(diagnostics, Severity.Error, "xbrl.fact.precision", $"fact '{fact.QName}' has invalid precision value '{fact.Precision}'", fact.Line);
-                if (!ParseDecimal(fact.Value))
+                if (!IsDecimal(fact.Value))
                     Diagnostics.Add(diagnostics, Severity.Error, "xbrl.fact.numeric", $"fact '{fact.QName}' has invalid numeric value '{fact.Value}'", fact.Line);
             }
             else if (concept.IsEnumeration())
@@ -583,13 +583,13 @@ public class CoreValidator
 
     public static string QNameKey(string ns, string local) => $"{ns}\n{local}";
 
-    private static bool ParseInteger(string value) => long.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _);
+    private static bool IsInteger(string value) => long.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _);
     /// <summary>
     /// The special values INF, -INF and NaN are allowed with surrounding spaces. Ordinary numbers
     /// permit a sign and a decimal point but no exponent, no group separators and no surrounding
     /// spaces.
     /// </summary>
-    private static bool ParseDecimal(string value) => value.Trim() is "INF" or "-INF" or "NaN" || decimal.TryParse(value, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _);
+    private static bool IsDecimal(string value) => value.Trim() is "INF" or "-INF" or "NaN" || decimal.TryParse(value, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _);
     private static bool IsDate(string value) => DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
     /// <summary>
     /// A date in "yyyy-MM-dd" form is shown as day/month/year, e.g. "2023-12-31" becomes
