@@ -6,7 +6,7 @@ using System.Text;
 namespace ObbeRa;
 
 /// <summary>
-/// The .NET Framework 4.8 equivalents of the newer framework calls the parts use.
+/// The .NET Framework 4.8 equivalents of the newer framework calls the projects use.
 /// </summary>
 public static class NetCompat
 {
