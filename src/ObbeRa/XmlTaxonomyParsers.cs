@@ -48,7 +48,7 @@ namespace ObbeRa
         {
             var info = new TaxonomyStore.PackageInfo();
             TaxonomyStore.EntrypointInfo currentEntrypoint = null;
-            string currentText = null;
+            string currentTextElement = null;
             using (var reader = XmlReader.Create(new StringReader(xml), ReaderSettings()))
             {
                 while (reader.Read())
@@ -68,28 +68,28 @@ namespace ObbeRa
                             }
                             else if (IsPackageTextElement(reader.LocalName))
                             {
-                                currentText = reader.LocalName;
+                                currentTextElement = reader.LocalName;
                             }
                             break;
                         case XmlNodeType.Text:
-                            if (currentText != null)
+                            if (currentTextElement != null)
                             {
                                 var text = reader.Value.Trim();
                                 if (currentEntrypoint != null)
                                 {
-                                    if (currentText == "name") currentEntrypoint.Name = text;
-                                    else if (currentText == "description") currentEntrypoint.Description = text;
-                                    else if (currentText == "version") currentEntrypoint.Version = text;
+                                    if (currentTextElement == "name") currentEntrypoint.Name = text;
+                                    else if (currentTextElement == "description") currentEntrypoint.Description = text;
+                                    else if (currentTextElement == "version") currentEntrypoint.Version = text;
                                 }
                                 else
                                 {
-                                    if (currentText == "identifier") info.Identifier = text;
-                                    else if (currentText == "name") info.Name = text;
-                                    else if (currentText == "description") info.Description = text;
-                                    else if (currentText == "version") info.Version = text;
-                                    else if (currentText == "publisher") info.Publisher = text;
-                                    else if (currentText == "publisherURL") info.PublisherUrl = text;
-                                    else if (currentText == "publicationDate") info.PublicationDate = text;
+                                    if (currentTextElement == "identifier") info.Identifier = text;
+                                    else if (currentTextElement == "name") info.Name = text;
+                                    else if (currentTextElement == "description") info.Description = text;
+                                    else if (currentTextElement == "version") info.Version = text;
+                                    else if (currentTextElement == "publisher") info.Publisher = text;
+                                    else if (currentTextElement == "publisherURL") info.PublisherUrl = text;
+                                    else if (currentTextElement == "publicationDate") info.PublicationDate = text;
                                 }
                             }
                             break;
@@ -97,7 +97,7 @@ namespace ObbeRa
                             // This only clears the tracked element when its own end tag closes.
                             // Text between a nested start and this end tag is still assigned to
                             // it.
-                            if (reader.LocalName == currentText) currentText = null;
+                            if (reader.LocalName == currentTextElement) currentTextElement = null;
                             // An entryPoint is added to the package only when its end tag is
                             // reached. An unclosed trailing entryPoint is never added.
                             if (reader.LocalName == "entryPoint" && currentEntrypoint != null)
