@@ -466,12 +466,12 @@ public sealed class ValidationResultsView : UserControl
             case ResultIcon.Warning:
                 using (var brush = new SolidBrush(Color.FromArgb(242, 180, 0)))
                 using (var pen = new Pen(Color.FromArgb(120, 90, 0)))
-                using (var text = new SolidBrush(Color.Black))
+                using (var textBrush = new SolidBrush(Color.Black))
                 {
                     var points = new[] { new Point(bounds.Left + bounds.Width / 2, bounds.Top), new Point(bounds.Right, bounds.Bottom - 1), new Point(bounds.Left, bounds.Bottom - 1) };
                     g.FillPolygon(brush, points);
                     g.DrawPolygon(pen, points);
-                    g.DrawString("!", boldFont, text, bounds.Left + 4, bounds.Top + 1);
+                    g.DrawString("!", boldFont, textBrush, bounds.Left + 4, bounds.Top + 1);
                 }
                 break;
             case ResultIcon.Error:
