@@ -314,8 +314,7 @@ public sealed class ValidationResultsView : UserControl
             // A blank message falls back to the rule name plus the severity so the row never
             // renders empty.
             var text = string.IsNullOrWhiteSpace(failure.Message) ? failure.Rule + " [" + failure.Severity.ToTitleString() + "]" : failure.Message;
-            var row = ResultRow.Leaf(IconFor(failure.Severity), text, 2, ruleRow, failure.Table, failure.Cells);
-            rows.Add(row);
+            rows.Add(ResultRow.Leaf(IconFor(failure.Severity), text, 2, ruleRow, failure.Table, failure.Cells));
         }
     }
 
