@@ -325,7 +325,7 @@ public sealed class ValidationResultsView : UserControl
         var x = RowPadX + row.Indent * 18;
         if (row.CanExpand)
             DrawToggle(g, ToggleBounds(row, y), row.Expanded);
-        x += row.CanExpand ? IconSize : IconSize;
+        x += IconSize;
         DrawIcon(g, row.Icon, new Rectangle(x, y + (height - IconSize) / 2, IconSize, IconSize));
         x += 19;
         DrawTextSegments(g, row, x, y + 2, height - 4);
