@@ -124,7 +124,7 @@ internal sealed class ValidationNavigationIndex {
 		}
 
 		var resolvedTableCode = tableCode.Length > 0 ? tableCode : "";
-		var nodeCodes = new List<string>();
+		var bareCodes = new List<string>();
 		var node = "";
 		var row = "";
 		var column = "";
@@ -146,7 +146,7 @@ internal sealed class ValidationNavigationIndex {
 				continue;
 			}
 			if (IsBareCoordinateCode(part)) {
-				nodeCodes.Add(part);
+				bareCodes.Add(part);
 				continue;
 			}
 		}
@@ -155,13 +155,13 @@ internal sealed class ValidationNavigationIndex {
 		// numbers are node, row, column; two are row, column. For "100, 010, 020" the node is
 		// "100", the row "010" and the column "020". A single bare number is ignored.
 		if (row.Length == 0 && column.Length == 0) {
-			if (nodeCodes.Count >= 3) {
-				node = nodeCodes[0];
-				row = nodeCodes[1];
-				column = nodeCodes[2];
-			} else if (nodeCodes.Count >= 2) {
-				row = nodeCodes[0];
-				column = nodeCodes[1];
+			if (bareCodes.Count >= 3) {
+				node = bareCodes[0];
+				row = bareCodes[1];
+				column = bareCodes[2];
+			} else if (bareCodes.Count >= 2) {
+				row = bareCodes[0];
+				column = bareCodes[1];
 			}
 		}
 
