@@ -166,7 +166,7 @@ namespace ObbeRa.ExcelAddIn
             {
                 // Registry loading runs off the UI thread; the continuation resumes on the UI
                 // thread, where the tree is rebuilt.
-                var registry = await Task.Run<TaxonomyRegistry>(taxonomyManager.LoadRegistry);
+                var registry = await Task.Run(taxonomyManager.LoadRegistry);
                 // BeginUpdate/EndUpdate suppresses a repaint per added node; EndUpdate sits in
                 // finally so a failure mid-build cannot leave the tree frozen.
                 taxonomyTree.BeginUpdate();

@@ -185,7 +185,7 @@ namespace ObbeRa.ExcelAddIn
 
                             // Within a family, taxonomies are listed in descending order of the
                             // sort key.
-                            foreach (var taxonomy in familyGroup.OrderByDescending<Taxonomy, string>(TaxonomyOrder.SortKey))
+                            foreach (var taxonomy in familyGroup.OrderByDescending(TaxonomyOrder.SortKey))
                             {
                                 var taxonomyState = taxonomy.Installed ? "installed" : "uninstalled";
                                 // The node key and the image key share the install state, so it
