@@ -321,12 +321,12 @@ namespace Penguin.Importing
                 entry.EndDate = context.Descendants(XName.Get("endDate", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? "";
                 // All explicit members are added before any typed member. Dimensions is therefore
                 // grouped by kind and does not follow document order.
-                foreach (var measure in context.Descendants(XName.Get("explicitMember", XbrldiNs)))
+                foreach (var member in context.Descendants(XName.Get("explicitMember", XbrldiNs)))
                 {
                     entry.Dimensions.Add(new DimensionInfoMap
                     {
-                        Dimension = ResolveQName(measure, measure.Attribute("dimension")?.Value ?? ""),
-                        Member = ResolveQName(measure, measure.Value.Trim()),
+                        Dimension = ResolveQName(member, member.Attribute("dimension")?.Value ?? ""),
+                        Member = ResolveQName(member, member.Value.Trim()),
                     });
                 }
                 foreach (var typed in context.Descendants(XName.Get("typedMember", XbrldiNs)))
