@@ -217,8 +217,7 @@ public static class XbrlInstanceBuilder {
 			factCount++;
 		}
 
-		XDocument document = new(new XDeclaration("1.0", "utf-8", null), root);
-		return document;
+		return new XDocument(new XDeclaration("1.0", "utf-8", null), root);
 	}
 
 	private static XName QName(QNameInfo qname) => XName.Get(qname.LocalName, qname.NamespaceUri);
