@@ -595,8 +595,7 @@ public sealed class HtmlRenderer : RendererBase
         }
         // G29 keeps every significant digit and adds no grouping, so "0.50" shows as "0.5" and
         // "1000" stays "1000".
-        var text = number.ToString("G29", CultureInfo.InvariantCulture);
-        return text;
+        return number.ToString("G29", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
