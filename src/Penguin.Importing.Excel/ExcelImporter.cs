@@ -64,7 +64,7 @@ public sealed class ExcelImporter : IXbrlImporter
             using var workbook = new XLWorkbook(path);
             // Any load failure or a missing or different marker counts as "not a workbook of this
             // kind". Detection never throws.
-            return FindMetadataSheet(workbook)?.Cell(1, 1).GetString() == "ObbeRaImportMap";
+            return FindMetadataSheet(workbook)?.Cell(1, 1).GetString() == XbrlImportMap.Magic;
         }
         catch { return false; }
     }
@@ -72,7 +72,7 @@ public sealed class ExcelImporter : IXbrlImporter
     public static XbrlImportMap ReadImportMap(XLWorkbook workbook)
     {
         var sheet = FindMetadataSheet(workbook) ?? throw new InvalidOperationException($"Workbook is not a Penguin Excel export: missing {MetadataSheetName} sheet.");
-        if (sheet.Cell(1, 1).GetString() != "ObbeRaImportMap") throw new InvalidOperationException("Workbook is not a Penguin Excel export: metadata marker mismatch.");
+        if (sheet.Cell(1, 1).GetString() != XbrlImportMap.Magic) throw new InvalidOperationException("Workbook is not a Penguin Excel export: metadata marker mismatch.");
         var version = sheet.Cell(2, 1).GetString();
         // Only metadata version 1 is accepted. The version is compared as invariant-culture text.
         if (version != 1.ToString(CultureInfo.InvariantCulture))
