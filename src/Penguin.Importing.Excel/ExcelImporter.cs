@@ -75,7 +75,7 @@ public sealed class ExcelImporter : IXbrlImporter
         if (sheet.Cell(1, 1).GetString() != XbrlImportMap.Magic) throw new InvalidOperationException("Workbook is not a Penguin Excel export: metadata marker mismatch.");
         var version = sheet.Cell(2, 1).GetString();
         // Only metadata version 1 is accepted. The version is compared as invariant-culture text.
-        if (version != 1.ToString(CultureInfo.InvariantCulture))
+        if (version != XbrlImportMap.CurrentVersion.ToString(CultureInfo.InvariantCulture))
             throw new InvalidOperationException($"Unsupported Penguin import metadata version {version}.");
         var hash = sheet.Cell(3, 1).GetString();
         var chunks = new List<string>();
