@@ -1585,7 +1585,7 @@ public sealed class ExcelRenderer : RendererBase
     private static void WritePenguinMetadata(IXLWorksheet sheet, XbrlImportMap importMap)
     {
         sheet.Cell(1, 1).SetValue(XbrlImportMap.Magic);
-        sheet.Cell(2, 1).SetValue(1.ToString(CultureInfo.InvariantCulture));
+        sheet.Cell(2, 1).SetValue(XbrlImportMap.CurrentVersion.ToString(CultureInfo.InvariantCulture));
         var xml = ImportMapSerializer.Serialize(importMap);
         sheet.Cell(3, 1).SetValue(ImportMapSerializer.Sha256Hex(xml));
         var row = 4;
