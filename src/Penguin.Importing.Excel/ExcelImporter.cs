@@ -182,7 +182,7 @@ public sealed class ExcelImporter : IXbrlImporter
 
         // These indicators are read without a declared set, so codes are not trimmed to declared
         // ancestors here.
-        var declaredIndicators = ReadFilingIndicators(workbook);
+        var indexIndicators = ReadFilingIndicators(workbook);
         foreach (var table in map.Tables)
         {
             // An explicit TableData entry, keyed by sheet name, wins. The Index indicator is only
@@ -192,7 +192,7 @@ public sealed class ExcelImporter : IXbrlImporter
                 table.Reported = reported;
                 continue;
             }
-            if (table.IsOpenZTable && declaredIndicators.TryGetValue(table.Code, out var indicatorReported))
+            if (table.IsOpenZTable && indexIndicators.TryGetValue(table.Code, out var indicatorReported))
             {
                 table.Reported = indicatorReported;
             }
