@@ -608,7 +608,7 @@ public sealed class ExcelImporter : IXbrlImporter
         }
         // Dates count as equal when only the time part differs. This applies only to DAT kinds and
         // only when both sides parse under the invariant culture.
-        return kind == "DAT" && DateTime.TryParse(left, CultureInfo.InvariantCulture, DateTimeStyles.None, out var ld2) && DateTime.TryParse(right, CultureInfo.InvariantCulture, DateTimeStyles.None, out var rd2) && ld2.Date == rd2.Date;
+        return kind == "DAT" && DateTime.TryParse(left, CultureInfo.InvariantCulture, DateTimeStyles.None, out var leftDate) && DateTime.TryParse(right, CultureInfo.InvariantCulture, DateTimeStyles.None, out var rightDate) && leftDate.Date == rightDate.Date;
     }
 
     private static Dictionary<string, bool> ReadFilingIndicators(XLWorkbook workbook)
