@@ -1579,22 +1579,22 @@ public sealed class ExcelRenderer : RendererBase
 
     /// <summary>
     /// Layout of the hidden map sheet: A1 holds a marker string, A2 a format number, A3 the SHA-256
-    /// hex of the whole XML, and A4 onward the XML in order. A reader has to join the pieces from
+    /// hex of the whole JSON, and A4 onward the JSON in order. A reader has to join the pieces from
     /// row 4 down and check them against A3.
     /// </summary>
     private static void WritePenguinMetadata(IXLWorksheet sheet, XbrlImportMap importMap)
     {
         sheet.Cell(1, 1).SetValue(XbrlImportMap.Magic);
         sheet.Cell(2, 1).SetValue(XbrlImportMap.CurrentVersion.ToString(CultureInfo.InvariantCulture));
-        var xml = ImportMapSerializer.Serialize(importMap);
-        sheet.Cell(3, 1).SetValue(ImportMapSerializer.Sha256Hex(xml));
+        var json = ImportMapSerializer.Serialize(importMap);
+        sheet.Cell(3, 1).SetValue(ImportMapSerializer.Sha256Hex(json));
         var row = 4;
         // The serialized map is split into 30000-character pieces, one per cell, because an Excel
         // cell holds at most 32767 characters. For example, a 65000-character map fills rows 4, 5
         // and 6 with 30000, 30000 and 5000 characters.
-        for (var start = 0; start < xml.Length; start += 30000)
+        for (var start = 0; start < json.Length; start += 30000)
         {
-            sheet.Cell(row, 1).SetValue(xml.Substring(start, Math.Min(30000, xml.Length - start)));
+            sheet.Cell(row, 1).SetValue(json.Substring(start, Math.Min(30000, json.Length - start)));
             row++;
         }
 
