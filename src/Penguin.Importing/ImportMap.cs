@@ -310,11 +310,11 @@ namespace Penguin.Importing
             foreach (var context in root.Elements(XName.Get("context", XbrliNs)))
             {
                 var entry = new ContextInfoMap { Id = context.Attribute("id")?.Value ?? "" };
-                var entity = context.Descendants(XName.Get("identifier", XbrliNs)).FirstOrDefault();
-                if (entity is not null)
+                var identifier = context.Descendants(XName.Get("identifier", XbrliNs)).FirstOrDefault();
+                if (identifier is not null)
                 {
-                    entry.EntityIdentifier = entity.Value.Trim();
-                    entry.EntityScheme = entity.Attribute("scheme")?.Value ?? "";
+                    entry.EntityIdentifier = identifier.Value.Trim();
+                    entry.EntityScheme = identifier.Attribute("scheme")?.Value ?? "";
                 }
                 entry.Instant = context.Descendants(XName.Get("instant", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? "";
                 entry.StartDate = context.Descendants(XName.Get("startDate", XbrliNs)).FirstOrDefault()?.Value.Trim() ?? "";
