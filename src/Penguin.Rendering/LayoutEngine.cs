@@ -188,7 +188,7 @@ internal static class LayoutEngine
             {
                 c.FilterDims[dim] = mem;
                 if (node.RuleFilterDimensionQNames.TryGetValue(dim, out var dimQname)) c.FilterDimensionQNames[dim] = dimQname;
-                if (node.RuleFilterQNames.TryGetValue(dim, out var memQname)) c.FilterDimQNames[dim] = memQname;
+                if (node.RuleFilterQNames.TryGetValue(dim, out var memQname)) c.FilterMemberQNames[dim] = memQname;
             }
         }
         return c;
@@ -319,7 +319,7 @@ internal static class LayoutEngine
                     {
                         cons.FilterDims[p.Branch.AspectDimClark] = p.AspectMemberClark;
                         cons.FilterDimensionQNames[p.Branch.AspectDimClark] = p.Branch.AspectDimQName;
-                        if (p.AspectMemberQName.Length > 0) cons.FilterDimQNames[p.Branch.AspectDimClark] = p.AspectMemberQName;
+                        if (p.AspectMemberQName.Length > 0) cons.FilterMemberQNames[p.Branch.AspectDimClark] = p.AspectMemberQName;
                     }
                     else if (p.AspectTypedValue != null && p.Branch.AspectDimClark.Length > 0)
                     {
@@ -979,7 +979,7 @@ internal static class LayoutEngine
             {
                 Dimension = cornerConstraint.FilterDimensionQNames.GetValueOrDefault(dim, ""),
                 DimensionClark = dim,
-                Member = cornerConstraint.FilterDimQNames.GetValueOrDefault(dim, ""),
+                Member = cornerConstraint.FilterMemberQNames.GetValueOrDefault(dim, ""),
                 MemberClark = member,
                 OmitWhenDefault = defaults.TryGetValue(dim, out var defaultMember) && defaultMember == member,
             });
@@ -1064,7 +1064,7 @@ internal static class LayoutEngine
             if (target.FilterDims.TryGetValue(dim, out var existing) && existing != mem) return false;
             target.FilterDims[dim] = mem;
             if (source.FilterDimensionQNames.TryGetValue(dim, out var dimQname)) target.FilterDimensionQNames[dim] = dimQname;
-            if (source.FilterDimQNames.TryGetValue(dim, out var memQname)) target.FilterDimQNames[dim] = memQname;
+            if (source.FilterMemberQNames.TryGetValue(dim, out var memQname)) target.FilterMemberQNames[dim] = memQname;
         }
         foreach (var (dim, value) in source.TypedFilters)
         {
@@ -1217,8 +1217,8 @@ internal static class LayoutEngine
             if (overwrite || !target.FilterDims.ContainsKey(dim)) target.FilterDims[dim] = mem;
         foreach (var (dim, q) in source.FilterDimensionQNames)
             if (overwrite || !target.FilterDimensionQNames.ContainsKey(dim)) target.FilterDimensionQNames[dim] = q;
-        foreach (var (dim, q) in source.FilterDimQNames)
-            if (overwrite || !target.FilterDimQNames.ContainsKey(dim)) target.FilterDimQNames[dim] = q;
+        foreach (var (dim, q) in source.FilterMemberQNames)
+            if (overwrite || !target.FilterMemberQNames.ContainsKey(dim)) target.FilterMemberQNames[dim] = q;
         foreach (var (dim, v) in source.TypedFilters)
             if (overwrite || !target.TypedFilters.ContainsKey(dim)) target.TypedFilters[dim] = v;
         foreach (var (dim, q) in source.TypedFilterDimensionQNames)
@@ -1263,7 +1263,7 @@ internal static class LayoutEngine
         // The node's own filter comes before the accumulated ones, then the concept. Last() relies
         // on the dictionary's enumeration order.
         if (br.Node.RuleFilterQNames.Count > 0) return br.Node.RuleFilterQNames.Last().Value;
-        if (br.Accumulated.FilterDimQNames.Count > 0) return br.Accumulated.FilterDimQNames.Last().Value;
+        if (br.Accumulated.FilterMemberQNames.Count > 0) return br.Accumulated.FilterMemberQNames.Last().Value;
         return br.Accumulated.ConceptQName;
     }
 
@@ -1371,9 +1371,9 @@ internal static class LayoutEngine
         }
         // A constant z branch shows only its last filter as a chip; a branch without filters
         // produces none and is dropped by callers.
-        if (branch.Accumulated.FilterDimQNames.Count > 0)
+        if (branch.Accumulated.FilterMemberQNames.Count > 0)
         {
-            var (dim, member) = branch.Accumulated.FilterDimQNames.Last();
+            var (dim, member) = branch.Accumulated.FilterMemberQNames.Last();
             return new RenderedZChip
             {
                 AxisLabel = FilteredAxisLabel(branch, dim, labels),

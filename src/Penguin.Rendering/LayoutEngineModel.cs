@@ -15,7 +15,7 @@ internal sealed class Constraint
     /// </summary>
     public Dictionary<string, string> FilterDims { get; } = new();
     public Dictionary<string, string> FilterDimensionQNames { get; } = new();
-    public Dictionary<string, string> FilterDimQNames { get; } = new();
+    public Dictionary<string, string> FilterMemberQNames { get; } = new();
     public Dictionary<string, string> TypedFilters { get; } = new();
     public Dictionary<string, string> TypedFilterDimensionQNames { get; } = new();
 
@@ -28,7 +28,7 @@ internal sealed class Constraint
         var copy = new Constraint { ConceptClark = ConceptClark, ConceptQName = ConceptQName };
         foreach (var (k, v) in FilterDims) copy.FilterDims[k] = v;
         foreach (var (k, v) in FilterDimensionQNames) copy.FilterDimensionQNames[k] = v;
-        foreach (var (k, v) in FilterDimQNames) copy.FilterDimQNames[k] = v;
+        foreach (var (k, v) in FilterMemberQNames) copy.FilterMemberQNames[k] = v;
         foreach (var (k, v) in TypedFilters) copy.TypedFilters[k] = v;
         foreach (var (k, v) in TypedFilterDimensionQNames) copy.TypedFilterDimensionQNames[k] = v;
         return copy;
