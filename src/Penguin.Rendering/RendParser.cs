@@ -131,17 +131,17 @@ internal static class RendParser
             foreach (var dim in el.Elements(FormulaNs + "explicitDimension"))
             {
                 var dimensionQName = dim.Attribute("dimension")?.Value ?? "";
-                var dimQName = QNameToClark(dim, dimensionQName);
+                var dimensionClark = QNameToClark(dim, dimensionQName);
                 var memberEl = dim.Element(FormulaNs + "member")?.Element(FormulaNs + "qname");
-                if (dimQName.Length > 0 && memberEl is not null && memberEl.Value.Trim().Length > 0)
+                if (dimensionClark.Length > 0 && memberEl is not null && memberEl.Value.Trim().Length > 0)
                 {
                     var memberQName = memberEl.Value.Trim();
-                    var memQName = QNameToClark(memberEl, memberQName);
+                    var memberClark = QNameToClark(memberEl, memberQName);
                     // The three maps share the Clark dimension key, so a later filter on the same
                     // dimension replaces an earlier one in all three.
-                    node.RuleFilters[dimQName] = memQName;
-                    node.RuleFilterDimensionQNames[dimQName] = dimensionQName;
-                    node.RuleFilterQNames[dimQName] = memberQName;
+                    node.RuleFilters[dimensionClark] = memberClark;
+                    node.RuleFilterDimensionQNames[dimensionClark] = dimensionQName;
+                    node.RuleFilterQNames[dimensionClark] = memberQName;
                 }
             }
         }
