@@ -501,10 +501,10 @@ internal static class LayoutEngine
             // The last pick owns the leaf header. Earlier non-aspect picks with a concept or
             // filter become super-header bands.
             var leafPick = leafPos >= 0 ? combo.Picks[leafPos] : null;
-            var (code, qname) = ColumnHeader(leafPick, combo, labels);
+            var (headerLabel, qname) = ColumnHeader(leafPick, combo, labels);
             string enumSetId = enumerations?.FindSetForKey(
                 ComboCode(combo),
-                code,
+                headerLabel,
                 qname,
                 RenderNameUtils.LocalPart(qname),
                 combo.Constraint.ConceptQName,
@@ -519,7 +519,7 @@ internal static class LayoutEngine
             {
                 // An open column's header, like an open row's header part, carries the allowed
                 // values of its key.
-                Header = new RenderedHeaderCell { Code = ComboCode(combo), Label = code, Qname = qname, EnumerationSetId = leafPick?.Branch.IsAspect == true ? OpenAxisEnumerationSet(enumerations, leafPick.Branch.AspectDimQName, PickCode(leafPick), code, qname) : "" },
+                Header = new RenderedHeaderCell { Code = ComboCode(combo), Label = headerLabel, Qname = qname, EnumerationSetId = leafPick?.Branch.IsAspect == true ? OpenAxisEnumerationSet(enumerations, leafPick.Branch.AspectDimQName, PickCode(leafPick), headerLabel, qname) : "" },
                 Constraint = combo.Constraint,
                 EnumerationSetId = enumSetId,
                 OpenAspects = combo.Picks.Where(p => p.Branch.IsAspect)
@@ -745,7 +745,7 @@ internal static class LayoutEngine
             var combo = combos[i];
             if (combo.Picks.Count == 0) { rows.Add(new RowState()); i++; continue; }
             var leaf = combo.Picks.Last();
-            var (code, qname) = RowHeader(leaf, combo, labels);
+            var (headerLabel, qname) = RowHeader(leaf, combo, labels);
             // Blank EIOPA open-key aspects get no row code, so RowCode falls back to the first
             // header part that has one.
             bool independentAspect = leaf.Branch.IsAspect
@@ -754,7 +754,7 @@ internal static class LayoutEngine
                 && IsBlankEiopaOpenKeyDimension(leaf.Branch.AspectDimQName);
             var row = new RenderedRow
             {
-                Label = code,
+                Label = headerLabel,
                 Qname = qname,
                 Indent = combo.Indent,
                 Code = independentAspect ? "" :
@@ -781,7 +781,7 @@ internal static class LayoutEngine
             }
             string ccEnumSetId = enumerations?.FindSetForKey(
                 row.Code,
-                code,
+                headerLabel,
                 qname,
                 RenderNameUtils.LocalPart(qname),
                 combo.Constraint.ConceptQName,
