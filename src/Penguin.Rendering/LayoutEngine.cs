@@ -568,14 +568,14 @@ internal static class LayoutEngine
         // ---- parent-level bands -------------------------------------------------
         // Group leaf columns by their depth-`d` ancestor; dedupe consecutive identical
         // parent nodes into one band with colspan = run length; drop levels without labels.
-        var bc = combos.Select(c => leafPos >= 0 ? c.Picks[leafPos].Branch : null).ToList();
+        var leafBranches = combos.Select(c => leafPos >= 0 ? c.Picks[leafPos].Branch : null).ToList();
         // Depth levels run over the longest ancestor chain. Shorter chains fall back to the leaf
         // node itself in AncestorAt.
-        int maxDepth = bc.Max(b => b?.Ancestors.Count ?? 0);
-        var hideRow = new bool[bc.Count];
+        int maxDepth = leafBranches.Max(b => b?.Ancestors.Count ?? 0);
+        var hideLeafLabel = new bool[leafBranches.Count];
 
-        var rootKeys = bc.Select(b => Ancestor(AncestorAt(b, 0))).ToList();
-        var previous = bc.Select((_, i) => (kind: "init", node: (Node?)null, column: i)).ToList();
+        var rootKeys = leafBranches.Select(b => Ancestor(AncestorAt(b, 0))).ToList();
+        var previous = leafBranches.Select((_, i) => (kind: "init", node: (Node?)null, column: i)).ToList();
 
         for (int d = 0; d < maxDepth; d++)
         {
@@ -584,10 +584,10 @@ internal static class LayoutEngine
             string curLabel = ""; string curQname = "";
             int runLen = 0;
             bool anyNamed = false;
-            var achieved = new List<(string kind, Node? node, int column)>();
-            for (int i = 0; i < bc.Count; i++)
+            var levelKeys = new List<(string kind, Node? node, int column)>();
+            for (int i = 0; i < leafBranches.Count; i++)
             {
-                var branch = bc[i];
+                var branch = leafBranches[i];
                 var node = AncestorAt(branch, d);
                 (string kind, Node? node, int column) a;
                 string label = ""; string qname = "";
@@ -618,7 +618,7 @@ internal static class LayoutEngine
                         label = ""; qname = "";
                     }
                 }
-                achieved.Add(a);
+                levelKeys.Add(a);
                 if (label.Length > 0) anyNamed = true;
                 if (current == null)
                 {
@@ -638,22 +638,22 @@ internal static class LayoutEngine
                 row.Add(new RenderedHeaderGroup { Label = curLabel, Qname = curQname, Colspan = runLen });
             // A level whose every cell is blank is dropped entirely.
             if (anyNamed) levels.Add(row);
-            previous = achieved;
+            previous = levelKeys;
         }
         if (levels.Count > 0)
         {
             int lastDepth = maxDepth - 1;
-            for (int i = 0; i < bc.Count; i++)
+            for (int i = 0; i < leafBranches.Count; i++)
             {
-                var b = bc[i];
+                var b = leafBranches[i];
                 // When parent bands exist, a column whose leaf was already drawn at the last level
                 // has its leaf label cleared, so it is not shown twice.
-                if (b != null && !(lastDepth < b.Ancestors.Count)) hideRow[i] = true;
+                if (b != null && !(lastDepth < b.Ancestors.Count)) hideLeafLabel[i] = true;
             }
         }
-        for (int i = 0; i < hideRow.Length; i++)
+        for (int i = 0; i < hideLeafLabel.Length; i++)
         {
-            if (hideRow[i]) columns[i].Header.Label = "";
+            if (hideLeafLabel[i]) columns[i].Header.Label = "";
         }
         // Synthetic breakdown-group banner at the outermost level.
         var banner = BuildBreakdownBanner(tableCode, combos, columns.Count);
