@@ -308,10 +308,10 @@ internal static class LayoutEngine
                 var cons = new Constraint();
                 // Combo indent is the deepest indent among its picks, for example picks at indent
                 // 0 and 2 give 2.
-                int pairDepth = 0;
+                int indent = 0;
                 foreach (var p in picks)
                 {
-                    pairDepth = Math.Max(pairDepth, p.Branch.Indent);
+                    indent = Math.Max(indent, p.Branch.Indent);
                     MergeInto(cons, p.Branch.Accumulated, overwrite: false);
                     // An explicit member wins over a typed value when a pick carries both, and
                     // each dimension is stored only in its matching filter set.
@@ -327,7 +327,7 @@ internal static class LayoutEngine
                         cons.TypedFilterDimensionQNames[p.Branch.AspectDimClark] = p.Branch.AspectDimQName;
                     }
                 }
-                combos.Add(new AxisCombo { Picks = picks, Constraint = cons, Indent = pairDepth });
+                combos.Add(new AxisCombo { Picks = picks, Constraint = cons, Indent = indent });
             }
         }
         return combos;
@@ -779,22 +779,22 @@ internal static class LayoutEngine
                     openAspects.Add(OpenAspect(part, partEnumSetId.Length == 0));
                 }
             }
-            string ccEnumSetId = enumerations?.FindSetForKey(
+            string rowEnumSetId = enumerations?.FindSetForKey(
                 row.Code,
                 headerLabel,
                 qname,
                 RenderNameUtils.LocalPart(qname),
                 combo.Constraint.ConceptQName,
                 RenderNameUtils.LocalPart(combo.Constraint.ConceptQName)) ?? "";
-            if (ccEnumSetId.Length == 0)
+            if (rowEnumSetId.Length == 0)
             {
-                ccEnumSetId = enumerations?.FindSetForRow(i) ?? "";
+                rowEnumSetId = enumerations?.FindSetForRow(i) ?? "";
             }
             if (!openRow)
             {
-                openAspects.AddRange(combo.Picks.Where(p => p.Branch.IsAspect).Select(p => OpenAspect(p, ccEnumSetId.Length == 0)));
+                openAspects.AddRange(combo.Picks.Where(p => p.Branch.IsAspect).Select(p => OpenAspect(p, rowEnumSetId.Length == 0)));
             }
-            rows.Add(new RowState { Row = row, Constraint = combo.Constraint, EnumerationSetId = ccEnumSetId, OpenAspects = openAspects });
+            rows.Add(new RowState { Row = row, Constraint = combo.Constraint, EnumerationSetId = rowEnumSetId, OpenAspects = openAspects });
             i++;
         }
         return rows;
@@ -951,10 +951,10 @@ internal static class LayoutEngine
         // The z, row and column constraints must agree: a different concept or a conflicting
         // member or typed value for the same dimension yields an empty cell, which later becomes
         // read-only because it has no concept.
-        var cornerConstraint = new Constraint();
-        if (!TryMergeTemplate(cornerConstraint, z.Constraint) ||
-            !TryMergeTemplate(cornerConstraint, rowState.Constraint) ||
-            !TryMergeTemplate(cornerConstraint, columnState.Constraint))
+        var cellConstraint = new Constraint();
+        if (!TryMergeTemplate(cellConstraint, z.Constraint) ||
+            !TryMergeTemplate(cellConstraint, rowState.Constraint) ||
+            !TryMergeTemplate(cellConstraint, columnState.Constraint))
             return new RenderedCell();
 
         // Open aspects from z only become cell dimensions when the z axis is open; otherwise z
@@ -972,25 +972,25 @@ internal static class LayoutEngine
         // Sorted ordinally by dimension key so the template dimension order is stable regardless
         // of dictionary insertion order. Fixed dimensions come first, then typed ones, then open
         // aspects in sheet, row, column order.
-        foreach (var (dim, member) in cornerConstraint.FilterDims.OrderBy(kv => kv.Key, StringComparer.Ordinal))
+        foreach (var (dim, member) in cellConstraint.FilterDims.OrderBy(kv => kv.Key, StringComparer.Ordinal))
         {
             if (seenDims.Contains(dim)) continue;
             templateDimensions.Add(new RenderedCellDimension
             {
-                Dimension = cornerConstraint.FilterDimensionQNames.GetValueOrDefault(dim, ""),
+                Dimension = cellConstraint.FilterDimensionQNames.GetValueOrDefault(dim, ""),
                 DimensionClark = dim,
-                Member = cornerConstraint.FilterMemberQNames.GetValueOrDefault(dim, ""),
+                Member = cellConstraint.FilterMemberQNames.GetValueOrDefault(dim, ""),
                 MemberClark = member,
                 OmitWhenDefault = defaults.TryGetValue(dim, out var defaultMember) && defaultMember == member,
             });
         }
 
-        foreach (var (dim, value) in cornerConstraint.TypedFilters.OrderBy(kv => kv.Key, StringComparer.Ordinal))
+        foreach (var (dim, value) in cellConstraint.TypedFilters.OrderBy(kv => kv.Key, StringComparer.Ordinal))
         {
             if (seenDims.Contains(dim)) continue;
             templateDimensions.Add(new RenderedCellDimension
             {
-                Dimension = cornerConstraint.TypedFilterDimensionQNames.GetValueOrDefault(dim, ""),
+                Dimension = cellConstraint.TypedFilterDimensionQNames.GetValueOrDefault(dim, ""),
                 DimensionClark = dim,
                 IsTyped = true,
                 TypedValue = value,
@@ -1001,9 +1001,9 @@ internal static class LayoutEngine
 
         var template = new RenderedCell
         {
-            QName = cornerConstraint.ConceptQName,
-            Concept = cornerConstraint.ConceptClark,
-            LocalName = RenderNameUtils.LocalPart(cornerConstraint.ConceptQName),
+            QName = cellConstraint.ConceptQName,
+            Concept = cellConstraint.ConceptClark,
+            LocalName = RenderNameUtils.LocalPart(cellConstraint.ConceptQName),
             Dimensions = templateDimensions,
         };
         // Order matters: catalog metadata runs after instance defaults, so its type settings
