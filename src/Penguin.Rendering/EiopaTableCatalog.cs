@@ -89,8 +89,8 @@ namespace Penguin.Rendering
                 reported.Add(filingCode);
                 // A filed code can name a table directly or name a filing code shared by several
                 // tables; both lookups are tried, and the raw code is kept as well.
-                if (byCode.TryGetValue(filingCode, out var byCode2))
-                    reported.Add(byCode2.Code);
+                if (byCode.TryGetValue(filingCode, out var tableByCode))
+                    reported.Add(tableByCode.Code);
                 if (byFilingCode.TryGetValue(filingCode, out var tablesByFilingCode))
                     foreach (var table in tablesByFilingCode)
                         reported.Add(table.Code);
@@ -169,15 +169,15 @@ namespace Penguin.Rendering
         {
             var href = locs.GetValueOrDefault(label, "");
             var target = Fragment(href);
-            var child = currentFilingCode;
+            var effectiveFilingCode = currentFilingCode;
             // A table-group node sets the filing code inherited by every table below it, cut to
             // three dot-separated parts; for example "S.02.01.01" becomes "S.02.01".
             if (target.StartsWith("s2md_tg", StringComparison.Ordinal))
-                child = ToFilingCode(target["s2md_tg".Length..]);
+                effectiveFilingCode = ToFilingCode(target["s2md_tg".Length..]);
             else if (target.StartsWith("s2md_t", StringComparison.Ordinal) && href.Contains("-rend.xml", StringComparison.OrdinalIgnoreCase))
             {
                 var code = target["s2md_t".Length..];
-                var info = LoadTableInfo(store, preDoc, href, target, code, child);
+                var info = LoadTableInfo(store, preDoc, href, target, code, effectiveFilingCode);
                 // Order is the position in depth-first presentation order, starting at 0;
                 // OrderIndex returns it and unknown codes sort last with int.MaxValue.
                 info.Order = ordered.Count;
@@ -198,7 +198,7 @@ namespace Penguin.Rendering
             // Ordinal label comparison breaks ties between equal order values, keeping table order
             // stable across loads.
             foreach (var next in childArcs.OrderBy(c => c.Order).ThenBy(c => c.Label, StringComparer.Ordinal))
-                Visit(next.Label, child, ordered, tableLabels, orderByLabelCode, titleFilingSeen, locs, children, store, preDoc);
+                Visit(next.Label, effectiveFilingCode, ordered, tableLabels, orderByLabelCode, titleFilingSeen, locs, children, store, preDoc);
         }
 
         private static EiopaTableInfo LoadTableInfo(TaxonomyStore store, TaxonomyStore.ResolvedDocument preDoc, string href, string targetId, string code, string fallbackFilingCode)
@@ -255,8 +255,8 @@ namespace Penguin.Rendering
             foreach (var fact in facts)
             {
                 if (!IsReportedStatus(fact.Value)) continue;
-                if (filingCodeByStatusConcept.TryGetValue(fact.LocalName, out var fieldFilingCode))
-                    yield return fieldFilingCode;
+                if (filingCodeByStatusConcept.TryGetValue(fact.LocalName, out var filingCode))
+                    yield return filingCode;
             }
         }
 
