@@ -557,7 +557,7 @@ internal sealed class TableEnumerationCatalog
       return [];
     }
 
-    var labelsById = link.Elements()
+    var idsByLabel = link.Elements()
       .Where(e => e.Name.LocalName == "loc")
       .Select(e => new { Label = RenderNameUtils.Xlink(e, "label"), Href = RenderNameUtils.Xlink(e, "href") })
       .Where(e => e.Label.Length > 0 && e.Href.Contains('#'))
@@ -567,7 +567,7 @@ internal sealed class TableEnumerationCatalog
     var seen = new HashSet<string>(StringComparer.Ordinal);
     foreach (var arc in link.Elements().Where(e => e.Name.LocalName == "definitionArc"))
     {
-      if (!labelsById.TryGetValue(RenderNameUtils.Xlink(arc, "to"), out var id))
+      if (!idsByLabel.TryGetValue(RenderNameUtils.Xlink(arc, "to"), out var id))
       {
         continue;
       }
@@ -774,8 +774,8 @@ internal sealed class TableEnumerationCatalog
       return id["dnb_".Length..];
     }
 
-    var trimmed = Regex.Match(id, @"([A-Za-z][A-Za-z0-9]*?)(?:_\d+)?$");
-    return trimmed.Success ? trimmed.Groups[1].Value : id;
+    var match = Regex.Match(id, @"([A-Za-z][A-Za-z0-9]*?)(?:_\d+)?$");
+    return match.Success ? match.Groups[1].Value : id;
   }
 
   private static bool LooksLikeQNameValue(string value)
