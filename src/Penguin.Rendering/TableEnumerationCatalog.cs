@@ -407,10 +407,9 @@ internal sealed class TableEnumerationCatalog
 
           // The namespaced attribute is tried first. Any attribute with the same local name is
           // accepted after that.
-          var fullDomain = element.Attribute(XName.Get("domain", "http://xbrl.org/2014/extensible-enumerations"))?.Value
+          var enumerationDomain = element.Attribute(XName.Get("domain", "http://xbrl.org/2014/extensible-enumerations"))?.Value
             ?? element.Attributes().FirstOrDefault(a => a.Name.LocalName == "domain")?.Value
             ?? "";
-          var enumerationDomain = fullDomain;
           var linkRole = element.Attribute(XName.Get("linkrole", "http://xbrl.org/2014/extensible-enumerations"))?.Value
             ?? element.Attributes().FirstOrDefault(a => a.Name.LocalName is "linkrole" or "hierarchy")?.Value
             ?? "";
