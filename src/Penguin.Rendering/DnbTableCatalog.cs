@@ -82,9 +82,9 @@ internal sealed class DnbTableCatalog
         {
             reported.Add(filed);
             if (byCode.TryGetValue(filed, out DnbTableInfo? concrete)) reported.Add(concrete.Code);
-            foreach (DnbTableInfo group in orderedTables.Where(t =>
+            foreach (DnbTableInfo groupTable in orderedTables.Where(t =>
                 t.GroupCode.Equals(filed, StringComparison.OrdinalIgnoreCase)))
-                reported.Add(group.Code);
+                reported.Add(groupTable.Code);
         }
         return reported;
     }
