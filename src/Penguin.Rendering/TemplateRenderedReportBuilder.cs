@@ -152,7 +152,7 @@ public static class TemplateRenderedReportBuilder
 
         // Valid reflects only whether error diagnostics were gathered, including those from
         // taxonomy preparation.
-        var report = new RenderedReport
+        return new RenderedReport
         {
             IsTemplate = true,
             Valid = !Diagnostics.HasErrors(diagnostics),
@@ -190,7 +190,6 @@ public static class TemplateRenderedReportBuilder
             Tables = tables,
             SchemaRef = entrypointSchemaRef
         };
-        return report;
     }
 
     private static List<RenderedTable> BuildLightweightTableCatalog(
