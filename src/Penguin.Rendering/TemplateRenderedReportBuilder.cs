@@ -62,7 +62,7 @@ public static class TemplateRenderedReportBuilder
         var candidateCodes = dnbCatalog?.CandidateTableCodes(new List<string>(), true)
                              ?? eiopaCatalog?.CandidateTableCodes(new List<string>(), true, new List<RenderFact>())
                              ?? RenderTableDiscovery.CandidateTableCodes(new List<string>(), tableLabels);
-        var rendered = new RenderInstance { SchemaRef = entrypointSchemaRef };
+        var emptyInstance = new RenderInstance { SchemaRef = entrypointSchemaRef };
         var tables = new List<RenderedTable>();
         var allEnumerationSetsById = new Dictionary<string, RenderedEnumerationSet>(StringComparer.Ordinal);
         var availableCandidateCodes = candidateCodes.ToList();
@@ -108,7 +108,7 @@ public static class TemplateRenderedReportBuilder
                 // first set seen for an Id, so a later duplicate never replaces it.
                 allEnumerationSetsById.TryAdd(enumerationSet.Id, enumerationSet);
             }
-            var builtTables = LayoutEngine.Build(code, name, layout, rendered, resolver, dimensionDefaults, true, reported: false, enumerations: enumerationCatalog, availability: availabilityCatalog);
+            var builtTables = LayoutEngine.Build(code, name, layout, emptyInstance, resolver, dimensionDefaults, true, reported: false, enumerations: enumerationCatalog, availability: availabilityCatalog);
             foreach (var enumerationSet in enumerationCatalog.Sets)
             {
                 allEnumerationSetsById.TryAdd(enumerationSet.Id, enumerationSet);
@@ -206,12 +206,12 @@ public static class TemplateRenderedReportBuilder
         var tables = new List<RenderedTable>();
         // "TG-" codes and empty codes get no catalog entry, and duplicates are removed ignoring
         // case.
-        var formulaCodes = candidateCodes
+        var tableCodes = candidateCodes
             .Where(code => code.Length > 0 && !code.StartsWith("TG-", StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var addedCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var code in formulaCodes)
+        foreach (var code in tableCodes)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var name = dnbCatalog?.DisplayTitle(code)
