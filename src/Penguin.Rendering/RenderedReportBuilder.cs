@@ -302,14 +302,14 @@ internal static class RenderedReportBuilder
         long? total = null,
         string currentTable = "")
     {
-        var progress = request.ProgressCallback;
+        var callback = request.ProgressCallback;
         // Progress is optional; with no callback nothing is built.
-        if (progress == null)
+        if (callback == null)
         {
             return;
         }
 
-        progress(new PenguinProgress
+        callback(new PenguinProgress
         {
             Operation = "rendering",
             Phase = phase,
