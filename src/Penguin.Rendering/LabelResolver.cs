@@ -141,7 +141,7 @@ public sealed class LabelResolver
             .ToDictionary(e => e.Label, e => e.Href[(e.Href.IndexOf('#') + 1)..], StringComparer.Ordinal);
         // Only the standard label roles are used. Other roles, such as terse or documentation
         // labels, are ignored.
-        var labelIds = doc.Descendants().Where(e => e.Name.LocalName == "label" &&
+        var labelTexts = doc.Descendants().Where(e => e.Name.LocalName == "label" &&
                 (RenderNameUtils.Xlink(e, "role") == "http://www.xbrl.org/2003/role/label" || RenderNameUtils.Xlink(e, "role") == "http://www.xbrl.org/2008/role/label") &&
                 RenderNameUtils.Xlink(e, "label").Length > 0)
             .ToDictionary(e => RenderNameUtils.Xlink(e, "label"), e => e.Value.Trim(), StringComparer.Ordinal);
@@ -149,7 +149,7 @@ public sealed class LabelResolver
         {
             // Arcs whose from is not a known locator, or whose to is not a standard label, are
             // skipped.
-            if (!locs.TryGetValue(RenderNameUtils.Xlink(arc, "from"), out string? target) || !labelIds.TryGetValue(RenderNameUtils.Xlink(arc, "to"), out string? text)) continue;
+            if (!locs.TryGetValue(RenderNameUtils.Xlink(arc, "from"), out string? target) || !labelTexts.TryGetValue(RenderNameUtils.Xlink(arc, "to"), out string? text)) continue;
             string local = LabelIdToLocal(target);
             if (local.Length == 0) continue;
             AddLabel(labelsByLocal, local, text, overwrite);
