@@ -20,7 +20,7 @@ public sealed partial class ThisAddIn
         // Worksheets is 1-based, so Count gives the current last sheet and new sheets are appended
         // after it.
         Worksheet insertAfter = targetSheets[targetSheets.Count];
-        var sheetCount = (int)sourceSheets.Count;
+        var sheetCount = sourceSheets.Count;
         for (var index = 1; index <= sheetCount; index++)
         {
             var sourceSheet = (Worksheet)sourceSheets[index];
