@@ -336,7 +336,7 @@ namespace ObbeRa.ExcelAddIn
 
         private void RefreshActiveWorkbookState()
         {
-            var visible = false;
+            var isPenguinWorkbook = false;
             var blank = false;
             Excel.Workbook workbook = null;
             try
@@ -345,10 +345,10 @@ namespace ObbeRa.ExcelAddIn
                 if (workbook != null)
                 {
                     WriteTrace("RefreshActiveWorkbookState: " + workbook.Name + " FullName=" + FullWorkbookPath(workbook));
-                    visible = IsPenguinWorkbook(workbook);
+                    isPenguinWorkbook = IsPenguinWorkbook(workbook);
                     // Only a workbook that is not a Penguin workbook and is effectively blank may
                     // receive a template or an XBRL import.
-                    blank = !visible && IsWorkbookEffectivelyBlank(workbook);
+                    blank = !isPenguinWorkbook && IsWorkbookEffectivelyBlank(workbook);
                 }
                 else
                 {
@@ -358,17 +358,17 @@ namespace ObbeRa.ExcelAddIn
             catch (Exception ex)
             {
                 WriteTrace("RefreshActiveWorkbookState failed: " + ex.GetType().Name + " " + ex.Message);
-                visible = false;
+                isPenguinWorkbook = false;
             }
 
-            IsPenguinWorkbookActive = visible;
+            IsPenguinWorkbookActive = isPenguinWorkbook;
             CanInsertExcelTemplateIntoActiveWorkbook = blank;
             CanImportXbrlIntoActiveWorkbook = blank;
             // Row and column operations are reset here; showing the side pane below sets them
             // again for the active sheet.
             ActiveTableSupportsRowOperations = false;
             ActiveTableSupportsColumnOperations = false;
-            WriteTrace("IsPenguinWorkbookActive=" + visible + " CanInsertExcelTemplate=" + blank + " CanImportXbrl=" + CanImportXbrlIntoActiveWorkbook);
+            WriteTrace("IsPenguinWorkbookActive=" + isPenguinWorkbook + " CanInsertExcelTemplate=" + blank + " CanImportXbrl=" + CanImportXbrlIntoActiveWorkbook);
             try
             {
                 // A failed ribbon refresh is ignored so the side pane is still updated.
@@ -378,7 +378,7 @@ namespace ObbeRa.ExcelAddIn
             {
             }
 
-            if (visible && workbook != null)
+            if (isPenguinWorkbook && workbook != null)
             {
                 EnforcePenguinWorkbookSheetVisibility(workbook);
                 ShowWorkbookSidePane(workbook);
