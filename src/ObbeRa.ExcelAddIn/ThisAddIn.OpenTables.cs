@@ -140,13 +140,11 @@ namespace ObbeRa.ExcelAddIn
             var source = listObject.ListColumns[sourceIndex].Range;
             var target = insertedColumn.Range;
             source.Copy(target);
-            var copied = (Excel.Worksheet)listObject.Parent;
-            // Despite the name, this holds the inserted column's sheet column number, passed on as
-            // the column to clear.
-            var copiedStartRow = target.Column;
+            var sheet = (Excel.Worksheet)listObject.Parent;
+            var targetColumn = target.Column;
             // The whole table height is walked here, from the header row through the last body
             // row; ClearCopiedOpenColumnUserValues decides row by row which copied cells survive.
-            ClearCopiedOpenColumnUserValues(table, copied, copiedStartRow, listObject.Range.Row, listObject.Range.Row + listObject.Range.Rows.Count - 1);
+            ClearCopiedOpenColumnUserValues(table, sheet, targetColumn, listObject.Range.Row, listObject.Range.Row + listObject.Range.Rows.Count - 1);
             // The copy duplicates the source header text, so headers are renamed to stay distinct
             // within the table.
             EnsureUniqueListObjectHeaders(listObject);
