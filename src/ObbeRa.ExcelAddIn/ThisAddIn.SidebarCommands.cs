@@ -29,7 +29,7 @@ namespace ObbeRa.ExcelAddIn
                 }
 
                 // Type.Missing appends the row at the end of the table.
-                Excel.ListRow newRow = openTable.Value.Item2.ListRows.Add(Type.Missing);
+                Excel.ListRow newRow = openTable.Value.ListObject.ListRows.Add(Type.Missing);
                 ((Excel.Range)newRow.Range.Cells[1, 1]).Select();
                 UpdateSidePaneContext();
             }
