@@ -725,7 +725,7 @@ namespace ObbeRa.ExcelAddIn
             // Sheet names come from the import map of the generated workbook; blank names are
             // dropped and duplicates are removed without regard to case, matching how Excel treats
             // sheet names.
-            var cachedEnumerationSheets = map.Tables
+            var tableSheetNames = map.Tables
                 .Select(table => table.SheetName)
                 .Where(name => name.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -733,7 +733,7 @@ namespace ObbeRa.ExcelAddIn
             // Defined names are refreshed first because the validations reapplied next refer to
             // them.
             var enumerationDefinedNames = RefreshEnumerationDefinedNames(workbook, map);
-            ReapplyEnumerationValidations(workbook, map, cachedEnumerationSheets, enumerationDefinedNames);
+            ReapplyEnumerationValidations(workbook, map, tableSheetNames, enumerationDefinedNames);
         }
 
         private static List<Worksheet> WorkbookSheets(Workbook workbook)
