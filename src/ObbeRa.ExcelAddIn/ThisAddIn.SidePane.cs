@@ -26,12 +26,12 @@ namespace ObbeRa.ExcelAddIn
                 StringComparer.OrdinalIgnoreCase);
             // Only one template table per open-Z code is kept, the one whose sheet name sorts
             // first. Copied sheets are then cloned from that template.
-            var openZBySheet = map.Tables
+            var openZTemplates = map.Tables
                 .Where(t => t.IsOpenZTable && t.SheetName.Length > 0)
                 .GroupBy(t => t.Code, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.OrderBy(t => t.SheetName, StringComparer.OrdinalIgnoreCase).First())
                 .ToList();
-            if (openZBySheet.Count == 0)
+            if (openZTemplates.Count == 0)
             {
                 return false;
             }
@@ -50,7 +50,7 @@ namespace ObbeRa.ExcelAddIn
                     // Sheet names are matched by prefix against either the template sheet name or
                     // the table code. The first open-Z table that matches wins, so overlapping
                     // prefixes resolve in list order.
-                    var table = openZBySheet.FirstOrDefault(t =>
+                    var table = openZTemplates.FirstOrDefault(t =>
                         sheet.Name.StartsWith(t.SheetName, StringComparison.OrdinalIgnoreCase) ||
                         sheet.Name.StartsWith(t.Code, StringComparison.OrdinalIgnoreCase));
                     if (table == null)
